@@ -216,5 +216,65 @@ namespace ConfigAccess
             }
             return iniPath;
         }
+
+        /// <summary>
+        /// Fills the given document with the simulator's default preferences (no logging, direct
+        /// simulator link SIM1 selected) and saves it to path.
+        /// </summary>
+        public static void CreateConfig(System.Xml.XmlDocument doc, string path)
+        {
+            System.Xml.XmlElement preference = doc.CreateElement("Preference");
+            doc.AppendChild(preference);
+
+            System.Xml.XmlElement readLog = doc.CreateElement("ReadLog");
+            readLog.InnerText = "False";
+            preference.AppendChild(readLog);
+
+            System.Xml.XmlElement writeLog = doc.CreateElement("WriteLog");
+            writeLog.InnerText = "False";
+            preference.AppendChild(writeLog);
+
+            System.Xml.XmlElement modbusConnection = doc.CreateElement("ModbusConnection");
+            modbusConnection.SetAttribute("IsSelected", "False");
+            modbusConnection.AppendChild(doc.CreateElement("ComPort"));
+            preference.AppendChild(modbusConnection);
+
+            System.Xml.XmlElement directSimulator = doc.CreateElement("DirectSimulator");
+            directSimulator.SetAttribute("IsSelected", "True");
+            System.Xml.XmlElement simulator = doc.CreateElement("Simulator");
+            simulator.InnerText = "SIM1";
+            directSimulator.AppendChild(simulator);
+            preference.AppendChild(directSimulator);
+
+            doc.Save(path);
+        }
+
+        /// <summary>
+        /// Creates the empty registry of running simulator instances and saves it to path.
+        /// </summary>
+        public static void CreateSimulatorReference(System.Xml.XmlDocument doc, string path)
+        {
+            doc.AppendChild(doc.CreateElement("SimulatorInstance"));
+            doc.Save(path);
+        }
+
+        /// <summary>
+        /// Makes sure the simulator's settings file and its snapshot folder exist.
+        /// </summary>
+        public static void CreateSimulatorConfig()
+        {
+            string settingsPath = GetUserSettingsPath();
+            string configPath = Path.Combine(settingsPath, "SimulatorConfig.xml");
+            if (!File.Exists(configPath))
+            {
+                CreateConfig(new System.Xml.XmlDocument(), configPath);
+            }
+
+            string snapshotPath = Path.Combine(settingsPath, "SimulatorSnapshots");
+            if (!Directory.Exists(snapshotPath))
+            {
+                Directory.CreateDirectory(snapshotPath);
+            }
+        }
     }
 }
