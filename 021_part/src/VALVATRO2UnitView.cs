@@ -215,10 +215,10 @@ public class VALVATRO2UnitView : UserControl, AxUnitView
     // A missing key reads as an empty string, which Convert.ToUInt32 rejects with a
     // FormatException. That exception escapes from the constructor and from UseValvatro2AppColors.
     byte[] color = BitConverter.GetBytes(Convert.ToUInt32(iniFile.IniReadValue(section, key, "")));
-    // BitConverter gives the low byte first on Windows, so bytes 0 and 2 swap places and the top
-    // byte is dropped. For example, 16744512 (0x00FF8040) gives bytes 40 80 FF 00 and returns
-    // 0x4080FF. The high byte of the result is always zero.
-    return color[0] << 16 | color[1] << 8 | color[2];
+    // BitConverter gives the low byte first on Windows, so the INI number 0xRRGGBB arrives as
+    // B, G, R. For example, 16744512 (0x00FF8040) gives bytes 40 80 FF 00 and returns the opaque
+    // ARGB 0xFFFF8040, as the plate control reads it.
+    return Color.FromArgb(color[2], color[1], color[0]).ToArgb();
   }
 
   /// <summary>
