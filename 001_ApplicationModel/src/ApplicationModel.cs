@@ -116,7 +116,7 @@ namespace ApplicationModel
         }
 
         /// <summary>
-        /// WellGroup values are 1-based: V1 maps to index 0 and V8 to index 7. Any value outside
+        /// WellGroup values are 1-based: WG1 maps to index 0 and WG8 to index 7. Any value outside
         /// 1..CHANNEL_COUNT throws IndexOutOfRangeException.
         /// </summary>
         public Color getValveColor(WellGroup wg)
@@ -141,50 +141,50 @@ namespace ApplicationModel
 
         public System.Windows.Media.Color Valve1Color
         {
-            get { return getValveColor(WellGroup.V1); }
-            set { setValveColor(WellGroup.V1, value); }
+            get { return getValveColor(WellGroup.WG1); }
+            set { setValveColor(WellGroup.WG1, value); }
         }
 
         public System.Windows.Media.Color Valve2Color
         {
-            get { return getValveColor(WellGroup.V2); }
-            set { setValveColor(WellGroup.V2, value); }
+            get { return getValveColor(WellGroup.WG2); }
+            set { setValveColor(WellGroup.WG2, value); }
         }
 
         public System.Windows.Media.Color Valve3Color
         {
-            get { return getValveColor(WellGroup.V3); }
-            set { setValveColor(WellGroup.V3, value); }
+            get { return getValveColor(WellGroup.WG3); }
+            set { setValveColor(WellGroup.WG3, value); }
         }
 
         public System.Windows.Media.Color Valve4Color
         {
-            get { return getValveColor(WellGroup.V4); }
-            set { setValveColor(WellGroup.V4, value); }
+            get { return getValveColor(WellGroup.WG4); }
+            set { setValveColor(WellGroup.WG4, value); }
         }
 
         public System.Windows.Media.Color Valve5Color
         {
-            get { return getValveColor(WellGroup.V5); }
-            set { setValveColor(WellGroup.V5, value); }
+            get { return getValveColor(WellGroup.WG5); }
+            set { setValveColor(WellGroup.WG5, value); }
         }
 
         public System.Windows.Media.Color Valve6Color
         {
-            get { return getValveColor(WellGroup.V6); }
-            set { setValveColor(WellGroup.V6, value); }
+            get { return getValveColor(WellGroup.WG6); }
+            set { setValveColor(WellGroup.WG6, value); }
         }
 
         public System.Windows.Media.Color Valve7Color
         {
-            get { return getValveColor(WellGroup.V7); }
-            set { setValveColor(WellGroup.V7, value); }
+            get { return getValveColor(WellGroup.WG7); }
+            set { setValveColor(WellGroup.WG7, value); }
         }
 
         public System.Windows.Media.Color Valve8Color
         {
-            get { return getValveColor(WellGroup.V8); }
-            set { setValveColor(WellGroup.V8, value); }
+            get { return getValveColor(WellGroup.WG8); }
+            set { setValveColor(WellGroup.WG8, value); }
         }
 
         /// <summary>
@@ -865,51 +865,51 @@ namespace ApplicationModel
 
         public ValveConfig Valve1
         {
-            get { return m_Valves[(int)WellGroup.V1-1]; }
+            get { return m_Valves[(int)WellGroup.WG1-1]; }
             // Only the instances created with the step are subscribed in the constructor. A
             // ValveConfig assigned through these setters is not subscribed by this class, and the
             // replaced instance keeps its handler.
-            set { m_Valves[(int)WellGroup.V1 - 1] = value; Notify("Valve1"); } 
+            set { m_Valves[(int)WellGroup.WG1 - 1] = value; Notify("Valve1"); } 
         }
         
         public ValveConfig Valve2
         {
-            get { return m_Valves[(int)WellGroup.V2 - 1]; }
-            set { m_Valves[(int)WellGroup.V2 - 1] = value; Notify("Valve2"); }
+            get { return m_Valves[(int)WellGroup.WG2 - 1]; }
+            set { m_Valves[(int)WellGroup.WG2 - 1] = value; Notify("Valve2"); }
         }
         
         public ValveConfig Valve3
         {
-            get { return m_Valves[(int)WellGroup.V3 - 1]; } 
-            set { m_Valves[(int)WellGroup.V3 - 1] = value; Notify("Valve3"); }
+            get { return m_Valves[(int)WellGroup.WG3 - 1]; } 
+            set { m_Valves[(int)WellGroup.WG3 - 1] = value; Notify("Valve3"); }
         }
         
         public ValveConfig Valve4
         {
-            get { return m_Valves[(int)WellGroup.V4 - 1]; }
-            set { m_Valves[(int)WellGroup.V4 - 1] = value; Notify("Valve4"); }
+            get { return m_Valves[(int)WellGroup.WG4 - 1]; }
+            set { m_Valves[(int)WellGroup.WG4 - 1] = value; Notify("Valve4"); }
         }
         
         public ValveConfig Valve5
         {
-            get { return m_Valves[(int)WellGroup.V5 - 1]; }
-            set { m_Valves[(int)WellGroup.V5 - 1] = value; Notify("Valve5"); }
+            get { return m_Valves[(int)WellGroup.WG5 - 1]; }
+            set { m_Valves[(int)WellGroup.WG5 - 1] = value; Notify("Valve5"); }
         }
         
         public ValveConfig Valve6
         {
-            get { return m_Valves[(int)WellGroup.V6 - 1]; } 
-            set { m_Valves[(int)WellGroup.V6 - 1] = value; Notify("Valve6"); }
+            get { return m_Valves[(int)WellGroup.WG6 - 1]; } 
+            set { m_Valves[(int)WellGroup.WG6 - 1] = value; Notify("Valve6"); }
         }
         public ValveConfig Valve7
         {
-            get { return m_Valves[(int)WellGroup.V7 - 1]; }
-            set { m_Valves[(int)WellGroup.V7 - 1] = value; Notify("Valve7"); }
+            get { return m_Valves[(int)WellGroup.WG7 - 1]; }
+            set { m_Valves[(int)WellGroup.WG7 - 1] = value; Notify("Valve7"); }
         }
         public ValveConfig Valve8
         {
-            get { return m_Valves[(int)WellGroup.V8 - 1]; }
-            set { m_Valves[(int)WellGroup.V8 - 1] = value; Notify("Valve8"); }
+            get { return m_Valves[(int)WellGroup.WG8 - 1]; }
+            set { m_Valves[(int)WellGroup.WG8 - 1] = value; Notify("Valve8"); }
         }
         private DeviceManagerInterface.StepType m_typeOfStep;
         public DeviceManagerInterface.StepType TypeOfStep

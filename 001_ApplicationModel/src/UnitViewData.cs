@@ -1,4 +1,3 @@
-using ClientApplication.Constant;
 using DeviceManagerInterface;
 using System.Collections.ObjectModel;
 using System.Windows.Media.Imaging;
@@ -8,9 +7,9 @@ namespace ApplicationModel
     {
         #region Properties
         /// <summary>
-        /// Defaults to WellA until a caller assigns the unit's group.
+        /// Defaults to WG1 until a caller assigns the unit's group.
         /// </summary>
-        private WellGroup m_wellGroup = WellGroup.WellA;
+        private WellGroup m_wellGroup = WellGroup.WG1;
         public WellGroup UnitWellGroup
         {
             get { return m_wellGroup; }

@@ -180,9 +180,9 @@ namespace ClientApplication
             if (m_DeviceService == null || !m_DeviceService.IsOpen())
                 return false;
 
-            short Flags0 = m_DeviceService.getHoldingRegister(HoldingRegisters.Flags0);
+            short Flags0 = m_DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
 
-            if (!DeviceDataUtil.GetBitValue(Flags0, (int)InstrumentFlags.CanSeal))
+            if (!DeviceDataUtil.GetBitValue(Flags0, (int)MBR_flags0.FLG_SYS_SEALED))
             {
                 List<short> regvalue = new List<short>();
                 short sealMessage = 0x000D;
@@ -220,23 +220,23 @@ namespace ClientApplication
             double ystation = 0;
 
             // status registers
-            short Wells0102031FValue = m_DeviceService.getHoldingRegister(HoldingRegisters.WellStatus1);
-            short Wells0102YXSettingValue = m_DeviceService.getHoldingRegister(HoldingRegisters.WellStatus0);
-            short Flags0Value = m_DeviceService.getHoldingRegister(HoldingRegisters.Flags0);
-            short Flags1Value = m_DeviceService.getHoldingRegister(HoldingRegisters.Flags1);
-            short Flags2Value = m_DeviceService.getHoldingRegister(HoldingRegisters.Flags2);
-            short Status = m_DeviceService.getInputRegister(InputRegisters.Status);
-            short DiscretInputs = m_DeviceService.getInputRegister(InputRegisters.DigitalInputs);
+            short Wells0102031FValue = m_DeviceService.getHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+            short Wells0102YXSettingValue = m_DeviceService.getHoldingRegister(HoldingRegisters.MBR_FM_17_26);
+            short Flags0Value = m_DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
+            short Flags1Value = m_DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags1);
+            short Flags2Value = m_DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags2);
+            short Status = m_DeviceService.getInputRegister(InputRegisters.MBI_status);
+            short DiscretInputs = m_DeviceService.getInputRegister(InputRegisters.MBI_discr_inp);
 
             // status - initialized (valid)
-            if (DeviceDataUtil.GetBitValue(Flags0Value, (int)InstrumentFlags.Initialized))
+            if (DeviceDataUtil.GetBitValue(Flags0Value, (int)MBR_flags0.FLG_SYS_READY))
             {
-                temperature = m_DeviceService.getInputRegister(InputRegisters.BlockATemperature) / 10.0;
-                xstation = m_DeviceService.getInputRegister(InputRegisters.XPosition) / 10.0;
-                ystation = m_DeviceService.getInputRegister(InputRegisters.YPosition) / 10.0;
-                bool gasBasic1 = DeviceDataUtil.GetBitValue(Flags2Value, (int)InstrumentFlags.GasBasic1);
-                bool gasBasic2 = DeviceDataUtil.GetBitValue(Flags2Value, (int)InstrumentFlags.GasBasic2);
-                bool gasA = DeviceDataUtil.GetBitValue(Flags2Value, (int)InstrumentFlags.GasA);
+                temperature = m_DeviceService.getInputRegister(InputRegisters.MBI_MB_OBJ_H_A_T) / 10.0;
+                xstation = m_DeviceService.getInputRegister(InputRegisters.MBI_FM_L_P_S_C) / 10.0;
+                ystation = m_DeviceService.getInputRegister(InputRegisters.MBI_FM_L_P_S_D) / 10.0;
+                bool gasBasic1 = DeviceDataUtil.GetBitValue(Flags2Value, (int)MBR_flags2.FLG_FM_GASFLOW_ON);
+                bool gasBasic2 = DeviceDataUtil.GetBitValue(Flags2Value, (int)MBR_flags2.FLG_FM_GASFLOW_FAST);
+                bool gasA = DeviceDataUtil.GetBitValue(Flags2Value, (int)MBR_flags2.FLG_FM_GASFLOW_B);
 
                 if (gasBasic1)
                 {
@@ -504,7 +504,7 @@ namespace ClientApplication
         {
             if (OnShowMessageWindow != null)
             {
-                OnShowMessageWindow(EventType.MessageBox, caption, message, String.Empty);
+                OnShowMessageWindow(EventType.OTHERS, caption, message, String.Empty);
             }
         }
         public void ShowMessage(EventType eventType, String caption, String message, String status)

@@ -25,9 +25,6 @@ using CommonLibrary;
 using ConfigAccess;
 
 using Syncfusion.Pdf;
-using Syncfusion.Pdf.Parsing;
-using Syncfusion.Pdf.Grid;
-using Syncfusion.Pdf.Graphics;
 using CommonUIControl;
 
 namespace DataExport
@@ -394,19 +391,19 @@ namespace DataExport
                             msStepDuration = Convert.ToInt32(duration);
                             msTotalDuration += msStepDuration * repeat;
                         }
-                        if (stepNode.TypeOfStep == StepType.Perfusion)
+                        if (stepNode.TypeOfStep == StepType.TPerfusionStep)
                         {
                             type = "Perfusion";
                         }
-                        else if (stepNode.TypeOfStep == StepType.Temperature)
+                        else if (stepNode.TypeOfStep == StepType.TTemperatureSetStep)
                         {
                             type = "Temperature Set";
                         }
-                        else if (stepNode.TypeOfStep == StepType.Gas)
+                        else if (stepNode.TypeOfStep == StepType.TGasFlowSetStep)
                         {
                             type = "Gas Set";
                         }
-                        else if (stepNode.TypeOfStep == StepType.Pause)
+                        else if (stepNode.TypeOfStep == StepType.TPauseStep)
                             type = "Pause";
 
                         // Zero or missing durations print as an empty cell.
@@ -433,19 +430,19 @@ namespace DataExport
                             msStepDuration = Convert.ToInt32(duration);
                             msTotalDuration += msStepDuration;
                         }
-                        if (stepNode.TypeOfStep == StepType.Perfusion)
+                        if (stepNode.TypeOfStep == StepType.TPerfusionStep)
                         {
                             type = "Perfusion";
                         }
-                        else if (stepNode.TypeOfStep == StepType.Temperature)
+                        else if (stepNode.TypeOfStep == StepType.TTemperatureSetStep)
                         {
                             type = "Temperature Set";
                         }
-                        else if (stepNode.TypeOfStep == StepType.Gas)
+                        else if (stepNode.TypeOfStep == StepType.TGasFlowSetStep)
                         {
                             type = "Gas Set";
                         }
-                        else if (stepNode.TypeOfStep == StepType.Pause)
+                        else if (stepNode.TypeOfStep == StepType.TPauseStep)
                             type = "Pause";
                         rowListProtocol.Add((msStepDuration > 0)
                                     ? msStepDuration.ToString()
@@ -653,7 +650,7 @@ namespace DataExport
                                     if (tempvalue <= 0)
                                     {
                                         var step = Experiment.Instance().RunProtocolData.StepList.Where(
-                                            item => Convert.ToInt32(item.Step) < Convert.ToInt32(items[1]) && item.TypeOfStep == StepType.Temperature
+                                            item => Convert.ToInt32(item.Step) < Convert.ToInt32(items[1]) && item.TypeOfStep == StepType.TTemperatureSetStep
                                             ).LastOrDefault();
                                         if (step != null && istemperatureon != step.IstemperatureOn)
                                         {
@@ -672,29 +669,19 @@ namespace DataExport
                         }
 
                         // Field 20 holds the run state as an integer. A pause opens on an
-                        // Aspirated-type or Paused row. It closes on a later RunState_X_Leakage,
-                        // Valve1Leak or ending-state row. ispauseFlagEncountered makes consecutive
+                        // ManualPause, ProgramaticPause* or Paused row. It closes on a later ResumeByUser,
+                        // ResumeByProgram or aborted-state row. ispauseFlagEncountered makes consecutive
                         // rows of the same pause count only once.
                         var naStates = (RunState)Convert.ToInt32(items[20]);
                         switch (naStates)
                         {
-                            case RunState.Halted:
                             case RunState.Running:
-                            case RunState.Pausing:
-                            case RunState.Resuming:
-                            case RunState.Ending:
-                            case RunState.Homing:
-                            case RunState.Aborting:
-                            case RunState.ValveOneConnect:
-                            case RunState.ValveTwoConnect:
-                            case RunState.Attention:
-                            case RunState.Stopped:
                                 break;
                             // Manual pause. Time into step is the pause start minus the step's
                             // planned start and minus the pause seconds added to the running total
                             // so far. Example: a pause at 3600 s, in a step planned to start at
                             // 3000 s, after 100 s of earlier pauses, gives 500.
-                            case RunState.Aspirated:
+                            case RunState.ManualPause:
                                 if (ispauseFlagEncountered)
                                     break;
                                 ispauseFlagEncountered = true;
@@ -708,8 +695,8 @@ namespace DataExport
                                 }
                                 break;
                             // Programmed pauses always record 0 as time into step.
-                            case RunState.AspiratedSyringe:
-                            case RunState.AspiratedPneumatic:
+                            case RunState.ProgramaticPauseKeepFlow:
+                            case RunState.ProgramaticPauseOffFlow:
                             case RunState.Paused:
                                 if (ispauseFlagEncountered)
                                     break;
@@ -724,7 +711,7 @@ namespace DataExport
                             // seconds, e.g. 3720 − 3600 = 120. It joins the running total used for
                             // later manual pauses before the duplicate check, so it counts there
                             // even when the row is not written.
-                            case RunState.RunState_X_Leakage:
+                            case RunState.ResumeByUser:
                                 if (!ispauseFlagEncountered)
                                     break;
                                 ispauseFlagEncountered = false;
@@ -742,7 +729,7 @@ namespace DataExport
                                 break;
                             // Closes the open pause like the case above, but this duration is not
                             // added to the running total used for manual time into step.
-                            case RunState.Valve1Leak:
+                            case RunState.ResumeByProgram:
                                 if (!ispauseFlagEncountered)
                                     break;
                                 ispauseFlagEncountered = false;
@@ -755,9 +742,8 @@ namespace DataExport
                             // Any of these states closes an open pause at this row's timestamp and
                             // marks the run as aborted. The summaries print that as "(Aborted by
                             // user)".
-                            case RunState.Aborted:
-                            case RunState.HaltedEndingSoon:
-                            case RunState.Error:
+                            case RunState.AbortedByUser:
+                            case RunState.AbortedByError:
                             {
                                 if (ispauseFlagEncountered)
                                 {
@@ -833,9 +819,9 @@ namespace DataExport
                     MBR_flags0 flags = ((MBR_flags0) i);
                     switch (flags)
                     {
-                        case MBR_flags0.BIT00:
+                        case MBR_flags0.FLG_SYS_READY:
                             break;
-                        case MBR_flags0.BIT01:
+                        case MBR_flags0.FLG_SYS_MANIFOLD_CONNECTED:
                             // Manifold disconnected is a warning only when temperature control is
                             // on and this bit reads '0'.
                             if (MGRFLAG0_STATUS.ToArray()[i] == '0' && IsTempOn)
@@ -844,7 +830,7 @@ namespace DataExport
                                 // 10:15:05 and 10:15:50 share one key, so the second of the same
                                 // type is not added.
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.ManifoldDisconnected)
+                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.FLG_SYS_MANIFOLD_CONNECTED)
                                     .Count() == 0)
                                     Experiment.Instance().ErrorWarningsList.Add(new ErrorsAndWarnings()
                                     {
@@ -852,15 +838,15 @@ namespace DataExport
                                         Repeat = repeat,
                                         ErrorDateTime = timestamptime,
                                         Type = "Warning", Reason = "Manifold disconnected",
-                                        ErrorEventType = EventType.ManifoldDisconnected
+                                        ErrorEventType = EventType.FLG_SYS_MANIFOLD_CONNECTED
                                     });
                             }
                             break;
-                        case MBR_flags0.BIT15:
+                        case MBR_flags0.FLG_PM_PUMP_TIMEOUT:
                             if (MGRFLAG0_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.PumpFailure)
+                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.FLG_PM_PUMP_TIMEOUT)
                                     .Count() == 0)
                                     Experiment.Instance().ErrorWarningsList.Add(new ErrorsAndWarnings()
                                     {
@@ -869,7 +855,7 @@ namespace DataExport
                                         ErrorDateTime = timestamptime, 
                                         Type = "Error", 
                                         Reason = "Pump failure",
-                                        ErrorEventType = EventType.PumpFailure
+                                        ErrorEventType = EventType.FLG_PM_PUMP_TIMEOUT
                                     });
                             }
                             break;
@@ -886,7 +872,7 @@ namespace DataExport
                     if (IsTempOn)
                     {
                         if (Experiment.Instance().ErrorWarningsList.Where(
-                            t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.ManifoldDisconnected)
+                            t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.FLG_SYS_MANIFOLD_CONNECTED)
                             .Count() == 0)
                             Experiment.Instance().ErrorWarningsList.Add(new ErrorsAndWarnings()
                             {
@@ -895,7 +881,7 @@ namespace DataExport
                                 ErrorDateTime = timestamptime,
                                 Type = "Warning", 
                                 Reason = "Manifold disconnected", 
-                                ErrorEventType = EventType.ManifoldDisconnected
+                                ErrorEventType = EventType.FLG_SYS_MANIFOLD_CONNECTED
                             });
                         m_isTempChanged = false;
                     }
@@ -911,13 +897,13 @@ namespace DataExport
                     MBR_flags1 flags = ((MBR_flags1) i);
                     switch (flags)
                     {
-                        case MBR_flags1.BIT00:
+                        case MBR_flags1.FLG_FM_GAS_A_PRESENT:
                             // Empty or not connected reads as '0' at these positions, while the
                             // low, seal and leakage bits read as '1'.
                             if (MGRFLAG1_STATUS[i] == '0')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") || item.ErrorEventType == EventType.GasAEmpty)
+                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") || item.ErrorEventType == EventType.FLG_FM_GAS_A_PRESENT)
                                     .ToList().Count == 0)
                                 {
                                     // With CheckForGas set, the warning is added only when the
@@ -933,7 +919,7 @@ namespace DataExport
                                                 ErrorDateTime = timestamptime,
                                                 Type = "Warning",
                                                 Reason = "Gas A empty or not connected",
-                                                ErrorEventType = EventType.GasAEmpty
+                                                ErrorEventType = EventType.FLG_FM_GAS_A_PRESENT
                                             });
                                     }
                                     else
@@ -944,16 +930,16 @@ namespace DataExport
                                             ErrorDateTime = timestamptime,
                                             Type = "Warning",
                                             Reason = "Gas A empty or not connected",
-                                            ErrorEventType = EventType.GasAEmpty
+                                            ErrorEventType = EventType.FLG_FM_GAS_A_PRESENT
                                         });
                                 }
                             }
                             break;
-                        case MBR_flags1.BIT01:
+                        case MBR_flags1.FLG_FM_GAS_B_PRESENT:
                             if (MGRFLAG1_STATUS[i] == '0')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") || item.ErrorEventType == EventType.GasBEmpty)
+                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") || item.ErrorEventType == EventType.FLG_FM_GAS_B_PRESENT)
                                     .ToList().Count == 0)
                                 {
                                     if (CheckForGas)
@@ -966,7 +952,7 @@ namespace DataExport
                                                 ErrorDateTime = timestamptime,
                                                 Type = "Warning",
                                                 Reason = "Gas B empty or not connected",
-                                                ErrorEventType = EventType.GasBEmpty
+                                                ErrorEventType = EventType.FLG_FM_GAS_B_PRESENT
                                             });
                                     }
                                     else
@@ -977,16 +963,16 @@ namespace DataExport
                                             ErrorDateTime = timestamptime,
                                             Type = "Warning",
                                             Reason = "Gas B empty or not connected",
-                                            ErrorEventType = EventType.GasBEmpty
+                                            ErrorEventType = EventType.FLG_FM_GAS_B_PRESENT
                                         });
                                 }
                             }
                             break;
-                        case MBR_flags1.BIT02:
+                        case MBR_flags1.FLG_FM_GAS_A_LOW:
                             if (MGRFLAG1_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") || item.ErrorEventType == EventType.GasALow)
+                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") || item.ErrorEventType == EventType.FLG_FM_GAS_A_LOW)
                                     .ToList().Count == 0)
                                 {
                                     if (CheckForGas)
@@ -999,7 +985,7 @@ namespace DataExport
                                                 ErrorDateTime = timestamptime,
                                                 Type = "Warning",
                                                 Reason = "Gas A low",
-                                                ErrorEventType = EventType.GasALow
+                                                ErrorEventType = EventType.FLG_FM_GAS_A_LOW
                                             });
                                     }
                                     else
@@ -1010,16 +996,16 @@ namespace DataExport
                                             ErrorDateTime = timestamptime,
                                             Type = "Warning",
                                             Reason = "Gas A low",
-                                            ErrorEventType = EventType.GasALow
+                                            ErrorEventType = EventType.FLG_FM_GAS_A_LOW
                                         });
                                 }
                             }
                             break;
-                        case MBR_flags1.BIT03:
+                        case MBR_flags1.FLG_FM_GAS_B_LOW:
                             if (MGRFLAG1_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") || item.ErrorEventType == EventType.GasBLow)
+                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") || item.ErrorEventType == EventType.FLG_FM_GAS_B_LOW)
                                     .ToList().Count == 0)
                                 {
                                     if (CheckForGas)
@@ -1032,7 +1018,7 @@ namespace DataExport
                                                 ErrorDateTime = timestamptime,
                                                 Type = "Warning",
                                                 Reason = "Gas B low",
-                                                ErrorEventType = EventType.GasBLow
+                                                ErrorEventType = EventType.FLG_FM_GAS_B_LOW
                                             });
                                     }
                                     else
@@ -1043,16 +1029,16 @@ namespace DataExport
                                             ErrorDateTime = timestamptime,
                                             Type = "Warning",
                                             Reason = "Gas B low",
-                                            ErrorEventType = EventType.GasBLow
+                                            ErrorEventType = EventType.FLG_FM_GAS_B_LOW
                                         });
                                 }
                             }
                             break;
-                        case MBR_flags1.BIT04:
+                        case MBR_flags1.FLG_SYS_SEAL_LOST:
                             if (MGRFLAG1_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.SealLost)
+                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.FLG_SYS_SEAL_LOST)
                                     .Count() == 0)
                                     Experiment.Instance().ErrorWarningsList.Add(new ErrorsAndWarnings()
                                     {
@@ -1061,15 +1047,15 @@ namespace DataExport
                                         ErrorDateTime = timestamptime, 
                                         Type = "Error", 
                                         Reason = "Seal lost",
-                                        ErrorEventType = EventType.SealLost
+                                        ErrorEventType = EventType.FLG_SYS_SEAL_LOST
                                     });
                             }
                             break;
-                        case MBR_flags1.BIT11:
+                        case MBR_flags1.FLG_FM_CEPC_C_LEAK:
                             if (MGRFLAG1_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.PressureXLeakage)
+                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.FLG_FM_CEPC_C_LEAK)
                                     .Count() == 0)
                                     Experiment.Instance().ErrorWarningsList.Add(new ErrorsAndWarnings()
                                     {
@@ -1078,15 +1064,15 @@ namespace DataExport
                                         ErrorDateTime = timestamptime,
                                         Type = "Error", 
                                         Reason = "Pressure X Leakage detected",
-                                        ErrorEventType = EventType.PressureXLeakage
+                                        ErrorEventType = EventType.FLG_FM_CEPC_C_LEAK
                                     });
                             }
                             break;
-                        case MBR_flags1.BIT15:
+                        case MBR_flags1.FLG_FM_CEPC_D_LEAK:
                             if (MGRFLAG1_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.PressureYLeakage)
+                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.FLG_FM_CEPC_D_LEAK)
                                     .Count() == 0)
                                     Experiment.Instance().ErrorWarningsList.Add(new ErrorsAndWarnings()
                                     {
@@ -1095,7 +1081,7 @@ namespace DataExport
                                         ErrorDateTime = timestamptime,
                                         Type = "Error", 
                                         Reason = "Pressure Y Leakage detected",
-                                        ErrorEventType = EventType.PressureYLeakage
+                                        ErrorEventType = EventType.FLG_FM_CEPC_D_LEAK
                                     });
                             }
                             break;
@@ -1110,13 +1096,13 @@ namespace DataExport
                     MBR_flags2 flags = ((MBR_flags2) i);
                     switch (flags)
                     {
-                        case MBR_flags2.BIT00:
+                        case MBR_flags2.FLG_MM_H_BLOWERTEMP:
                             break;
-                        case MBR_flags2.BIT01:
+                        case MBR_flags2.FLG_MM_H_OVERTEMP:
                             if (MGRFLAG2_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.ManifoldHighTemp)
+                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.FLG_MM_H_OVERTEMP)
                                     .Count() == 0)
                                     Experiment.Instance().ErrorWarningsList.Add(new ErrorsAndWarnings()
                                     {
@@ -1124,15 +1110,15 @@ namespace DataExport
                                         Repeat = repeat,
                                         ErrorDateTime = timestamptime,
                                         Type = "Warning", Reason = "Manifold overheating ",
-                                        ErrorEventType = EventType.ManifoldHighTemp
+                                        ErrorEventType = EventType.FLG_MM_H_OVERTEMP
                                     });
                             }
                             break;
-                        case MBR_flags2.BIT04:
+                        case MBR_flags2.FLG_MM_H_BLOWER_B_TIMEOUT:
                             if (MGRFLAG2_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.ManifoldLowerBlower)
+                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.FLG_MM_H_BLOWER_B_TIMEOUT)
                                     .Count() == 0)
                                     Experiment.Instance().ErrorWarningsList.Add(new ErrorsAndWarnings()
                                     {
@@ -1140,15 +1126,15 @@ namespace DataExport
                                         Repeat = repeat,
                                         ErrorDateTime = timestamptime,
                                         Type = "Warning", Reason = "Manifold lower blower timed out",
-                                        ErrorEventType = EventType.ManifoldLowerBlower
+                                        ErrorEventType = EventType.FLG_MM_H_BLOWER_B_TIMEOUT
                                     });
                             }
                             break;
-                        case MBR_flags2.BIT05:
+                        case MBR_flags2.FLG_MM_H_BLOWER_T_TIMEOUT:
                             if (MGRFLAG2_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.ManifoldUpperBlower)
+                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.FLG_MM_H_BLOWER_T_TIMEOUT)
                                     .Count() == 0)
                                     Experiment.Instance().ErrorWarningsList.Add(new ErrorsAndWarnings()
                                     {
@@ -1156,30 +1142,30 @@ namespace DataExport
                                         Repeat = repeat,
                                         ErrorDateTime = timestamptime,
                                         Type = "Warning", Reason = "Manifold upper blower timed out",
-                                        ErrorEventType = EventType.ManifoldUpperBlower
+                                        ErrorEventType = EventType.FLG_MM_H_BLOWER_T_TIMEOUT
                                     });
                             }
                             break;
-                        case MBR_flags2.BIT10:
+                        case MBR_flags2.FLG_FM_GASFLOW_TIMEOUT:
                             if (MGRFLAG2_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.IncorrectGasFlow)
+                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.FLG_FM_GASFLOW_TIMEOUT)
                                     .Count() == 0)
                                     Experiment.Instance().ErrorWarningsList.Add(new ErrorsAndWarnings()
                                     {
                                         Step = step,
                                         Repeat = repeat,
                                         ErrorDateTime = timestamptime, Type = "Warning", Reason = "Incorrect gas flow detected",
-                                        ErrorEventType = EventType.IncorrectGasFlow
+                                        ErrorEventType = EventType.FLG_FM_GASFLOW_TIMEOUT
                                     });
                             }
                             break;
-                        case MBR_flags2.BIT11:
+                        case MBR_flags2.FLG_MM_H_TEMP_TIMEOUT:
                             if (MGRFLAG2_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.ManifoldUnableToReachTemp)
+                                    t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.FLG_MM_H_TEMP_TIMEOUT)
                                     .Count() == 0)
                                     Experiment.Instance().ErrorWarningsList.Add(new ErrorsAndWarnings()
                                     {
@@ -1187,22 +1173,22 @@ namespace DataExport
                                         Repeat = repeat,
                                         ErrorDateTime = timestamptime,
                                         Type = "Warning", Reason = "Manifold unable to reach target temperature",
-                                        ErrorEventType = EventType.ManifoldUnableToReachTemp
+                                        ErrorEventType = EventType.FLG_MM_H_TEMP_TIMEOUT
                                     });
                             }
                             break;
-                        case MBR_flags2.BIT13:
+                        case MBR_flags2.FLG_SYS_MANIFOLD_INCOMP:
                             if (MGRFLAG2_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.ManifoldIncompatible)
+                                t => t.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && t.ErrorEventType == EventType.FLG_SYS_MANIFOLD_INCOMP)
                                 .Count() == 0)
                                     Experiment.Instance().ErrorWarningsList.Add(new ErrorsAndWarnings()
                                     {
                                         Step = step,
                                         Repeat = repeat,
                                         ErrorDateTime = timestamptime, Type = "Error", Reason = "Manifold incompatible connected",
-                                        ErrorEventType = EventType.ManifoldIncompatible
+                                        ErrorEventType = EventType.FLG_SYS_MANIFOLD_INCOMP
                                     });
                             }
                             break;
@@ -1835,19 +1821,19 @@ namespace DataExport
                 val = (attribs["type"] != null) ? attribs["type"].Value : string.Empty;
             }
 
-            if (val == StepType.Perfusion.ToString())
+            if (val == StepType.TPerfusionStep.ToString())
             {
                 returnVal = "Perfusion";
             }
-            else if (val == StepType.Temperature.ToString())
+            else if (val == StepType.TTemperatureSetStep.ToString())
             {
                 returnVal = "Temperature";
             }
-            else if (val == StepType.Gas.ToString())
+            else if (val == StepType.TGasFlowSetStep.ToString())
             {
                 returnVal = "Gas";
             }
-            else if (val == StepType.Pause.ToString())
+            else if (val == StepType.TPauseStep.ToString())
                 returnVal = "Pause";
             return returnVal;
         }
@@ -2106,7 +2092,7 @@ namespace DataExport
         {
             string stepParam = string.Empty;
 
-            if (currentStepType == StepType.Perfusion)
+            if (currentStepType == StepType.TPerfusionStep)
             {
                 string pressure = string.Empty;
                 string secpressure = string.Empty;
@@ -2219,7 +2205,7 @@ namespace DataExport
                 }
               
             }
-            else if (currentStepType == StepType.Temperature)
+            else if (currentStepType == StepType.TTemperatureSetStep)
             {
                 bool istempOn = stepNode.IstemperatureOn;
                 if (istempOn)
@@ -2231,7 +2217,7 @@ namespace DataExport
                     stepParam = "Off";
                 }
             }
-            else if (currentStepType == StepType.Gas)
+            else if (currentStepType == StepType.TGasFlowSetStep)
             {
                 bool istempOn = stepNode.IsGasFlowOn;
                 if (istempOn)

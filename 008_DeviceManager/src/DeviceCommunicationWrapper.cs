@@ -82,7 +82,7 @@ namespace DeviceManager {
                 X800ListAvailableNamedPipes((char*)buffer, 512);
                 // The string is read up to the first null character, so the list must be
                 // null-terminated within the buffer.
-                string retString = Marshal.PtrToStringAuto(buffer);
+                string retString = Marshal.PtrToStringUni(buffer);
                 Marshal.FreeHGlobal(buffer);
                 return retString;
             }
@@ -94,7 +94,7 @@ namespace DeviceManager {
                 // The length is given in characters: 512 UTF-16 characters fill the 1024 bytes
                 // allocated above.
                 X800ListAvailableUSBComPorts((char*)buffer, 512);
-                string retString = Marshal.PtrToStringAuto(buffer);
+                string retString = Marshal.PtrToStringUni(buffer);
                 Marshal.FreeHGlobal(buffer);
                 return retString;
             }

@@ -90,7 +90,16 @@ namespace DeviceManagerInterface
         FLG_PM_PUMP_TIMEOUT,
         FLG_SYS_MANIFOLD_INCOMP,
 
-        OTHERS
+        OTHERS,
+
+        InfoIWFailed,
+
+        // manual-mode commands (ManualModeEditorViewModel)
+        ManFluid,
+        ManPressureX,
+        ManPressureY,
+        ManWellGroupValve,
+        ManGasFlow
     }
 
     [Serializable]

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using VALVATRO.SimulatorLibrary;
 using VALVATRO.CommonLibrary;
+using CommonLibrary;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;

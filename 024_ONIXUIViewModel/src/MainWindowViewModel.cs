@@ -18,7 +18,6 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using System.Configuration;
 using ConfigAccess;
-using ConfigAccess.Config;
 using ApplicationModel;
 using PlatesConfigurationViewModel;
 using InstrumentLogger;
@@ -160,7 +159,7 @@ namespace ONIXUIViewModel
             {
                 try
                 {
-                    short statusReg = m_deviceService.getHoldingRegister(HoldingRegisters.StatusEventsRegister);
+                    short statusReg = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
                     m_isPlateSealed = DeviceDataUtil.GetBitValue(statusReg, 2);
                     SealUnsealText = m_isPlateSealed ? "Unseal Plate" : "Seal Plate";
                     SealUnsealMenuEnabled = m_deviceService.IsOpen();
@@ -194,7 +193,7 @@ namespace ONIXUIViewModel
             string appVersion = (!string.IsNullOrEmpty(ClientApplication.ClientApplication.Instance().ApplicationVersion)) ?
                                  ClientApplication.ClientApplication.Instance().ApplicationVersion : "1.0.0";
             InstrumentLogger.InstrumentLogger.Instance().Initialize();
-            InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.InfoAppStarted, string.Format("Application launched (Software version: {0})", appVersion));
+            InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.APPLICATION_LAUNCHED, string.Format("Application launched (Software version: {0})", appVersion));
 
             ClientApplication.ClientApplication.Instance().OnShowMessageWindow += MainWindowViewModel_OnShowMessageWindow;
             ClientApplication.ClientApplication.Instance().OnShowErrorNotifyTray += MainWindowViewModel_OnShowErrorNotifyTray;
@@ -305,7 +304,7 @@ namespace ONIXUIViewModel
             ClientApplication.ClientApplication.Instance().AllowAlwaysOnTopWindows = true;
             if (window.Tag == "Ok")
             {
-                InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.InfoExperimentCreated, string.Format("Experiment created (Manifold: {0} Plate: {1})", Experiment.Instance().SelectedManiFoldName, Experiment.Instance().SelectedPlateName));
+                InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.EXPERIMENT_CREATED, string.Format("Experiment created (Manifold: {0} Plate: {1})", Experiment.Instance().SelectedManiFoldName, Experiment.Instance().SelectedPlateName));
                 IsOpenExperimentEnabled = false;
                 IsSaveExperimentEnabled = true;
                 IsCloseExperimentEnabled = true;
@@ -431,11 +430,11 @@ namespace ONIXUIViewModel
                 try
                 {
                     progressManager.BeginWaiting();
-                    InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.InfoExperimentOpened, string.Format("Experiment opened ({0})", fileName));
+                    InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.EXPERIMENT_OPENED, string.Format("Experiment opened ({0})", fileName));
                     Experiment.Instance().ResetDualPressureMode();
                     Experiment.Instance().SelectedFilePath = fileName;
                     Experiment.Instance().SelectedSaveExperimentFilePath = fileName;
-                    ClientApplication.ClientApplication.Instance().Navigate("PROTOCOL_VIEW_CONTROL", Experiment.Instance().IsExperimentRunComplete ? "StartRun" : "ManualMode");
+                    ClientApplication.ClientApplication.Instance().Navigate("PROTOCOL_VIEW_CONTROL", new object[] { Experiment.Instance().IsExperimentRunComplete ? "StartRun" : "ManualMode" });
                     IsOpenExperimentEnabled = false;
                     IsCloseExperimentEnabled = true;
                     IsSaveExperimentEnabled = true;
@@ -486,7 +485,7 @@ namespace ONIXUIViewModel
             if (sf.ShowDialog(ClientApplication.ClientApplication.Instance().MainWindowRef as Window) == true)
             {
                 StartNewExperiment(sf.FileName);
-                InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.InfoNewExperimentBasedOnPrevious, string.Format("Experiment created based on previous ({0})", sf.FileName));
+                InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.EXPERIMENT_CREATED_BASED_ON_PREVIOUS, string.Format("Experiment created based on previous ({0})", sf.FileName));
                 m_objfile.IniWriteValue("SelectedPlateType", "PlateFileName", Experiment.Instance().SelectedPlateDefinitionFileName + ".PlateDefinition");
             }
             ClientApplication.ClientApplication.Instance().AllowAlwaysOnTopWindows = true;
@@ -1352,7 +1351,7 @@ namespace ONIXUIViewModel
                 RemoteServiceManager.Instance().AppClosing();
             }
                 InstrumentLogger.InstrumentLogger.Instance()
-                .LogMessage(EventType.InfoAppClosed, "Application shutdown");
+                .LogMessage(EventType.APPLICATION_SHUTDOWN, "Application shutdown");
         }
 
         /// <summary>
@@ -1459,38 +1458,38 @@ namespace ONIXUIViewModel
         {
             switch (eventType)
             {
-                case EventType.InfoSystemMessage:
+                case EventType.COMMUNICATION_OPENED:
                     ClientApplication.ClientApplication.Instance().OnDeviceConnectionStatus(true);
                     InstrumentLogger.InstrumentLogger.Instance().LogMessage(eventType, message);
                     break;
-                case EventType.InfoSeqCompleted:
-                case EventType.InfoSeqAborted:
+                case EventType.PROTOCOL_ENDED_SUCCESSFULLY:
+                case EventType.PROTOCOL_ABORTED:
                     InstrumentLogger.InstrumentLogger.Instance().LogMessage(eventType, message);
                     if (!string.IsNullOrEmpty(status))
                     {
                         InstrumentLogger.InstrumentLogger.Instance().LogMessage(eventType, status);
                     }
                     break;
-                case EventType.ErrSealLost:
-                case EventType.ErrLeakageX:
-                case EventType.ErrLeakageY:
-                case EventType.ErrPumpError:
-                case EventType.ErrInvalidManifold:
+                case EventType.FLG_SYS_SEAL_LOST:
+                case EventType.FLG_FM_CEPC_C_LEAK:
+                case EventType.FLG_FM_CEPC_D_LEAK:
+                case EventType.FLG_PM_PUMP_TIMEOUT:
+                case EventType.FLG_SYS_MANIFOLD_INCOMP:
                     MainWindowViewModel_OnShowMessageWindow(eventType, "Error", message, status);
                     break;
-                case EventType.WarGasANotFound:
-                case EventType.WarGasBNotFound:
-                case EventType.WarGasALow:
-                case EventType.WarGasBLow:
-                case EventType.WarFlowError:
-                case EventType.WarCantReachTemp:
-                case EventType.WarOverheating:
-                case EventType.WarLowerBlowerTimout:
-                case EventType.WarUpperBlowerTimout:
+                case EventType.FLG_FM_GAS_A_PRESENT:
+                case EventType.FLG_FM_GAS_B_PRESENT:
+                case EventType.FLG_FM_GAS_A_LOW:
+                case EventType.FLG_FM_GAS_B_LOW:
+                case EventType.FLG_FM_GASFLOW_TIMEOUT:
+                case EventType.FLG_MM_H_TEMP_TIMEOUT:
+                case EventType.FLG_MM_H_OVERTEMP:
+                case EventType.FLG_MM_H_BLOWER_B_TIMEOUT:
+                case EventType.FLG_MM_H_BLOWER_T_TIMEOUT:
                     MainWindowViewModel_OnShowMessageWindow(eventType, "Warning", message, status);
                     break;
-                case EventType.ErrManifoldNotFound:
-                    bool isOwUnInitialized = DeviceDataUtil.GetBitValue(m_deviceService.getHoldingRegister(HoldingRegisters.StatusEventsRegister), 1);
+                case EventType.FLG_SYS_MANIFOLD_CONNECTED:
+                    bool isOwUnInitialized = DeviceDataUtil.GetBitValue(m_deviceService.getHoldingRegister(HoldingRegisters.MBR_flags0), 1);
                     if (isOwUnInitialized)
                     {
                         InstrumentLogger.InstrumentLogger.Instance().LogMessage(eventType, message);
@@ -1519,49 +1518,49 @@ namespace ONIXUIViewModel
             string message = string.Empty;
             switch (eventType)
             {
-                case EventType.ErrSealLost:
+                case EventType.FLG_SYS_SEAL_LOST:
                     message = "Seal lost";
                     break;
-                case EventType.ErrLeakageX:
+                case EventType.FLG_FM_CEPC_C_LEAK:
                     message = "Pressure X leakage detected";
                     break;
-                case EventType.ErrLeakageY:
+                case EventType.FLG_FM_CEPC_D_LEAK:
                     message = "Pressure Y leakage detected";
                     break;
-                case EventType.ErrPumpError:
+                case EventType.FLG_PM_PUMP_TIMEOUT:
                     message = "Pump error";
                     break;
-                case EventType.ErrInvalidManifold:
+                case EventType.FLG_SYS_MANIFOLD_INCOMP:
                     message = "Incompatible manifold connected";
                     break;
-                case EventType.WarGasANotFound:
+                case EventType.FLG_FM_GAS_A_PRESENT:
                     message = "Gas A empty or not connected";
                     break;
-                case EventType.WarGasBNotFound:
+                case EventType.FLG_FM_GAS_B_PRESENT:
                     message = "Gas B empty or not connected";
                     break;
-                case EventType.WarGasALow:
+                case EventType.FLG_FM_GAS_A_LOW:
                     message = "Gas A low";
                     break;
-                case EventType.WarGasBLow:
+                case EventType.FLG_FM_GAS_B_LOW:
                     message = "Gas B low";
                     break;
-                case EventType.WarFlowError:
+                case EventType.FLG_FM_GASFLOW_TIMEOUT:
                     message = "Incorrect gas flow detected";
                     break;
-                case EventType.WarCantReachTemp:
+                case EventType.FLG_MM_H_TEMP_TIMEOUT:
                     message = "Manifold unable to reach target temperature";
                     break;
-                case EventType.WarOverheating:
+                case EventType.FLG_MM_H_OVERTEMP:
                     message = "Manifold overheating";
                     break;
-                case EventType.WarLowerBlowerTimout:
+                case EventType.FLG_MM_H_BLOWER_B_TIMEOUT:
                     message = "Manifold lower blower timed out";
                     break;
-                case EventType.WarUpperBlowerTimout:
+                case EventType.FLG_MM_H_BLOWER_T_TIMEOUT:
                     message = "Manifold upper blower timed out";
                     break;
-                case EventType.ErrManifoldNotFound:
+                case EventType.FLG_SYS_MANIFOLD_CONNECTED:
                     message = "Manifold not connected";
                     break;
                 default:
@@ -1933,7 +1932,7 @@ namespace ONIXUIViewModel
                 {
                     StartNewExperiment(templatename);
                     Experiment.Instance().SelectedFilePath = fileName;
-                    InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.InfoExperimentCreated, string.Format("Experiment created ({0})", fileName));
+                    InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.EXPERIMENT_CREATED, string.Format("Experiment created ({0})", fileName));
                     SaveExperiment(fileName);  // The template is only used to create a new experiment. Here we save under fileName.
                 });
             }
@@ -1976,13 +1975,13 @@ namespace ONIXUIViewModel
                 }
 
                 var writeHoldingData = new List<short>();
-                writeHoldingData.Add((short)HoldingRegisters.ManualControlSetPressureY);
+                writeHoldingData.Add((short)Commands.CMD_OUTPUT_PRESSURESELECT);
                 writeHoldingData.Add((short)CWellPressY);
                 m_deviceService.WriteHoldingRegisters(0,
                 writeHoldingData, 2);
 
                 writeHoldingData.Clear();
-                writeHoldingData.Add((short)HoldingRegisters.ManualControlEventsConfiguration);
+                writeHoldingData.Add((short)Commands.CMD_OUTPUT_STATE);
                 writeHoldingData.Add((short)CWellOpen);
                 m_deviceService.WriteHoldingRegisters(0,
                                     writeHoldingData, 2);
@@ -2009,7 +2008,7 @@ namespace ONIXUIViewModel
                 {
                     var nTemp = (short)(rTemp * 10.0);
                     var writeHoldingData = new List<short>();
-                    writeHoldingData.Add((short)HoldingRegisters.ManualControlSetTemperature);
+                    writeHoldingData.Add((short)Commands.CMD_SETTEMP);
                     writeHoldingData.Add(nTemp);
                     m_deviceService.WriteHoldingRegisters(0,
                                         writeHoldingData, 2);
@@ -2033,7 +2032,7 @@ namespace ONIXUIViewModel
             {
                 var nPressure = (short)(rPressure * 10.0);
                 var writeHoldingData = new List<short>();
-                writeHoldingData.Add((short)HoldingRegisters.ManualControlSetPressureX);
+                writeHoldingData.Add((short)Commands.CMD_SET_PRESSURE_X);
                 writeHoldingData.Add(nPressure);
                 m_deviceService.WriteHoldingRegisters(0,
                 writeHoldingData, 2);
@@ -2060,7 +2059,7 @@ namespace ONIXUIViewModel
                     Experiment.Instance().IsDualPressureMode = true;
                 }
                 var writeHoldingData = new List<short>();
-                writeHoldingData.Add((short)HoldingRegisters.ManualControlSetPressureY);
+                writeHoldingData.Add((short)Commands.CMD_SET_PRESSURE_Y);
                 writeHoldingData.Add(nPressure);
                 m_deviceService.WriteHoldingRegisters(0,
                 writeHoldingData, 2);
@@ -2078,7 +2077,7 @@ namespace ONIXUIViewModel
                    m_deviceService.ErrorCount <= 0)
             { 
                 var writeHoldingData = new List<short>();
-                writeHoldingData.Add((short)HoldingRegisters.ManualControlGasControl);
+                writeHoldingData.Add((short)Commands.CMD_GAS_FLOW_STATE);
                 short value = 0;
                 value = DeviceDataUtil.SetBitValue(value, 0, on);
                 value = DeviceDataUtil.SetBitValue(value, 1, fast);

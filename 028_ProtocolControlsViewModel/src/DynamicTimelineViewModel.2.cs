@@ -50,7 +50,7 @@ namespace ProtocolControlsViewModel
             }
             // ComboboxList always holds four entries, so First never throws.
             ComboboxSelectedValue = ComboboxList.First();
-            RunState = RunState.Stopped;
+            RunState = RunState.idle;
             // Registration happens in the constructor, so every new instance replaces or joins the
             // remote handler before Initalize has attached its events.
             ClientApplication.ClientApplication.Instance().InitializeRemoteSequenceHandler(this);
@@ -90,7 +90,7 @@ namespace ProtocolControlsViewModel
             ApplicationModel.Experiment.Instance().OnPlateLayoutSolutionChanged += new PlateLayoutSolutionChanged(DynamicTimelineViewModel_OnPlateLayoutSolutionChanged);
             PlateManifoldVM = new PlateManifoldCheckViewModel();
             m_runComplete = false;
-            RunState = RunState.Stopped;
+            RunState = RunState.idle;
         }
 
         /// <summary>
@@ -200,66 +200,66 @@ namespace ProtocolControlsViewModel
         {
             get
             {
-                return getValveColor(WellGroup.Valve3);
+                return getValveColor(WellGroup.WG3);
             }
             set
             {
-                setValveColor(WellGroup.Valve3, value);
+                setValveColor(WellGroup.WG3, value);
             }
         }
         public System.Windows.Media.Brush Valve4Color
         {
             get
             {
-                return getValveColor(WellGroup.Valve4);
+                return getValveColor(WellGroup.WG4);
             }
             set
             {
-                setValveColor(WellGroup.Valve4, value);
+                setValveColor(WellGroup.WG4, value);
             }
         }
         public System.Windows.Media.Brush Valve5Color
         {
             get
             {
-                return getValveColor(WellGroup.Valve5);
+                return getValveColor(WellGroup.WG5);
             }
             set
             {
-                setValveColor(WellGroup.Valve5, value);
+                setValveColor(WellGroup.WG5, value);
             }
         }
         public System.Windows.Media.Brush Valve6Color
         {
             get
             {
-                return getValveColor(WellGroup.Valve6);
+                return getValveColor(WellGroup.WG6);
             }
             set
             {
-                setValveColor(WellGroup.Valve6, value);
+                setValveColor(WellGroup.WG6, value);
             }
         }
         public System.Windows.Media.Brush Valve7Color
         {
             get
             {
-                return getValveColor(WellGroup.Valve7);
+                return getValveColor(WellGroup.WG7);
             }
             set
             {
-                setValveColor(WellGroup.Valve7, value);
+                setValveColor(WellGroup.WG7, value);
             }
         }
         public System.Windows.Media.Brush Valve8Color
         {
             get
             {
-                return getValveColor(WellGroup.Valve8);
+                return getValveColor(WellGroup.WG8);
             }
             set
             {
-                setValveColor(WellGroup.Valve8, value);
+                setValveColor(WellGroup.WG8, value);
             }
         }
         /// <summary>
@@ -524,9 +524,9 @@ namespace ProtocolControlsViewModel
             // Run stays disabled in this dialog, so it can only point the user to settings and
             // never start a run.
             PlateManifoldVM.IsRunEnabled = false;
-            if (af != null)
+            if (OnShowPlateManifold != null)
             {
-                af();
+                OnShowPlateManifold();
                 ShowPlateManifoldDialog = true;
             }
         }
@@ -597,8 +597,8 @@ namespace ProtocolControlsViewModel
                 if (objtimelinebasedvalues != null)
                 {
                     //Sum total protocol duration 
-                    PlateManifoldVM.ProtocolDuration = objtimelinebasedvalues.Where(t => t.TypeofStep == TypeOfStep.Protocol).Sum(t => t.Duration) +
-                        PauseTimeSet.Where(t => t.TypeofStep == TypeOfStep.Pause && t.IsPausedExecuted == false).Sum(t => t.Duration);
+                    PlateManifoldVM.ProtocolDuration = objtimelinebasedvalues.Where(t => t.TypeofStep == 0).Sum(t => t.Duration) +
+                        PauseTimeSet.Where(t => t.TypeofStep == 1 && t.IsPausedExecuted == false).Sum(t => t.Duration);
                 }
                 else
                     PlateManifoldVM.ProtocolDuration = 0;
@@ -611,10 +611,10 @@ namespace ProtocolControlsViewModel
                 return;
             }
             //if an valvatro instrument is connected, show the pre-run dialog
-            if (af != null)
+            if (OnShowPlateManifold != null)
             {
                 ShowPlateManifoldDialog = true;
-                af();
+                OnShowPlateManifold();
             }
         }
 

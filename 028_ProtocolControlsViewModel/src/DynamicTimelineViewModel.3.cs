@@ -1,7 +1,6 @@
 using ApplicationModel;
 using ClientApplication;
 using CommonLibrary;
-using CommonUIControl.ExperimentDesign.TimelineBasedValues;
 using DataExport;
 using DeviceManagerInterface;
 using InstrumentLogger;
@@ -33,9 +32,9 @@ namespace ProtocolControlsViewModel
             // Wall-clock seconds since the run started, so this value keeps growing through pauses
             // while XYProgressValue does not; their difference is the total time spent paused.
             XYTimerValue = (int)(DateTime.Now - Experiment.Instance().RunStartTime).TotalSeconds;
-            if (ab != null)
+            if (StartRunTimerChanged != null)
             {
-                ab();
+                StartRunTimerChanged();
             }
             if (Experiment.Instance().IsProcedureModeRunSequenseRunning)
             {
@@ -76,13 +75,13 @@ namespace ProtocolControlsViewModel
                             // steps.
                             PauseDuration = PauseDuration + PauseTimeSet.Where(t => ((t.StartSecond <= (XYProgressValue > 0 ? (XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration)) : 0)) && (t.EndSecond >= ((XYProgressValue) + (PauseDuration == 0 ? 0 : PauseDuration))) && t.TypeofStep == 1) && !(t.IsPausedExecuted == true)).FirstOrDefault().Duration;
                             RunState = RunState.Running;
-                            UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration), RunState.Autopaused_released, true);
+                            UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration), RunState.ResumeByProgram, true);
                             // Marks the first unexecuted step of type 1 and not necessarily the
                             // one matched above, so this assumes steps are stored in execution
                             // order.
                             PauseTimeSet.Where(t => ((t.TypeofStep == 1) && !(t.IsPausedExecuted == true))).FirstOrDefault().IsPausedExecuted = true;
                         }
-                        if (ad != null) { ad(EventType.PROTOCOL_RESUMING); }
+                        if (OnLogMainProtocolFile != null) { OnLogMainProtocolFile(EventType.PROTOCOL_RESUMED); }
                         PauseSamplingCount = 0;
                         ObjTimer.Start();
                         IsPauseEnable = true;
@@ -112,10 +111,10 @@ namespace ProtocolControlsViewModel
                 if (ManualReleased)
                 {
                     RunState = RunState.Running;
-                    UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration), RunState.keepFlow_Autopaused_released, true);
+                    UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration), RunState.ResumeByUser, true);
                     PauseTimeSet.Where(t => ((t.StartSecond <= (XYProgressValue > 0 ? (XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration)) : 0)) && (t.StartSecond == t.EndSecond) && (t.Duration == 0) && t.TypeofStep == 1) && !(t.IsPausedExecuted == true)).FirstOrDefault().IsPausedExecuted = true;
                     PauseSamplingCount = 0;
-                    if (ad != null) { ad(EventType.PROTOCOL_RESUMING); }
+                    if (OnLogMainProtocolFile != null) { OnLogMainProtocolFile(EventType.PROTOCOL_RESUMED); }
                     ObjTimer.Start();
                     ManualPaused = false;
                     ManualReleased = false;
@@ -147,11 +146,11 @@ namespace ProtocolControlsViewModel
                 if (ManualReleased && ManualPaused)
                 {
                     RunState = RunState.Running;
-                    UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration), RunState.keepFlow_Autopaused_released, false);
+                    UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration), RunState.ResumeByUser, false);
                     ManualPauseTimeSet.Where(t => ((t.StartSecond <= (XYProgressValue > 0 ? (XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration)) : 0)) && (t.StartSecond == t.EndSecond) && (t.Duration == 0) && t.TypeofStep == 1) && !(t.IsPausedExecuted == true)).FirstOrDefault().IsPausedExecuted = true;
                     PauseSamplingCount = 0;
-                    if (ad != null)
-                        ad(EventType.PROTOCOL_RESUMING);
+                    if (OnLogMainProtocolFile != null)
+                        OnLogMainProtocolFile(EventType.PROTOCOL_RESUMED);
 
                     ObjTimer.Start();
                     ManualPaused = false;
@@ -224,7 +223,7 @@ namespace ProtocolControlsViewModel
                         {
                             // On normal completion, progress snaps to the total of all Mix and
                             // Wait step durations so the bar ends full.
-                            XYProgressValue = (int)(ProcedureStepList.Where(t => t.TypeOfStep == StepType.Mix || t.TypeOfStep == StepType.Wait).ToList().Sum(t => Convert.ToInt32(t.Duration)));
+                            XYProgressValue = (int)(ProcedureStepList.Where(t => t.TypeOfStep == (int)StepType.TPerfusionStep || t.TypeOfStep == (int)StepType.TUniversalStep).ToList().Sum(t => Convert.ToInt32(t.Duration)));
                             XYSliderValue = XYProgressValue;
                         }
                         // Setting IsAborted makes any later tick go straight to AbortSequence
@@ -235,26 +234,26 @@ namespace ProtocolControlsViewModel
 
                         if (SamplingCount != 0)
                         {
-                            RunState = RunState.Stopped;
+                            RunState = RunState.idle;
                             // A final Complete record is written only if at least one tick was
                             // sampled.
-                            UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration - 2), RunState.Complete, false);
+                            UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration - 2), RunState.RunComplete, false);
                             SamplingCount = 0;
                         }
                         Experiment.Instance().IsProcedureModeRunSequenseRunning = false;
-                        LogDeviceMessage(EventType.PROTOCOL_COMPLETE, "Protocol ended successfully");
+                        LogDeviceMessage(EventType.PROTOCOL_ENDED_SUCCESSFULLY, "Protocol ended successfully");
 
                         m_runComplete = true;
                         // Run data text is read back from the archive before the completion
                         // callbacks and the file update use it.
                         Experiment.Instance().RunDatatxtfileData = Experiment.Instance().objValvatroZip.GetTextFile("RunData.txt");
-                        if (ad != null)
+                        if (OnLogMainProtocolFile != null)
                         {
-                            ad(EventType.PROTOCOL_COMPLETE);
+                            OnLogMainProtocolFile(EventType.PROTOCOL_ENDED_SUCCESSFULLY);
                         }
-                        if (ab != null)
+                        if (StartRunTimerChanged != null)
                         {
-                            ab();
+                            StartRunTimerChanged();
                         }
                         UpdateRunDataFile();
                         //sending automatic pdf if it is selected.
@@ -319,10 +318,10 @@ namespace ProtocolControlsViewModel
                     RunState = RunState.Paused;
                     // The pause record is tagged keep-flow or plain auto-pause from the matching
                     // step's IsKeepFlow.
-                    UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration), PauseTimeSet.Where(t => ((t.StartSecond <= (XYProgressValue > 0 ? (XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration)) : 0)) && t.Duration != 0) && (t.EndSecond >= ((XYProgressValue) + (PauseDuration == 0 ? 0 : PauseDuration))) && !(t.IsPausedExecuted == true) && t.TypeofStep == 1).FirstOrDefault().IsKeepFlow == true ? RunState.Autopaused_keepFlow : RunState.Autopaused, true);
-                    LogDeviceMessage(EventType.PROTOCOL_PAUSE, "Protocol paused");
-                    if (ad != null)
-                    { ad(EventType.PROTOCOL_PAUSE); }
+                    UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration), PauseTimeSet.Where(t => ((t.StartSecond <= (XYProgressValue > 0 ? (XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration)) : 0)) && t.Duration != 0) && (t.EndSecond >= ((XYProgressValue) + (PauseDuration == 0 ? 0 : PauseDuration))) && !(t.IsPausedExecuted == true) && t.TypeofStep == 1).FirstOrDefault().IsKeepFlow == true ? RunState.ProgramaticPauseKeepFlow : RunState.ProgramaticPauseOffFlow, true);
+                    LogDeviceMessage(EventType.PROTOCOL_PAUSED, "Protocol paused");
+                    if (OnLogMainProtocolFile != null)
+                    { OnLogMainProtocolFile(EventType.PROTOCOL_PAUSED); }
                     if (ClientApplication.ClientApplication.Instance().IsWaitPauseSelected)
                     {
                         // The mail is sent on its own thread so sending does not block the timer
@@ -350,9 +349,9 @@ namespace ProtocolControlsViewModel
                     ManualReleased = false;
                     ObjTimer.Stop();
                     RunState = RunState.Paused;
-                    UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration), PauseTimeSet.Where(t => ((t.StartSecond <= (XYProgressValue > 0 ? (XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration)) : 0)) && (t.Duration == 0) && (t.StartSecond == t.EndSecond) && t.TypeofStep == 1) && !(t.IsPausedExecuted == true)).FirstOrDefault().IsKeepFlow == true ? RunState.Autopaused_keepFlow : RunState.Autopaused, true);
-                    if (ad != null)
-                    { ad(EventType.PROTOCOL_PAUSE); }
+                    UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration), PauseTimeSet.Where(t => ((t.StartSecond <= (XYProgressValue > 0 ? (XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration)) : 0)) && (t.Duration == 0) && (t.StartSecond == t.EndSecond) && t.TypeofStep == 1) && !(t.IsPausedExecuted == true)).FirstOrDefault().IsKeepFlow == true ? RunState.ProgramaticPauseKeepFlow : RunState.ProgramaticPauseOffFlow, true);
+                    if (OnLogMainProtocolFile != null)
+                    { OnLogMainProtocolFile(EventType.PROTOCOL_PAUSED); }
                     if (ClientApplication.ClientApplication.Instance().IsWaitPauseSelected)
                     {
                         new System.Threading.Thread((x) =>

@@ -30,11 +30,9 @@ namespace ProtocolControlsViewModel
                     short errorWarning1;
                     short errorWarning2;
 
-                    status = DeviceService.getHoldingRegister(DeviceManagerInterface.HoldingRegisters.STATUS);
-                    errorWarning1 = DeviceService.getHoldingRegister(DeviceManagerInterface.HoldingRegisters.ERRORS_WARNINGS_1);
-                    errorWarning2 = DeviceService.getHoldingRegister(DeviceManagerInterface.HoldingRegisters.ERRORS_WARNINGS_2);
-
-                    DeviceManagerInterface.DeviceDataUtil.GetBitValue(errorWarning1, (Int32)RDATETIMEStatus.FLG_PM_RTC_COM_FAILURE);
+                    status = DeviceService.getHoldingRegister(DeviceManagerInterface.HoldingRegisters.MBR_flags0);
+                    errorWarning1 = DeviceService.getHoldingRegister(DeviceManagerInterface.HoldingRegisters.MBR_flags1);
+                    errorWarning2 = DeviceService.getHoldingRegister(DeviceManagerInterface.HoldingRegisters.MBR_flags2);
 
                     string dynamicOilTemp = string.Empty;
                     string dynamicPressureX = string.Empty;
@@ -61,15 +59,15 @@ namespace ProtocolControlsViewModel
                         {
                             // The register holds tenths of a unit, so dividing by 10.0 (not 10)
                             // keeps the fraction: a raw 375 is shown as 37.5.
-                            double decimalTemp = (double)(DeviceService.getInputRegister(InputRegisters.OIL_TEMPERATURE_ACTUAL) / 10.0);
+                            double decimalTemp = (double)(DeviceService.getInputRegister(InputRegisters.MBI_MM_THERM_A) / 10.0);
                             // The first condition tests whether progress is past the slider, and
                             // only then is the stored display value used. At an equal position the
                             // stored value is used only when no run sequence is running; otherwise
                             // the live register reading is shown.
                             dynamicOilTemp = string.Format(",Read Temp: {0}C", XYProgressValue > XYSliderValue ? DisplayBoxTemperature : (XYProgressValue == XYSliderValue && ApplicationModel.Experiment.Instance().IsExperimentRunComplete && !ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning) ? DisplayBoxTemperature : decimalTemp.ToString());
-                            decimalTemp = (double)(DeviceService.getInputRegister(InputRegisters.SYSTEM_PRESSURE_X) / 10.0);
+                            decimalTemp = (double)(DeviceService.getInputRegister(InputRegisters.MBI_FM_L_P_S_C) / 10.0);
                             dynamicPressureX = string.Format(",Read Pressure X: {0}kPa", XYProgressValue > XYSliderValue ? DisplayBoxPressureX : (XYProgressValue == XYSliderValue && ApplicationModel.Experiment.Instance().IsExperimentRunComplete && !ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning) ? DisplayBoxPressureX : decimalTemp.ToString());
-                            decimalTemp = (double)(DeviceService.getInputRegister(InputRegisters.SYSTEM_PRESSURE_Y) / 10.0);
+                            decimalTemp = (double)(DeviceService.getInputRegister(InputRegisters.MBI_FM_L_P_S_D) / 10.0);
                             dynamicPressureY = string.Format(",Read Pressure Y: {0}kPa", XYProgressValue > XYSliderValue ? DisplayBoxPressureY : (XYProgressValue == XYSliderValue && ApplicationModel.Experiment.Instance().IsExperimentRunComplete && !ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning) ? DisplayBoxPressureY : decimalTemp.ToString());
                         }
                         else
@@ -87,17 +85,17 @@ namespace ProtocolControlsViewModel
 
                     ReadSetTemperature = oilSetTemp + dynamicOilTemp;
 
-                    IsPlateSealed = DeviceManagerInterface.DeviceDataUtil.GetBitValue(status, (Int32)DeviceStatus.FLG_PLATE_SEALED);
+                    IsPlateSealed = DeviceManagerInterface.DeviceDataUtil.GetBitValue(status, (Int32)MBR_flags0.FLG_SYS_SEALED);
 
-                    IsSYS_MANIFOLD_CONNECTED = DeviceManagerInterface.DeviceDataUtil.GetBitValue(status, (Int32)DeviceStatus.SYS_MANIFOLD_CONNECTED);
+                    IsSYS_MANIFOLD_CONNECTED = DeviceManagerInterface.DeviceDataUtil.GetBitValue(status, (Int32)MBR_flags0.FLG_SYS_MANIFOLD_CONNECTED);
 
-                    IsCEPC_CLEAK_ERROR = DeviceManagerInterface.DeviceDataUtil.GetBitValue(errorWarning1, (Int32)ErrorsAndWarnings1.FLG_CEPC_CLEAK_ERROR);
+                    IsCEPC_CLEAK_ERROR = DeviceManagerInterface.DeviceDataUtil.GetBitValue(errorWarning1, (Int32)MBR_flags1.FLG_FM_CEPC_C_LEAK);
 
-                    IsCEPC_DLEAK_ERROR = DeviceManagerInterface.DeviceDataUtil.GetBitValue(errorWarning1, (Int32)ErrorsAndWarnings1.FLG_CEPC_DLEAK_ERROR);
+                    IsCEPC_DLEAK_ERROR = DeviceManagerInterface.DeviceDataUtil.GetBitValue(errorWarning1, (Int32)MBR_flags1.FLG_FM_CEPC_D_LEAK);
 
-                    IsSYS_MANIFOLD_INCOMP = DeviceManagerInterface.DeviceDataUtil.GetBitValue(errorWarning2, (Int32)ErrorsAndWarningsInComp.FLG_SYS_MANIFOLD_INCOMP);
+                    IsSYS_MANIFOLD_INCOMP = DeviceManagerInterface.DeviceDataUtil.GetBitValue(errorWarning2, (Int32)MBR_flags2.FLG_SYS_MANIFOLD_INCOMP);
 
-                    IsFLG_PM_PUMP_TIMEOUT = DeviceManagerInterface.DeviceDataUtil.GetBitValue(status, (Int32)DeviceStatus.FLG_PM_PUMP_TIMEOUT);
+                    IsFLG_PM_PUMP_TIMEOUT = DeviceManagerInterface.DeviceDataUtil.GetBitValue(status, (Int32)MBR_flags0.FLG_PM_PUMP_TIMEOUT);
 
                     // Start Run is enabled only when neither a procedure-mode sequence nor a
                     // device sequence is running.

@@ -21,20 +21,20 @@ namespace ProtocolControlsViewModel
         /// <summary>
         /// Handles one device event per call and leaves at most one uncleared entry per event type
         /// in the experiment's error list (during a run) or the manifold check list (outside a
-        /// run). It also resets the mail state and finally calls ag when it is set.
+        /// run). It also resets the mail state and finally calls OnErrorGenerated when it is set.
         /// </summary>
         private void m_deviceService_OnLogCommunicationMessage(EventType eventType, string message, string status)
         {
             // All three registers are read on every call, even for events that never use them, so
             // each call costs three register reads whatever the event type.
-            short state = DeviceService.getHoldingRegister(HoldingRegisters.Thrd123_SyringePump_Target_State);
-            short logic2 = DeviceService.getHoldingRegister(HoldingRegisters.LOGIC_ANALYSER_2);
-            short vacuum = DeviceService.getHoldingRegister(HoldingRegisters.LOGIC_ANALYSER_3);
+            short state = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
+            short logic2 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags1);
+            short vacuum = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags2);
             bool isErrorOccurred = false;
             bool isAliveBit;
             switch (eventType)
             {
-                case EventType.ManifoldStatusAlive:
+                case EventType.FLG_SYS_MANIFOLD_CONNECTED:
                     // The alive bit is inverted here: a clear bit 1 in the target state register
                     // counts as the fault condition that gets logged as a disconnected manifold.
                     isAliveBit = !DeviceDataUtil.GetBitValue(state, 1);
@@ -53,7 +53,7 @@ namespace ProtocolControlsViewModel
                         }
                     }
                     break;
-                case EventType.ManifoldIndexDetectedNotification:
+                case EventType.FLG_SYS_SEALED:
                     // Unlike the alive check, this bit is not inverted: a clear bit 2 is what
                     // triggers the pause.
                     isAliveBit = DeviceDataUtil.GetBitValue(state, 2);
@@ -64,7 +64,7 @@ namespace ProtocolControlsViewModel
                         ManualPauseIfErrors();
                     }
                     break;
-                case EventType.GasANotEmpty:
+                case EventType.FLG_FM_GAS_A_PRESENT:
                     // The bit values read in the gas cases are assigned but never decide the
                     // outcome; only the run state, the duplicate check and the gas match do.
                     isAliveBit = DeviceDataUtil.GetBitValue(logic2, 0);
@@ -86,7 +86,7 @@ namespace ProtocolControlsViewModel
                         }
                     }
                     break;
-                case EventType.GasBNotEmpty:
+                case EventType.FLG_FM_GAS_B_PRESENT:
                     isAliveBit = DeviceDataUtil.GetBitValue(logic2, 1);
                     if (ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning)
                     {
@@ -100,7 +100,7 @@ namespace ProtocolControlsViewModel
                         }
                     }
                     break;
-                case EventType.GasALow:
+                case EventType.FLG_FM_GAS_A_LOW:
                     isAliveBit = DeviceDataUtil.GetBitValue(logic2, 2);
                     if (ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning)
                     {
@@ -115,7 +115,7 @@ namespace ProtocolControlsViewModel
                         }
                     }
                     break;
-                case EventType.GasBLow:
+                case EventType.FLG_FM_GAS_B_LOW:
                     isAliveBit = DeviceDataUtil.GetBitValue(logic2, 3);
                     if (ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning)
                     {
@@ -129,7 +129,7 @@ namespace ProtocolControlsViewModel
                     }
                     break;
 
-                case EventType.PressureXDetectedNotification:
+                case EventType.FLG_FM_CEPC_C_LEAK:
                     // Leak, pump and incompatibility faults are ignored entirely when no manual
                     // pause time is set, both during a run and outside it.
                     if (ManualPauseTimeSet != null)
@@ -164,7 +164,7 @@ namespace ProtocolControlsViewModel
                     }
                     break;
 
-                case EventType.PressureYDetectedNotification:
+                case EventType.FLG_FM_CEPC_D_LEAK:
                     if (ManualPauseTimeSet != null)
                     {
                         if (ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning)
@@ -190,7 +190,7 @@ namespace ProtocolControlsViewModel
                     }
                     break;
 
-                case EventType.ManifoldFlowRateSyringePumpNotification:
+                case EventType.FLG_FM_GASFLOW_TIMEOUT:
                     isAliveBit = DeviceDataUtil.GetBitValue(vacuum, 10);
                     if (ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning)
                     {
@@ -205,7 +205,7 @@ namespace ProtocolControlsViewModel
                     }
                     break;
 
-                case EventType.ManifoldTemperatureTimeoutNotification:
+                case EventType.FLG_MM_H_TEMP_TIMEOUT:
                     if (ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning)
                     {
                         if (ApplicationModel.Experiment.Instance().ErrorWarningsList.Where(t => t.ErrorEventType == eventType && !t.IsErrorCleared).Count() == 0)
@@ -220,7 +220,7 @@ namespace ProtocolControlsViewModel
                     }
                     break;
 
-                case EventType.ManifoldTemperatureOverheatingNotification:
+                case EventType.FLG_MM_H_OVERTEMP:
                     if (ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning)
                     {
                         if (ApplicationModel.Experiment.Instance().ErrorWarningsList.Where(t => t.ErrorEventType == eventType && !t.IsErrorCleared).Count() == 0)
@@ -232,7 +232,7 @@ namespace ProtocolControlsViewModel
                     }
                     break;
 
-                case EventType.ManifoldLowerBlowerCooldownTimeoutNotification:
+                case EventType.FLG_MM_H_BLOWER_B_TIMEOUT:
                     if (ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning)
                     {
                         if (ApplicationModel.Experiment.Instance().ErrorWarningsList.Where(t => t.ErrorEventType == eventType && !t.IsErrorCleared).Count() == 0)
@@ -244,7 +244,7 @@ namespace ProtocolControlsViewModel
                     }
                     break;
 
-                case EventType.ManifoldTopBlowerCooldownTimeoutNotification:
+                case EventType.FLG_MM_H_BLOWER_T_TIMEOUT:
                     if (ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning)
                     {
                         if (ApplicationModel.Experiment.Instance().ErrorWarningsList.Where(t => t.ErrorEventType == eventType && !t.IsErrorCleared).Count() == 0)
@@ -256,7 +256,7 @@ namespace ProtocolControlsViewModel
                     }
                     break;
 
-                case EventType.ManifoldPumpFailedNotification:
+                case EventType.FLG_PM_PUMP_TIMEOUT:
                     if (ManualPauseTimeSet != null)
                     {
                         if (ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning)
@@ -281,7 +281,7 @@ namespace ProtocolControlsViewModel
                     }
                     break;
 
-                case EventType.ManifoldNotCompatibleNotification:
+                case EventType.FLG_SYS_MANIFOLD_INCOMP:
                     if (ManualPauseTimeSet != null)
                     {
                         if (ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning)
@@ -307,7 +307,7 @@ namespace ProtocolControlsViewModel
                     }
                     break;
 
-                case EventType.ManifoldSyringeLeakDetectedNotification:
+                case EventType.FLG_SYS_SEAL_LOST:
                     // Unlike the other errors, a seal loss does not depend on ManualPauseTimeSet,
                     // so it is logged or listed even when no manual pause time is set.
                     if (ApplicationModel.Experiment.Instance().IsProcedureModeRunSequenseRunning)
@@ -332,29 +332,8 @@ namespace ProtocolControlsViewModel
                     break;
 
                 // These events are accepted but do nothing. They still fall through to the mail
-                // reset and the ag callback below.
-                case EventType.ManifoldAlarmReady:
-                    break;
-
-                case EventType.ManifoldStatusTimerElapse:
-                    break;
-
-                case EventType.LEDNotificationHandler:
-                    break;
-
-                case EventType.GasBlowerStatusHighNotification:
-                    break;
-
-                case EventType.GasBlowerStatusOffNotification:
-                    break;
-
-                case EventType.GasBlowerStatusHeatNotification:
-                    break;
-
-                case EventType.GasBlowerStatusSteadyNotification:
-                    break;
-
-                case EventType.GasBlowerStatusPressurizeNotification:
+                // reset and the OnErrorGenerated callback below.
+                case EventType.FLG_SYS_READY:
                     break;
             }
             // An empty error list resets the mail counter. This check runs before the
@@ -370,11 +349,11 @@ namespace ProtocolControlsViewModel
                 m_sendMailDispatcherCount = 1;
                 m_SendMailBody = string.Empty;
             }
-            // ag runs after every handled event, including ignored ones, and only once the error
+            // OnErrorGenerated runs after every handled event, including ignored ones, and only once the error
             // lists and mail state are updated.
-            if (ag != null)
+            if (OnErrorGenerated != null)
             {
-                ag();
+                OnErrorGenerated();
             }
         }
         #endregion

@@ -32,9 +32,9 @@ namespace ProtocolControlsViewModel
         {
             if (PlateManifoldVM != null)
             {
-                short inputRegister = DeviceService.getHoldingRegister(HoldingRegisters.InputRegister1);
-                short gasRegister = DeviceService.getHoldingRegister(HoldingRegisters.GasRegister1);
-                short flowRegister = DeviceService.getHoldingRegister(HoldingRegisters.FlowRegister);
+                short inputRegister = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
+                short gasRegister = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags1);
+                short flowRegister = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags2);
 
                 // The list is rebuilt on each check, so a warning only appears while its bit is
                 // still set. The duplicate checks below only stop the same warning being added
@@ -54,20 +54,20 @@ namespace ProtocolControlsViewModel
 
                     if (!tempcontrol)
                     {
-                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.PlateManifoldNotConnected).Count() == 0)
+                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.FLG_SYS_MANIFOLD_CONNECTED).Count() == 0)
                         {
-                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Manifold is disconnected", ErrorEventType = EventType.PlateManifoldNotConnected });
+                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Manifold is disconnected", ErrorEventType = EventType.FLG_SYS_MANIFOLD_CONNECTED });
                         }
                     }
                     else
                     {
                         if (!Experiment.Instance().IsTemperatureControl)
                         {
-                            if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.PlateManifoldNotConnected).Count() == 0)
+                            if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.FLG_SYS_MANIFOLD_CONNECTED).Count() == 0)
                             {
                                 // This reuses the not-connected event type, so it and the
                                 // disconnected warning cannot both appear in the list.
-                                PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Experiment does not support temperature", ErrorEventType = EventType.PlateManifoldNotConnected });
+                                PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Experiment does not support temperature", ErrorEventType = EventType.FLG_SYS_MANIFOLD_CONNECTED });
                             }
                         }
                     }
@@ -76,9 +76,9 @@ namespace ProtocolControlsViewModel
 
                     if (tempcontrol)
                     {
-                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.PlateManifoldTemperatureCannotReach).Count() == 0)
+                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.FLG_MM_H_TEMP_TIMEOUT).Count() == 0)
                         {
-                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Manifold unable to reach target temperature ", ErrorEventType = EventType.PlateManifoldTemperatureCannotReach });
+                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Manifold unable to reach target temperature ", ErrorEventType = EventType.FLG_MM_H_TEMP_TIMEOUT });
                         }
                     }
 
@@ -86,9 +86,9 @@ namespace ProtocolControlsViewModel
 
                     if (tempcontrol)
                     {
-                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.PlateManifoldOverheating).Count() == 0)
+                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.FLG_MM_H_OVERTEMP).Count() == 0)
                         {
-                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Manifold overheating", ErrorEventType = EventType.PlateManifoldOverheating });
+                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Manifold overheating", ErrorEventType = EventType.FLG_MM_H_OVERTEMP });
                         }
                     }
 
@@ -96,9 +96,9 @@ namespace ProtocolControlsViewModel
 
                     if (tempcontrol)
                     {
-                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.PlateManifoldLowerBlowerTimedOut).Count() == 0)
+                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.FLG_MM_H_BLOWER_B_TIMEOUT).Count() == 0)
                         {
-                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Manifold lower blower timed out", ErrorEventType = EventType.PlateManifoldLowerBlowerTimedOut });
+                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Manifold lower blower timed out", ErrorEventType = EventType.FLG_MM_H_BLOWER_B_TIMEOUT });
                         }
                     }
 
@@ -106,9 +106,9 @@ namespace ProtocolControlsViewModel
 
                     if (tempcontrol)
                     {
-                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.PlateManifoldUpperBlowerTimedOut).Count() == 0)
+                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.FLG_MM_H_BLOWER_T_TIMEOUT).Count() == 0)
                         {
-                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Manifold upper blower timed out", ErrorEventType = EventType.PlateManifoldUpperBlowerTimedOut });
+                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Manifold upper blower timed out", ErrorEventType = EventType.FLG_MM_H_BLOWER_T_TIMEOUT });
                         }
                     }
 
@@ -123,18 +123,18 @@ namespace ProtocolControlsViewModel
 
                     if (!tempcontrol && PlateManifoldVM != null && PlateManifoldVM.WarningList != null)
                     {
-                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.GasANotConnected && t.IsErrorCleared == false).Count() == 0)
+                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.FLG_FM_GAS_A_PRESENT && t.IsErrorCleared == false).Count() == 0)
                         {
-                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Gas A empty or not connected", ErrorEventType = EventType.GasANotConnected });
+                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Gas A empty or not connected", ErrorEventType = EventType.FLG_FM_GAS_A_PRESENT });
                         }
                     }
                     tempcontrol = DeviceDataUtil.GetBitValue(gasRegister, 2);
 
                     if (tempcontrol && PlateManifoldVM != null && PlateManifoldVM.WarningList != null)
                     {
-                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.GasALow && t.IsErrorCleared == false).Count() == 0)
+                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.FLG_FM_GAS_A_LOW && t.IsErrorCleared == false).Count() == 0)
                         {
-                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Gas A low", ErrorEventType = EventType.GasALow });
+                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Gas A low", ErrorEventType = EventType.FLG_FM_GAS_A_LOW });
                         }
                     }
                 }
@@ -145,18 +145,18 @@ namespace ProtocolControlsViewModel
 
                     if (!tempcontrol && PlateManifoldVM != null && PlateManifoldVM.WarningList != null)
                     {
-                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.GasBNotConnected && t.IsErrorCleared == false).Count() == 0)
+                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.FLG_FM_GAS_B_PRESENT && t.IsErrorCleared == false).Count() == 0)
                         {
-                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Gas B empty or not connected", ErrorEventType = EventType.GasBNotConnected });
+                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Gas B empty or not connected", ErrorEventType = EventType.FLG_FM_GAS_B_PRESENT });
                         }
                     }
                     tempcontrol = DeviceDataUtil.GetBitValue(gasRegister, 3);
 
                     if (tempcontrol && PlateManifoldVM != null && PlateManifoldVM.WarningList != null)
                     {
-                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.GasBLow && t.IsErrorCleared == false).Count() == 0)
+                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.FLG_FM_GAS_B_LOW && t.IsErrorCleared == false).Count() == 0)
                         {
-                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Gas B low", ErrorEventType = EventType.GasBLow });
+                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Gas B low", ErrorEventType = EventType.FLG_FM_GAS_B_LOW });
                         }
                     }
                 }
@@ -167,9 +167,9 @@ namespace ProtocolControlsViewModel
 
                     if (tempcontrol && PlateManifoldVM != null && PlateManifoldVM.WarningList != null)
                     {
-                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.IncorrectGasFlowDetected && t.IsErrorCleared == false).Count() == 0)
+                        if (PlateManifoldVM.WarningList.Where(t => t.ErrorEventType == EventType.FLG_FM_GASFLOW_TIMEOUT && t.IsErrorCleared == false).Count() == 0)
                         {
-                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Incorrect gas flow detected", ErrorEventType = EventType.IncorrectGasFlowDetected });
+                            PlateManifoldVM.WarningList.Add(new ErrorsAndWarnings { ErrorDateTime = DateTime.Now, Type = WARNINGSTR, Reason = "Incorrect gas flow detected", ErrorEventType = EventType.FLG_FM_GASFLOW_TIMEOUT });
                         }
                     }
                 }
@@ -214,9 +214,9 @@ namespace ProtocolControlsViewModel
                     objtimelinebasedValues.GroupRepeatCount = objSelectedtimelinebasedvalue.GroupRepeatCount;
                 }
 
-                if (ad != null)
+                if (OnLogMainProtocolFile != null)
                 {
-                    ad(EventType.ManualPauseMethod);
+                    OnLogMainProtocolFile(EventType.PROTOCOL_PAUSED);
                 }
 
                 // The zero-length marker at the current position is added before
@@ -256,14 +256,14 @@ namespace ProtocolControlsViewModel
             m_objTimelineTimer.Stop();
 
             DeviceService.CancelRunSequence();
-            LogDeviceMessage(EventType.ProtocolAborted, "Protocol aborted");
+            LogDeviceMessage(EventType.PROTOCOL_ABORTED, "Protocol aborted");
 
-            RunState = DeviceManagerInterface.RunState.Idle;
+            RunState = DeviceManagerInterface.RunState.idle;
             // Unlike the pause path, the index subtracts 2 when a pause duration exists. With
             // PauseDuration 10 at position 100, the index is 108 and the duration is 110 plus the
             // manual pause time.
             UpdateRundataSequence((XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration)) + (PauseDuration == 0 ? 0 : PauseDuration), XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration - 2),
-               DeviceManagerInterface.RunState.Aborted, false);
+               DeviceManagerInterface.RunState.AbortedByUser, false);
             IsAborted = true;
             IsAbortEnable = false;
             IsPauseEnable = false;
@@ -275,14 +275,14 @@ namespace ProtocolControlsViewModel
 
             Experiment.Instance().RunEndTime = DateTime.Now;
 
-            if (ab != null)
+            if (StartRunTimerChanged != null)
             {
-                ab();
+                StartRunTimerChanged();
             }
 
-            if (ad != null)
+            if (OnLogMainProtocolFile != null)
             {
-                ad(EventType.ProtocolAborted);
+                OnLogMainProtocolFile(EventType.PROTOCOL_ABORTED);
             }
 
             UpdateRunDataFile();
@@ -302,8 +302,8 @@ namespace ProtocolControlsViewModel
             string lastSavedRunState = "1";
             if (m_runStatusList != null)
             {
-                short inputFlags2Register = DeviceService.getInputRegister(InputRegisters.StatusRegister1);
-                short inputFlags3Register = DeviceService.getInputRegister(InputRegisters.DiscreteInputStatusRegister1);
+                short inputFlags2Register = DeviceService.getInputRegister(InputRegisters.MBI_status);
+                short inputFlags3Register = DeviceService.getInputRegister(InputRegisters.MBI_discr_inp);
                 StringBuilder newRunData = new StringBuilder();
                 foreach (RunStatus rs in m_runStatusList)
                 {
@@ -412,10 +412,10 @@ namespace ProtocolControlsViewModel
                 double temperature = NumberUtil.stringToDouble(objSelecteditem.Temperature, out Seccus);
                 double pressureX = NumberUtil.stringToDouble(objSelecteditem.PressureX, out Seccus);
                 double pressureY = NumberUtil.stringToDouble(objSelecteditem.PressureY, out Seccus);
-                short holdingReg1 = DeviceService.getHoldingRegister(HoldingRegisters.InputRegister1);
-                short holdingReg2 = DeviceService.getHoldingRegister(HoldingRegisters.GasRegister1);
-                short flowRegister = DeviceService.getHoldingRegister(HoldingRegisters.FlowRegister);
-                short inputFlags0 = DeviceService.getInputRegister(InputRegisters.StatusRegister1);
+                short holdingReg1 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
+                short holdingReg2 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags1);
+                short flowRegister = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags2);
+                short inputFlags0 = DeviceService.getInputRegister(InputRegisters.MBI_status);
 
                 if (IsPlateSealed)
                 {
@@ -423,17 +423,17 @@ namespace ProtocolControlsViewModel
                     // When the plate is sealed, measured values replace the protocol setpoints.
                     // Raw registers are in tenths, so 372 becomes 37.2. Temperature shows 0.0 when
                     // the control bit is off.
-                    temperature = isTemperatureOn ? DeviceService.getInputRegister(InputRegisters.ActualTemperatureManifold) / 10.0 : 0.0;
-                    double pressureXActual = DeviceService.getInputRegister(InputRegisters.ActualPressureLineX) / 10.0;
+                    temperature = isTemperatureOn ? DeviceService.getInputRegister(InputRegisters.MBI_MM_THERM_A) / 10.0 : 0.0;
+                    double pressureXActual = DeviceService.getInputRegister(InputRegisters.MBI_FM_L_P_S_C) / 10.0;
                     pressureX = pressureXActual;
-                    double pressureYActual = DeviceService.getInputRegister(InputRegisters.ActualPressureLineY) / 10.0;
+                    double pressureYActual = DeviceService.getInputRegister(InputRegisters.MBI_FM_L_P_S_D) / 10.0;
                     pressureY = pressureYActual;
                 }
 
                 string[] wellGroups = new string[8];
-                short holdintReg3 = DeviceService.getHoldingRegister(HoldingRegisters.WellGroupControlRegister1);
-                short holdingReg4 = DeviceService.getHoldingRegister(HoldingRegisters.WellGroupControlRegister2);
-                short dInputRegister1 = DeviceService.getInputRegister(InputRegisters.DiscreteInputStatusRegister1);
+                short holdintReg3 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                short holdingReg4 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_FM_17_26);
+                short dInputRegister1 = DeviceService.getInputRegister(InputRegisters.MBI_discr_inp);
 
                 bool isGasOn = DeviceDataUtil.GetBitValue(flowRegister, 6);
                 bool isFlowOn = DeviceDataUtil.GetBitValue(flowRegister, 7);
@@ -501,9 +501,9 @@ namespace ProtocolControlsViewModel
                 obj.WellGroupsX = GetWellGroupNumber(wellGroupDetails, "X");
                 obj.WellGroupsY = GetWellGroupNumber(wellGroupDetails, "Y");
 
-                if (ac != null)
+                if (RunSequenceTextFileChanged != null)
                 {
-                    ac(obj);
+                    RunSequenceTextFileChanged(obj);
                 }
             }
         }

@@ -28,10 +28,10 @@ namespace ProtocolControlsViewModel
         /// </summary>
         public void LoadRunStatusList(List<DynamicTimelineBasedPlateLayoutValues> objlist)
         {
-            short MBR_FLAGS0 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_FLAGS0);//mb_pid: 2
-            short MBR_FLAGS1 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_FLAGS1);//mb_pid: 3
-            short MBR_FLAGS2 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_FLAGS2);//mb_pid: 4
-            short MBI_disc_inp = DeviceService.getInputRegister(InputRegisters.DISCRETE_INPUT_17);//mb_pid: 10
+            short MBR_FLAGS0 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);//mb_pid: 2
+            short MBR_FLAGS1 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags1);//mb_pid: 3
+            short MBR_FLAGS2 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags2);//mb_pid: 4
+            short MBI_disc_inp = DeviceService.getInputRegister(InputRegisters.MBI_discr_inp);//mb_pid: 10
             // For each valve column, X is tested before Y, so a group present in both shows "X". A
             // group in neither leaves the column empty.
             m_runStatusList = objlist.Select(t => new RunStatus
@@ -173,7 +173,7 @@ namespace ProtocolControlsViewModel
             // The executed-step counter is cleared before the device resumes.
             CurrentExecutedStep = 0;
             DeviceService.ResumeRun();
-            LogDeviceMessage(EventType.INFO, "Protocol resumed");
+            LogDeviceMessage(EventType.PROTOCOL_RESUMED, "Protocol resumed");
         }
 
         # endregion
@@ -206,12 +206,12 @@ namespace ProtocolControlsViewModel
 
             // The view state becomes MANUAL_PAUSING, while the run data row is written as
             // SYS_PAUSING.
-            RunState = RunState.MANUAL_PAUSING;
+            RunState = RunState.ManualPause;
 
             // The first value includes manual and programmed pauses, and the second only
             // programmed ones.
             UpdateRundataSequence(XYProgressValue + (ManualPauseDuration == 0 ? 0 : ManualPauseDuration) + (PauseDuration == 0 ? 0 : PauseDuration),
-                XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration), RunState.SYS_PAUSING, false);
+                XYProgressValue + (PauseDuration == 0 ? 0 : PauseDuration), RunState.ManualPause, false);
             PauseSamplingCount = 0;
             // The progress timer stops before the device is told to pause.
             ObjTimer.Stop();
@@ -231,7 +231,7 @@ namespace ProtocolControlsViewModel
 
             XYTimerValue -= 1;
             LogDeviceMessage(EventType.PROTOCOL_PAUSED, "Protocol paused");
-            if (OnSteperMotorPositionsRefresh != null) OnSteperMotorPositionsRefresh(EventType.PROTOCOL_PAUSED);
+            if (OnLogMainProtocolFile != null) OnLogMainProtocolFile(EventType.PROTOCOL_PAUSED);
         }
 
         # endregion
@@ -268,21 +268,21 @@ namespace ProtocolControlsViewModel
             {
                 Experiment.Instance().ErrorWarningsList = new ObservableCollection<ErrorsAndWarnings>();
 
-                DeviceService.getHoldingRegister(HoldingRegisters.MBR_FLAGS0);//mb_pid: 2
-                DeviceService.getHoldingRegister(HoldingRegisters.MBR_FLAGS1);//mb_pid: 3
-                DeviceService.getHoldingRegister(HoldingRegisters.MBR_FLAGS2);//mb_pid: 4
-                DeviceService.getHoldingRegister(HoldingRegisters.MBR_STATE);//mb_pid: 27
+                DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);//mb_pid: 2
+                DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags1);//mb_pid: 3
+                DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags2);//mb_pid: 4
+                DeviceService.getHoldingRegister(HoldingRegisters.MBR_MM_H_CNTRL);//mb_pid: 27
 
                 string auditLogMsg = string.Format("Protocol started (ExpManifold: {0} ExpPlate: {1} ExpPlateSN: {2})",
                     Experiment.Instance().SelectedManiFoldName, Experiment.Instance().SelectedPlateName, Experiment.Instance().PlateBarcode);
 
-                LogDeviceMessage(EventType.PROTOCOL_START, auditLogMsg);
+                LogDeviceMessage(EventType.PROTOCOL_STARTED, auditLogMsg);
                 DeviceService.RunProtocolSequence(Experiment.Instance().RunProtocol);
-                RunState = RunState.PROTOCOL_STARTING;
+                RunState = RunState.Running;
                 m_sequenceLeftTime = DeviceService.TotalWaitDuration;
             }
 
-            if (OnSteperMotorPositionsRefresh != null) OnSteperMotorPositionsRefresh(EventType.PROTOCOL_START);
+            if (OnLogMainProtocolFile != null) OnLogMainProtocolFile(EventType.PROTOCOL_STARTED);
 
             CreateRunTextFile();
 
@@ -399,6 +399,14 @@ namespace ProtocolControlsViewModel
         }
         #endregion
 
+        /// <summary>
+        /// Sends the collected error and warning mail; the same job as Experiment.SendEmail.
+        /// </summary>
+        private void SendMail(string body, string subject)
+        {
+            Experiment.Instance().SendEmail(body, subject);
+        }
+
         # region LoadProgrammedPauseExecutedSteps
 
         /// <summary>
@@ -416,9 +424,9 @@ namespace ProtocolControlsViewModel
                 if (!string.IsNullOrEmpty(line))
                 {
                     string[] values = line.Split(new char[] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (values[NumericConstants.FIVE] == "Programmed")
+                    if (values[5] == "Programmed")
                     {
-                        PauseDuration += Convert.ToInt32(values[NumericConstants.FOUR]);
+                        PauseDuration += Convert.ToInt32(values[4]);
                     }
                 }
             }
@@ -481,10 +489,10 @@ namespace ProtocolControlsViewModel
                             XYProgressValue = pauseTotalSeconds == 0 ? Convert.ToInt32(values[0]) - 1 : Convert.ToInt32(values[0]) - pauseTotalSeconds + 1;
                         }
 
-                        pauseTotalSeconds += Convert.ToInt32(values[NumericConstants.FOUR]);
+                        pauseTotalSeconds += Convert.ToInt32(values[4]);
 
 
-                        if (OnSteperMotorPositionsRefresh != null) OnSteperMotorPositionsRefresh(EventType.PROTOCOL_PAUSED);
+                        if (OnLogMainProtocolFile != null) OnLogMainProtocolFile(EventType.PROTOCOL_PAUSED);
                     }
                 }
             }
@@ -494,7 +502,7 @@ namespace ProtocolControlsViewModel
             // While still paused, one more refresh is raised at the restored current position.
             if (ManualPaused || (DeviceService != null && DeviceService.IsSequencePaused))
             {
-                if (OnSteperMotorPositionsRefresh != null) OnSteperMotorPositionsRefresh(EventType.PROTOCOL_PAUSED);
+                if (OnLogMainProtocolFile != null) OnLogMainProtocolFile(EventType.PROTOCOL_PAUSED);
             }
         }
         # endregion
@@ -515,13 +523,13 @@ namespace ProtocolControlsViewModel
 
             foreach (RunStatus run in m_runStatusList)
             {
-                if (Convert.ToInt32(run.RunState) == (int)RunState.SYS_PAUSING || Convert.ToInt32(run.RunState) == (int)RunState.PROTOCOL_PAUSING
-                    || Convert.ToInt32(run.RunState) == (int)RunState.WAIT_PAUSING)
+                if (Convert.ToInt32(run.RunState) == (int)RunState.ManualPause || Convert.ToInt32(run.RunState) == (int)RunState.ProgramaticPauseKeepFlow
+                    || Convert.ToInt32(run.RunState) == (int)RunState.ProgramaticPauseOffFlow)
                 {
                     previousTimeStamp = Convert.ToInt32(run.TimeStamp);
                 }
 
-                if (Convert.ToInt32(run.RunState) == (int)RunState.SYS_PAUSED)
+                if (Convert.ToInt32(run.RunState) == (int)RunState.ResumeByUser)
                 {
                     // The line layout is start, step, repetition, "0", duration, kind. It is the
                     // tab-separated layout that LoadPauseMarks reads, with "Paused" or
@@ -529,7 +537,7 @@ namespace ProtocolControlsViewModel
                     pauseDetails += previousTimeStamp + "\t" + run.Step + "\t" + run.Repetition + "\t" + "0" + "\t" +
                         (Convert.ToInt32(run.TimeStamp) - previousTimeStamp) + "\t" + "Paused" + "\n";
                 }
-                else if (Convert.ToInt32(run.RunState) == (int)RunState.PROTOCOL_PAUSED)
+                else if (Convert.ToInt32(run.RunState) == (int)RunState.ResumeByProgram)
                 {
                     pauseDetails += previousTimeStamp + "\t" + run.Step + "\t" + run.Repetition + "\t" + "0" + "\t" +
                         (Convert.ToInt32(run.TimeStamp) - previousTimeStamp) + "\t" + "Programmed" + "\n";
@@ -704,7 +712,7 @@ namespace ProtocolControlsViewModel
             // complete, or with any uncleared error other than the plate-manifold-sealed one.
             if (string.IsNullOrEmpty(Experiment.Instance().SelectedFilePath) || string.IsNullOrEmpty(Experiment.Instance().SelectedSaveExperimentFilePath)
                 || Experiment.Instance().IsExperimentFileChanged || Experiment.Instance().IsProcedureModeRunSequenseRunning
-                || Experiment.Instance().IsExperimentRunComplete || PlateManifoldVM.WarningList.Where(r => r.Type == ERRORSTR && r.ErrorEventType != EventType.PLATE_MANIFOLD_SEALED && !r.IsErrorCleared).Count() > 0)
+                || Experiment.Instance().IsExperimentRunComplete || PlateManifoldVM.WarningList.Where(r => r.Type == ERRORSTR && r.ErrorEventType != EventType.FLG_SYS_SEALED && !r.IsErrorCleared).Count() > 0)
             {
                 return false;
             }

@@ -26,13 +26,13 @@ namespace ProtocolControlsViewModel
             // the accumulated run records are returned unchanged.
             if (!DeviceService.IsSequenceRunning || m_runStatusList.Count == 0)
             {
-                short valves = DeviceService.getHoldingRegister(HoldingRegisters.VALVE_STATUS);
-                short valvesPos = DeviceService.getHoldingRegister(HoldingRegisters.VALVE_POSITIONS);
-                short f0 = DeviceService.getHoldingRegister(HoldingRegisters.STATUS_REGISTER_0);
-                short f1 = DeviceService.getHoldingRegister(HoldingRegisters.STATUS_REGISTER_1);
-                short f2 = DeviceService.getHoldingRegister(HoldingRegisters.STATUS_REGISTER_2);
-                short dInput = DeviceService.getInputRegister(InputRegisters.DISCRETE_INPUTS);
-                short status = DeviceService.getInputRegister(InputRegisters.DEVICE_STATUS_REGISTER);
+                short valves = DeviceService.getHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                short valvesPos = DeviceService.getHoldingRegister(HoldingRegisters.MBR_FM_17_26);
+                short f0 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
+                short f1 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags1);
+                short f2 = DeviceService.getHoldingRegister(HoldingRegisters.MBR_flags2);
+                short dInput = DeviceService.getInputRegister(InputRegisters.MBI_discr_inp);
+                short status = DeviceService.getInputRegister(InputRegisters.MBI_status);
 
                 String gas = ": Off";
                 double temp = 0;
@@ -42,9 +42,9 @@ namespace ProtocolControlsViewModel
                 // is not sealed they stay 0, and a 0 temperature is shown as blank.
                 if (IsPlateSealed)
                 {
-                    temp = DeviceService.getInputRegister(InputRegisters.TEMP) / 10.0;
-                    primaryPressure = DeviceService.getInputRegister(InputRegisters.LEFT_HEAD_PRESSURE) / 10.0;
-                    secondaryPressure = DeviceService.getInputRegister(InputRegisters.RIGHT_HEAD_PRESSURE) / 10.0;
+                    temp = DeviceService.getInputRegister(InputRegisters.MBI_MM_THERM_A) / 10.0;
+                    primaryPressure = DeviceService.getInputRegister(InputRegisters.MBI_FM_L_P_S_C) / 10.0;
+                    secondaryPressure = DeviceService.getInputRegister(InputRegisters.MBI_FM_L_P_S_D) / 10.0;
 
                     // Bits 6–8 of status register 2 give gas on, fast flow and source. Upper case
                     // means fast and lower case means slow, with the letter chosen from bit 8.
@@ -111,7 +111,7 @@ namespace ProtocolControlsViewModel
                     Flags2 = Convert.ToString(f2, 2).PadLeft(16,'0'),
                     Discrete_Input = Convert.ToString(dInput, 2).PadLeft(16,'0'),
                     StatusRegister = Convert.ToString(status, 2).PadLeft(16,'0'),
-                    RunState =((int)(RunState.NotRunning)).ToString()
+                    RunState =((int)(RunState.idle)).ToString()
                 });
             }
 
@@ -156,7 +156,7 @@ namespace ProtocolControlsViewModel
             }
             else
             {
-                status.RunState = ((int)(RunState.NotRunning)).ToString();
+                status.RunState = ((int)(RunState.idle)).ToString();
 
             }
            
@@ -211,18 +211,18 @@ namespace ProtocolControlsViewModel
                                     // steps themselves, and the timeline records later read it as
                                     // Repetition.
                                     item.RepeatCount = protocolStep.RepeatCount;
-                                    if (item.TypeOfStep == StepType.WASH_PAUSE_STEP)
+                                    if (item.TypeOfStep == StepType.TPauseStep)
                                     {
                                         // Pause steps inside a group do not advance
                                         // dynamicStepNumber, while standalone pauses do.
                                         var stepDuration = UpdatePauseStep(item, numberofunitcontrol, durationinSeconds, dynamicStepNumber, gasIfSaved, lastCollectedTemp, gasSource, groupRepeatCount);
                                         durationinSeconds = durationinSeconds + stepDuration;
                                     }
-                                    if (item.TypeOfStep == StepType.TEMP__PROFILE)
+                                    if (item.TypeOfStep == StepType.TTemperatureSetStep)
                                     {
                                         UpdateTemperature(item, numberofunitcontrol, out lastCollectedTemp);
                                     }
-                                    if (item.TypeOfStep == StepType.GAS_FLOW_PROFILE)
+                                    if (item.TypeOfStep == StepType.TGasFlowSetStep)
                                     {
                                         string gassource;
                                         string gasflow;
@@ -238,7 +238,7 @@ namespace ProtocolControlsViewModel
                                         else if ((!string.IsNullOrEmpty(gasflow) && !string.IsNullOrEmpty(gassource)) || !string.IsNullOrEmpty(savedGasName))
                                             gasIfSaved = savedGasName + "," + gasflow;
                                     }
-                                    if (item.TypeOfStep == StepType.PERFUSION_PAUSE_STEP || item.TypeOfStep == StepType.PERFUSION_STEP)
+                                    if (item.TypeOfStep == StepType.TUniversalStep || item.TypeOfStep == StepType.TPerfusionStep)
                                     {
                                         dynamicStepNumber++;
                                         var stepDuration = UpdatePerfusionStep(item, numberofunitcontrol, durationinSeconds, dynamicStepNumber, gasIfSaved, lastCollectedTemp, gasSource, groupRepeatCount);
@@ -247,21 +247,21 @@ namespace ProtocolControlsViewModel
                                 }
                             }
                         }
-                        else if (protocolStep.TypeOfStep == StepType.WASH_PAUSE_STEP)
+                        else if (protocolStep.TypeOfStep == StepType.TPauseStep)
                         {
                             numberofunitcontrol++;
                             dynamicStepNumber++;
                             var stepDuration = UpdatePauseStep(protocolStep, numberofunitcontrol, durationinSeconds, dynamicStepNumber, gasIfSaved, lastCollectedTemp, gasSource);
                             durationinSeconds = durationinSeconds + stepDuration;
                         }
-                        else if (protocolStep.TypeOfStep == StepType.PERFUSION_STEP)
+                        else if (protocolStep.TypeOfStep == StepType.TPerfusionStep)
                         {
                             numberofunitcontrol++;
                             dynamicStepNumber++;
                             var stepDuration = UpdatePerfusionStep(protocolStep, numberofunitcontrol, durationinSeconds, dynamicStepNumber, gasIfSaved, lastCollectedTemp, gasSource);
                             durationinSeconds = durationinSeconds + stepDuration;
                         }
-                        else if (protocolStep.TypeOfStep == StepType.GAS_FLOW_PROFILE)
+                        else if (protocolStep.TypeOfStep == StepType.TGasFlowSetStep)
                         {
                             numberofunitcontrol++;
                             string gassource;
@@ -275,7 +275,7 @@ namespace ProtocolControlsViewModel
                             else if ((!string.IsNullOrEmpty(gasflow) && !string.IsNullOrEmpty(gassource)) || !string.IsNullOrEmpty(savedGasName))
                                 gasIfSaved = savedGasName + "," + gasflow;
                         }
-                        else if (protocolStep.TypeOfStep == StepType.TEMP__PROFILE)
+                        else if (protocolStep.TypeOfStep == StepType.TTemperatureSetStep)
                         {
                             numberofunitcontrol++;
                             UpdateTemperature(protocolStep, numberofunitcontrol, out lastCollectedTemp);
@@ -303,14 +303,14 @@ namespace ProtocolControlsViewModel
                         }
                     }
 
-                    if (ae != null)
+                    if (OnLoadControls != null)
                     {
-                        ae();
+                        OnLoadControls();
                     }
 
                     // The total counts perfusion (3 and 6) and pause items. Temperature and gas
                     // steps never add timeline items here.
-                    m_totalRunDuration = ProcedureStepList.ToList().Where(t => t.TypeOfStep == 6 || t.TypeOfStep == (int)StepType.WASH_PAUSE_STEP || t.TypeOfStep == (int)StepType.PERFUSION_STEP).Sum(t => Convert.ToInt32(t.Duration));
+                    m_totalRunDuration = ProcedureStepList.ToList().Where(t => t.TypeOfStep == 6 || t.TypeOfStep == (int)StepType.TPauseStep || t.TypeOfStep == (int)StepType.TPerfusionStep).Sum(t => Convert.ToInt32(t.Duration));
                     UpdatePauseList();
             }
             catch (Exception ex)

@@ -37,6 +37,7 @@ namespace ProtocolControlsViewModel
         public event OnLoadControls OnShowPlateManifold;
         public event OnErrorGenerated OnErrorGenerated;
         public event LoadRunTab OnLoadRunTab;
+        public event OnLoadControls OnAircontrollerStateChanged;
         public int CurrentExecutedStep = 0;
 
         private int m_sendMailDispatcherCount = 0;
@@ -452,11 +453,11 @@ namespace ProtocolControlsViewModel
                 // PausePending counts as paused, so the UI treats a requested pause the same as
                 // one already in effect.
                 return RunState == RunState.Paused
-                    || RunState == RunState.PausePending;
+                    || RunState == RunState.ManualPause;
             }
         }
 
-        private DeviceManagerInterface.RunState m_RunState = DeviceManagerInterface.RunState.Unknown;
+        private DeviceManagerInterface.RunState m_RunState = DeviceManagerInterface.RunState.idle;
         public DeviceManagerInterface.RunState RunState
         {
             get
@@ -715,13 +716,13 @@ namespace ProtocolControlsViewModel
         }
         public System.Windows.Media.Brush Valve1Color
         {
-            get { return getValveColor(WellGroup.Group1); }
-            set { setValveColor(WellGroup.Group1, value); }
+            get { return getValveColor(WellGroup.WG1); }
+            set { setValveColor(WellGroup.WG1, value); }
         }
         public System.Windows.Media.Brush Valve2Color
         {
-            get { return getValveColor(WellGroup.Group2); }
-            set { setValveColor(WellGroup.Group2, value); }
+            get { return getValveColor(WellGroup.WG2); }
+            set { setValveColor(WellGroup.WG2, value); }
         }
         
         /// <summary>

@@ -15,8 +15,6 @@ using DataExport;
 
 namespace ProtocolControlsViewModel
 {
-    public delegate void PlateManifoldRun();
-    public delegate void CheckErrorAndWarnings();
 
     /// <summary>
     /// Drives the pre-run check dialog. On each device refresh it shows exactly one state, in
@@ -371,8 +369,8 @@ namespace ProtocolControlsViewModel
                     // The register is read before the IsOpen check. Any exception is swallowed by
                     // the empty catch, which drops this refresh and leaves the dialog in its
                     // previous state.
-                    MBR_FLAGS0 = m_deviceService.getHoldingRegister((ushort)HoldingRegisters.MBR_FLAGS0);
-                    bool isPlateSealed = DeviceDataUtil.GetBitValue(MBR_FLAGS0, (int)MBR_FLAGS0_ENUM.PlateSealedBit);
+                    MBR_FLAGS0 = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
+                    bool isPlateSealed = DeviceDataUtil.GetBitValue(MBR_FLAGS0, (int)MBR_flags0.FLG_SYS_SEALED);
                     var saveExpFilePath = Experiment.Instance().SelectedSaveExperimentFilePath;
                     if (m_deviceService != null && m_deviceService.IsOpen())
                     {
@@ -546,18 +544,18 @@ namespace ProtocolControlsViewModel
                            // changes only when a later refresh reads the seal bit.
                            System.Int16 parameterValue = 13;
                            values.Add(parameterValue);
-                           m_deviceService.WriteHoldingRegisters((ushort)DeviceManagerInterface.HoldingRegisters.PLT_GTP_MODE0, values, 1);
+                           m_deviceService.WriteHoldingRegisters((ushort)DeviceManagerInterface.HoldingRegisters.MBR_Command_Code, values, 1);
                        }
                    }
                    break;
                case "Clear errors":
                    List<short> listMBRControl = new List<short>();
                    listMBRControl.Clear();
-                   // Writes Clear_Error to MBR_CTRL0, then replaces the experiment's error list
+                   // Writes CMD_SYS_INIT (re-initialise, as ClientApplication.ClearErrors does) to the command register, then replaces the experiment's error list
                    // with a new empty collection. Anything holding the old collection keeps its
                    // old entries.
-                   listMBRControl.Add((short)(Int16)MBR_CTRL0_ENUM.Clear_Error);
-                   m_deviceService.WriteHoldingRegisters((ushort)HoldingRegisters.MBR_CTRL0, listMBRControl, 1);
+                   listMBRControl.Add((short)(Int16)Commands.CMD_SYS_INIT);
+                   m_deviceService.WriteHoldingRegisters((ushort)HoldingRegisters.MBR_Command_Code, listMBRControl, 1);
 
                    Experiment.Instance().ErrorWarningsList = new ObservableCollection<ErrorsAndWarnings>();
 

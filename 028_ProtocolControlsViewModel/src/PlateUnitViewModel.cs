@@ -900,7 +900,7 @@ namespace ProtocolControlsViewModel
             XmlNamespaceManager nm = GetDocumentManager(wellGroupsNode.OwnerDocument);
             // Snapshot the open wells before the enable pass below, because SetValveEnable always
             // marks a valve closed and the open state would otherwise be lost.
-            List<s<WellGroup, bool>> plates = ImagesCollection.Where(item => item.IsValveOpen).Select(item => new s<WellGroup, bool>(item.Well, item.IsValveOpen)).ToList();
+            var plates = ImagesCollection.Where(item => item.IsValveOpen).Select(item => new { item.Well, item.IsValveOpen }).ToList();
 
             // Every well group not in any bonded group is disabled. SetValveEnable ignores values
             // beyond the loaded channels.

@@ -175,7 +175,7 @@ namespace ProtocolUIControls
         /// <param name="eventtype">eventtype indicates pause/abort</param>
         void DynamiclineViewModel_OnLogMainProtocolFile(EventType eventtype)
         {
-            if (eventtype == EventType.ProcedureExperimentPausedAtUserSpecifiedStep)
+            if (eventtype == EventType.PROTOCOL_PAUSED)
             {    
                 // Layout is refreshed first so the track reflects the latest slider value before
                 // it is measured.
@@ -204,7 +204,7 @@ namespace ProtocolUIControls
                     }                    
                 }
             }
-            if (eventtype == EventType.ProcedureExperimentAborted)
+            if (eventtype == EventType.PROTOCOL_ABORTED)
             {
                 // Abort removes every pause mark. Pause marks are otherwise cleared only by
                 // LoadTimeLineValues.

@@ -93,7 +93,7 @@ namespace ProtocolUIControls
             }
             else
             {
-                ValvatroMessageBox.Show(LockMessage, "VALVATRO2", Buttons.Ok, Icons.Warning);
+                ValvatroMessageBox.Show(LockMessage, "VALVATRO2", Buttons.OK, Icons.Warning);
             }
         }
 
@@ -105,7 +105,7 @@ namespace ProtocolUIControls
                 // controls are locked, this flips it back, and that reversal also raises
                 // AllWellGroupAccessEvent.
                 m_plateUnitViewModel.IsUniversalMode = !m_plateUnitViewModel.IsUniversalMode;
-                ValvatroMessageBox.Show(LockMessage, "VALVATRO2", Buttons.Ok, Icons.Warning);
+                ValvatroMessageBox.Show(LockMessage, "VALVATRO2", Buttons.OK, Icons.Warning);
             }
 
             return;
@@ -203,7 +203,7 @@ namespace ProtocolUIControls
             // the warning.
             if (!m_plateUnitViewModel.IsPlateValveControlEnabled)
             {
-                ValvatroMessageBox.Show(LockMessage, "VALVATRO2", Buttons.Ok, Icons.Warning);
+                ValvatroMessageBox.Show(LockMessage, "VALVATRO2", Buttons.OK, Icons.Warning);
                 return;
             }
 

@@ -132,7 +132,7 @@ namespace ProtocolView
             ProcedureEditorFloatingWindowView procedureEditorWindowSet = new ProcedureEditorFloatingWindowView();
             procedureEditorWindowSet.Owner = Window.GetWindow(this);
             procedureEditorWindowSet.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            procedureEditorWindowSet.Initialize(CurrentProtocol.WASH);
+            procedureEditorWindowSet.Initialize(CurrentProtocol.WashProtocol);
             // Always-on-top windows are suspended while the modal editor is open and restored
             // after ShowDialog returns.
             ClientApplication.ClientApplication.Instance().AllowAlwaysOnTopWindows = false;
@@ -146,7 +146,7 @@ namespace ProtocolView
             procedureEditorWindowSet.Owner = Window.GetWindow(this);
             procedureEditorWindowSet.WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-            procedureEditorWindowSet.Initialize(CurrentProtocol.AIR);
+            procedureEditorWindowSet.Initialize(CurrentProtocol.LoadCellsProtocol);
             ClientApplication.ClientApplication.Instance().AllowAlwaysOnTopWindows = false;
             procedureEditorWindowSet.ShowDialog();
             ClientApplication.ClientApplication.Instance().AllowAlwaysOnTopWindows = true;
@@ -157,7 +157,7 @@ namespace ProtocolView
             ProcedureEditorFloatingWindowView procedureEditorWindowSet = new ProcedureEditorFloatingWindowView();
             procedureEditorWindowSet.Owner = Window.GetWindow(this);
             procedureEditorWindowSet.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            procedureEditorWindowSet.Initialize(CurrentProtocol.PRIME);
+            procedureEditorWindowSet.Initialize(CurrentProtocol.PrimeProtocol);
             ClientApplication.ClientApplication.Instance().AllowAlwaysOnTopWindows = false;
             procedureEditorWindowSet.ShowDialog();
             ClientApplication.ClientApplication.Instance().AllowAlwaysOnTopWindows = true;

@@ -397,7 +397,7 @@ namespace ProtocolView
             if (m_procedureEditorViewModel.DisableControlsOnRunSequence && e.Key >= Key.F1 && e.Key <= Key.F8 && lvProcedureStepGrid.SelectedItems.Count == 1)
             {
                 ProcedureStep selectedStep = lvProcedureStepGrid.SelectedItems[0] as ProcedureStep;
-                if (selectedStep.TypeOfStep == StepType.Image)
+                if (selectedStep.TypeOfStep == StepType.TPerfusionStep)
                 {
                     m_procedureEditorViewModel.PlateUnitVM.SetValueStateOnShortcutKeys(e.Key);
                 }
@@ -679,7 +679,7 @@ namespace ProtocolView
 
                             if (itemToBeDropped.IsGrouped)
                             {
-                                if (itemToBeDropped.TypeOfStep == StepType.Image || itemToBeDropped.TypeOfStep == StepType.Wait)  // If a grouped step is moved, the total time of the group needs to be calculated again
+                                if (itemToBeDropped.TypeOfStep == StepType.TPerfusionStep || itemToBeDropped.TypeOfStep == StepType.TPauseStep)  // If a grouped step is moved, the total time of the group needs to be calculated again
                                 {
                                     m_procedureEditorViewModel.SetTotalDurationToDurationControl();
                                 }

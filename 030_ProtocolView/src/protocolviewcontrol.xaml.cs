@@ -376,7 +376,7 @@ namespace ProtocolView
                     ProcedureContainer.Children.RemoveAt(ProcedureContainer.Children.Count - 1);
                 }
 
-                procedureeditorcontrol = new ProcedureEditor(CurrentProtocol.None, false);
+                procedureeditorcontrol = new ProcedureEditor(CurrentProtocol.RunProtocol, false);
                 ProcedureContainer.Children.Add(procedureeditorcontrol);
                 IsProcedureEditorLoaded = true;
             }
@@ -560,7 +560,7 @@ namespace ProtocolView
                     ProcedureContainer.Children.RemoveAt(ProcedureContainer.Children.Count - 1);
                 }
 
-                procedureeditorcontrol = new ProcedureEditor(CurrentProtocol.None, false);
+                procedureeditorcontrol = new ProcedureEditor(CurrentProtocol.RunProtocol, false);
                 ProcedureContainer.Children.Add(procedureeditorcontrol);
                 IsProcedureEditorLoaded = true;
             }

@@ -464,7 +464,7 @@ namespace ProtocolViewModel
                         m_PlateUnitVM.IsRefreshing = true;
                     }
 
-                    Int16 HoldingRegister2Value = m_deviceService.getHoldingRegister(HoldingRegisters.HoldingRegister02);
+                    Int16 HoldingRegister2Value = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
                     // Bit 2 of register 2 is the plate-sealed flag. Only valve control depends on
                     // it.
                     m_isPlateSealed = DeviceManagerInterface.DeviceDataUtil.GetBitValue(HoldingRegister2Value, 2);
@@ -472,14 +472,14 @@ namespace ProtocolViewModel
 
                     // These registers use the same tenths scale as the writes to locations 10 and
                     // 11, so a raw 25 shows as 2.5.
-                    double pressureX = m_deviceService.getHoldingRegister(HoldingRegisters.HoldingRegister47) / 10.0;
+                    double pressureX = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_CEPC_C_SETPRES) / 10.0;
                     PlateUnitVM.PressureXControlValue = pressureX;
 
-                    double pressureY = m_deviceService.getHoldingRegister(HoldingRegisters.HoldingRegister56) / 10.0;
+                    double pressureY = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_CEPC_D_SETPRES) / 10.0;
                     PlateUnitVM.PressureYControlValue = pressureY;
 
-                    Int16 registerValue5 = m_deviceService.getHoldingRegister(HoldingRegisters.HoldingRegister05);
-                    Int16 registerValue6 = m_deviceService.getHoldingRegister(HoldingRegisters.HoldingRegister06);
+                    Int16 registerValue5 = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                    Int16 registerValue6 = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_17_26);
 
                     m_PlateUnitVM.UpdateValves(registerValue5, registerValue6);
 
@@ -531,7 +531,7 @@ namespace ProtocolViewModel
             // is still written.
             switch (wellGroup)
             {
-                case WellGroup.WellGroupIndex1:
+                case WellGroup.WG1:
                     // The 16-digit string is a binary pattern. The right-hand eight digits hold a
                     // single 1 that selects the group, and the left-hand eight hold the new state
                     // in the same position. Opening WellGroupIndex3 gives 0000010000000100: the
@@ -539,32 +539,32 @@ namespace ProtocolViewModel
                     // left.
                     parameterStr = "0000000" + isOpenStr + "00000001";
                     break;
-                case WellGroup.WellGroupIndex2:
+                case WellGroup.WG2:
                     parameterStr = "000000" + isOpenStr + "000000010";
                     break;
 
-                case WellGroup.WellGroupIndex3:
+                case WellGroup.WG3:
                     parameterStr = "00000" + isOpenStr + "0000000100";
                     break;
 
-                case WellGroup.WellGroupIndex4:
+                case WellGroup.WG4:
                     parameterStr = "0000" + isOpenStr + "00000001000";
                     break;
 
 
-                case WellGroup.WellGroupIndex5:
+                case WellGroup.WG5:
                     parameterStr = "000" + isOpenStr + "000000010000";
                     break;
 
-                case WellGroup.WellGroupIndex6:
+                case WellGroup.WG6:
                     parameterStr = "00" + isOpenStr + "0000000100000";
                     break;
 
-                case WellGroup.WellGroupIndex7:
+                case WellGroup.WG7:
                     parameterStr = "0" + isOpenStr + "00000001000000";
                     break;
 
-                case WellGroup.WellGroupIndex8:
+                case WellGroup.WG8:
                     parameterStr = "" + isOpenStr + "000000010000000";
                     break;
             }
@@ -606,33 +606,33 @@ namespace ProtocolViewModel
             // (1) or X (0), and the command goes to location 9 instead of 8.
             switch (wellGroup)
             {
-                case WellGroup.WellGroupIndex1:
+                case WellGroup.WG1:
                     parameterStr = "0000000" + isDirectedTo_YStr + "00000001";
                     break;
-                case WellGroup.WellGroupIndex2:
+                case WellGroup.WG2:
                     parameterStr = "000000" + isDirectedTo_YStr + "000000010";
                     break;
 
-                case WellGroup.WellGroupIndex3:
+                case WellGroup.WG3:
                     parameterStr = "00000" + isDirectedTo_YStr + "0000000100";
                     break;
 
-                case WellGroup.WellGroupIndex4:
+                case WellGroup.WG4:
                     parameterStr = "0000" + isDirectedTo_YStr + "00000001000";
                     break;
-                case WellGroup.WellGroupIndex5:
+                case WellGroup.WG5:
                     parameterStr = "000" + isDirectedTo_YStr + "000000010000";
                     break;
 
-                case WellGroup.WellGroupIndex6:
+                case WellGroup.WG6:
                     parameterStr = "00" + isDirectedTo_YStr + "0000000100000";
                     break;
 
-                case WellGroup.WellGroupIndex7:
+                case WellGroup.WG7:
                     parameterStr = "0" + isDirectedTo_YStr + "00000001000000";
                     break;
 
-                case WellGroup.WellGroupIndex8:
+                case WellGroup.WG8:
                     parameterStr = "" + isDirectedTo_YStr + "000000010000000";
                     break;
             }

@@ -23,8 +23,6 @@ using ProtocolControlsViewModel;
 
 namespace ProtocolViewModel
 {
-    public delegate void SetFocus();
-    
     public class ManualModeEditorViewModel : INotifyPropertyChanged
     {
         #region Private Variables
@@ -238,7 +236,7 @@ namespace ProtocolViewModel
             writeArgument = DeviceManagerInterface.DeviceDataUtil.SetBitValue((Int16)writeArgument, 2, m_isGasSourceSelected);
             List<Int16> arg = new List<Int16>();
             //write to register
-            Int16 regarg = (Int16)DeviceManagerInterface.WriteCommands.WGasFlowSelectors;  // gas flow selection
+            Int16 regarg = (Int16)DeviceManagerInterface.Commands.CMD_GAS_FLOW_STATE;  // gas flow selection
             arg.Add(regarg);
             arg.Add(writeArgument);
             // Commands go to register 0 as a two-word pair: the command code, then its argument.
@@ -252,7 +250,7 @@ namespace ProtocolViewModel
             // The read-back register carries flow at bit 6, flow rate at bit 7 and source at bit
             // 8, not at the positions used for writing. These assignments bypass the setters, so
             // the one-second hold does not apply here.
-            short selectedgas = m_deviceService.getHoldingRegister(HoldingRegisters.RGasFlowSelectors);
+            short selectedgas = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_flags2);
             bool bsheath = DeviceManagerInterface.DeviceDataUtil.GetBitValue(selectedgas, 6);
             if (bsheath != m_isGasFlowSelected)
             {
@@ -313,7 +311,7 @@ namespace ProtocolViewModel
                         // 0. The refresh compares against the same string parsed in base 16.
                         arg.Add(value ? DeviceManagerInterface.DeviceDataUtil.GetShortValue("FFFF") : (Int16)0);
                         //write to register
-                        m_deviceService.WriteHoldingRegisters((short)WriteCommands.WTemperatureControlOnOff, arg, 1);
+                        m_deviceService.WriteHoldingRegisters((short)HoldingRegisters.MBR_MM_H_CNTRL, arg, 1);
                     }
                 }
             }
@@ -353,7 +351,7 @@ namespace ProtocolViewModel
                         //Serial protocol accepts temperature value in 10 times smaller unit
                         arg.Add((Int16)(value * 10));
                         //write to register
-                        m_deviceService.WriteHoldingRegisters((short)WriteCommands.WTemperatureControlSetpoint, arg, 1);
+                        m_deviceService.WriteHoldingRegisters((short)HoldingRegisters.MBR_MM_H_SETTEMP, arg, 1);
                     }
                 }
             }
@@ -1142,7 +1140,7 @@ namespace ProtocolViewModel
                     {
                         m_PlateUnitVM.IsRefreshing = true;
                     }
-                    Int16 arg = m_deviceService.getHoldingRegister(HoldingRegisters.RMotorSensors);
+                    Int16 arg = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
 
                     // Bit 2 of the motor sensor register is the plate-sealed state. It is read
                     // first because the control state below depends on it.
@@ -1162,9 +1160,9 @@ namespace ProtocolViewModel
                     UpdateControlState();
 
                     // Pressure registers hold tenths, so a register value of 125 reads as 12.5.
-                    double pressurex = (double)m_deviceService.getHoldingRegister(HoldingRegisters.RPressureX) / 10;
+                    double pressurex = (double)m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_CEPC_C_SETPRES) / 10;
                     m_PlateUnitVM.PressureXControlValue = pressurex;
-                    double pressurey = (double)m_deviceService.getHoldingRegister(HoldingRegisters.RPressureY) / 10;
+                    double pressurey = (double)m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_CEPC_D_SETPRES) / 10;
                     m_PlateUnitVM.PressureYControlValue = pressurey;
 
                     updateGasFlow();
@@ -1184,13 +1182,13 @@ namespace ProtocolViewModel
 
                     // On is recognised only when the register equals the value parsed from "FFFF"
                     // in base 16; any other value reads as off.
-                    IsTemperatureSelected = m_deviceService.getHoldingRegister(HoldingRegisters.RTemperatureControlOnOff) == DeviceDataUtil.GetShortValue("FFFF", 16);
+                    IsTemperatureSelected = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_MM_H_CNTRL) == DeviceDataUtil.GetShortValue("FFFF", 16);
                     // The setpoint register holds tenths, so a register value of 375 reads as
                     // 37.5.
-                    TemperatureControlValue = (double)m_deviceService.getHoldingRegister(HoldingRegisters.RTemperatureControlSetpoint) / 10;
+                    TemperatureControlValue = (double)m_deviceService.getHoldingRegister(HoldingRegisters.MBR_MM_H_SETTEMP) / 10;
 
-                    Int16 wellGroupValveSelector = m_deviceService.getHoldingRegister(HoldingRegisters.RWellgroupValveSelectors_1_8);
-                    Int16 wellGroupPressureDirection = m_deviceService.getHoldingRegister(HoldingRegisters.RWellgroupValveSelectors_9_16);
+                    Int16 wellGroupValveSelector = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                    Int16 wellGroupPressureDirection = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_17_26);
 
                     m_PlateUnitVM.UpdateValves(wellGroupValveSelector, wellGroupPressureDirection);
                 }
@@ -1239,7 +1237,7 @@ namespace ProtocolViewModel
             string tracingValue = Convert.ToString(writeArgument, 2).PadLeft(16, '0');
             List<Int16> arg = new List<Int16>();
             //write to register
-            Int16 regarg = (Int16)DeviceManagerInterface.WriteCommands.WWellgroupValveSelectors_9_16;
+            Int16 regarg = (Int16)DeviceManagerInterface.Commands.CMD_OUTPUT_PRESSURESELECT;
             arg.Add(regarg);
             arg.Add(writeArgument);
             m_deviceService.WriteHoldingRegisters(0, arg, 2);
@@ -1265,7 +1263,7 @@ namespace ProtocolViewModel
             string tracingValue = Convert.ToString(writeArgument, 2).PadLeft(16, '0');
             List<Int16> arg = new List<Int16>();
             //write to register
-            Int16 regarg = (Int16)DeviceManagerInterface.WriteCommands.WWellgroupValveSelectors_1_8;
+            Int16 regarg = (Int16)DeviceManagerInterface.Commands.CMD_OUTPUT_STATE;
             arg.Add(regarg);
             arg.Add(writeArgument);
             m_deviceService.WriteHoldingRegisters(0, arg, 2);
@@ -1291,7 +1289,7 @@ namespace ProtocolViewModel
             // goes to WPressureX and every other value goes to WPressureY.
             Int16 writeArgument = (Int16)(value * 10);
             List<Int16> arg = new List<Int16>();
-            Int16 regarg = pressure == DeviceManagerInterface.Pressure.Pressure1 ? (Int16)DeviceManagerInterface.WriteCommands.WPressureX : (Int16)DeviceManagerInterface.WriteCommands.WPressureY;
+            Int16 regarg = pressure == DeviceManagerInterface.Pressure.X ? (Int16)DeviceManagerInterface.Commands.CMD_SET_PRESSURE_X : (Int16)DeviceManagerInterface.Commands.CMD_SET_PRESSURE_Y;
             arg.Add(regarg);   //write perfusion
             arg.Add(writeArgument);
             m_deviceService.WriteHoldingRegisters(0, arg, 2);
@@ -1304,7 +1302,7 @@ namespace ProtocolViewModel
             }
             List<Int16> command = new List<Int16>();
             command.Clear();
-            Int16 commandarg = (Int16)DeviceManagerInterface.WriteCommands.WWellgroupValveSelectors_1_8;
+            Int16 commandarg = (Int16)DeviceManagerInterface.Commands.CMD_OUTPUT_STATE;
             command.Add(commandarg);
             // 255 sets the select bits 0 to 7 for all eight groups and leaves the state bits 8 to
             // 15 at zero, so every group gets a closed state in one write.

@@ -1,12 +1,10 @@
 namespace ProtocolViewModel
 {
     using ApplicationModel;
-    using ClientApplication;
     using CommonLibrary;
     using CommonUIControl;
     using DataExport;
     using DeviceManagerInterface;
-    using Events;
     using Microsoft.Win32;
     using ProtocolControlsViewModel;
     using System;
@@ -31,7 +29,7 @@ namespace ProtocolViewModel
         {
             switch (wellGroup)
             {
-                case WellGroup.A:
+                case WellGroup.WG1:
                     if (m_procedureStep != null && m_procedureStep.Valve1.IsSecondaryPressure != isDirectedTo_Y)
                     {
                         m_procedureStep.Valve1.IsSecondaryPressure = isDirectedTo_Y;
@@ -45,7 +43,7 @@ namespace ProtocolViewModel
                         }
                     }
                     break;
-                case WellGroup.B:
+                case WellGroup.WG2:
                     if (m_procedureStep != null && m_procedureStep.Valve2.IsSecondaryPressure != isDirectedTo_Y)
                     {
                         m_procedureStep.Valve2.IsSecondaryPressure = isDirectedTo_Y;
@@ -57,7 +55,7 @@ namespace ProtocolViewModel
                         }
                     }
                     break;
-                case WellGroup.C:
+                case WellGroup.WG3:
                     if (m_procedureStep != null && m_procedureStep.Valve3.IsSecondaryPressure != isDirectedTo_Y)
                     {
                         m_procedureStep.Valve3.IsSecondaryPressure = isDirectedTo_Y;
@@ -69,7 +67,7 @@ namespace ProtocolViewModel
                         }
                     }
                     break;
-                case WellGroup.D:
+                case WellGroup.WG4:
                     if (m_procedureStep != null && m_procedureStep.Valve4.IsSecondaryPressure != isDirectedTo_Y)
                     {
                         m_procedureStep.Valve4.IsSecondaryPressure = isDirectedTo_Y;
@@ -81,7 +79,7 @@ namespace ProtocolViewModel
                         }
                     }
                     break;
-                case WellGroup.E:
+                case WellGroup.WG5:
                     if (m_procedureStep != null && m_procedureStep.Valve5.IsSecondaryPressure != isDirectedTo_Y)
                     {
                         m_procedureStep.Valve5.IsSecondaryPressure = isDirectedTo_Y;
@@ -93,7 +91,7 @@ namespace ProtocolViewModel
                         }
                     }
                     break;
-                case WellGroup.F:
+                case WellGroup.WG6:
                     if (m_procedureStep != null && m_procedureStep.Valve6.IsSecondaryPressure != isDirectedTo_Y)
                     {
                         m_procedureStep.Valve6.IsSecondaryPressure = isDirectedTo_Y;
@@ -105,7 +103,7 @@ namespace ProtocolViewModel
                         }
                     }
                     break;
-                case WellGroup.G:
+                case WellGroup.WG7:
                     if (m_procedureStep != null && m_procedureStep.Valve7.IsSecondaryPressure != isDirectedTo_Y)
                     {
                         m_procedureStep.Valve7.IsSecondaryPressure = isDirectedTo_Y;
@@ -117,7 +115,7 @@ namespace ProtocolViewModel
                         }
                     }
                     break;
-                case WellGroup.H:
+                case WellGroup.WG8:
                     if (m_procedureStep != null && m_procedureStep.Valve8.IsSecondaryPressure != isDirectedTo_Y)
                     {
                         m_procedureStep.Valve8.IsSecondaryPressure = isDirectedTo_Y;
@@ -159,9 +157,9 @@ namespace ProtocolViewModel
         void NotifyProtocolUpdate()
         {
             // No listener is called during loading, so a load does not raise one update per step.
-            if (!m_isLoading && aq != null)
+            if (!m_isLoading && experimentFileViewModelChanged != null)
             {
-                aq();
+                experimentFileViewModelChanged();
             }
         }
 
@@ -208,7 +206,7 @@ namespace ProtocolViewModel
                             selectedProcedure = new ProcedureStep
                             {
                                 Step = "1",
-                                TypeOfStep = StepType.PressureStep,
+                                TypeOfStep = StepType.TPerfusionStep,
                                 Action = string.Empty,
                                 Type = TYPE_PERFUSION,
                                 Comments = "",
@@ -228,7 +226,7 @@ namespace ProtocolViewModel
                             selectedProcedure = new ProcedureStep
                             {
                                 Step = "1",
-                                TypeOfStep = StepType.TemperatureStep,
+                                TypeOfStep = StepType.TTemperatureSetStep,
                                 Action = string.Empty,
                                 Type = TYPE_TEMPERATURE,
                                 Comments = "",
@@ -240,7 +238,7 @@ namespace ProtocolViewModel
                             selectedProcedure = new ProcedureStep
                             {
                                 Step = "1",
-                                TypeOfStep = StepType.GasFlowStep,
+                                TypeOfStep = StepType.TGasFlowSetStep,
                                 Action = string.Empty,
                                 Type = TYPE_GAS,
                                 Comments = "",
@@ -253,7 +251,7 @@ namespace ProtocolViewModel
                             selectedProcedure = new ProcedureStep
                             {
                                 Step = "1",
-                                TypeOfStep = StepType.Pause,
+                                TypeOfStep = StepType.TPauseStep,
                                 Duration = "00:00:00:00",
                                 Action = string.Empty,
                                 Type = TYPE_PAUSE,
@@ -374,23 +372,23 @@ namespace ProtocolViewModel
                     stepType = (stepNode.Attributes["type"] != null) ? stepNode.Attributes["type"].Value : string.Empty;
                 }
 
-                if (stepType == StepType.PressureStep.ToString())
+                if (stepType == StepType.TPerfusionStep.ToString())
                 {
                     step.Type = TYPE_PERFUSION;
                 }
-                else if (stepType == StepType.TemperatureStep.ToString())
+                else if (stepType == StepType.TTemperatureSetStep.ToString())
                 {
                     step.Type = TYPE_TEMPERATURE;
                 }
-                else if (stepType == StepType.GasFlowStep.ToString())
+                else if (stepType == StepType.TGasFlowSetStep.ToString())
                 {
                     step.Type = TYPE_GAS;
                 }
-                else if (stepType == StepType.Pause.ToString())
+                else if (stepType == StepType.TPauseStep.ToString())
                 {
                     step.Type = TYPE_PAUSE;
                 }
-                else if (stepType == StepType.LoadCell.ToString())
+                else if (stepType == StepType.TLoadCellsStep.ToString())
                 {
                     step.Type = "Load Cells";
                     step.Action = string.Empty;
@@ -405,7 +403,7 @@ namespace ProtocolViewModel
                 var duration = stepNode.SelectSingleNode("on:Duration", manager);
                 var durationInnerText = (duration != null) ? duration.InnerText : string.Empty;
                 bool result;
-                if (step.TypeOfStep == StepType.PressureStep || step.TypeOfStep == StepType.LoadCell)
+                if (step.TypeOfStep == StepType.TPerfusionStep || step.TypeOfStep == StepType.TLoadCellsStep)
                 {
                     // The XML holds the duration in seconds; it is converted to the DD:HH:MM:SS
                     // text the editor uses. Example: 90061 gives "01:01:01:01". A missing Duration
@@ -419,7 +417,7 @@ namespace ProtocolViewModel
                     step.Duration = String.Format("{0:D2}:{1:D2}:{2:D2}:{3:D2}", days, hours, minutes, seconds);
                 }
                 var comment = stepNode.SelectSingleNode("on:Comment", manager);
-                if (step.TypeOfStep == StepType.TemperatureStep)
+                if (step.TypeOfStep == StepType.TTemperatureSetStep)
                 {
                     var temperatureConfig = stepNode.SelectSingleNode("on:TemperatureConfig", manager);
                     var onorOff = temperatureConfig.SelectSingleNode("on:OffOrOn", manager);
@@ -431,7 +429,7 @@ namespace ProtocolViewModel
                     step.Temperature = NumberUtil.stringToDouble(temperature.InnerText, out result);
                     m_tempNumericControlValue = step.Temperature;
                 }
-                if (step.TypeOfStep == StepType.Pause)
+                if (step.TypeOfStep == StepType.TPauseStep)
                 {
                     var keepFlow = stepNode.SelectSingleNode("on:KeepFlow", manager);
                     // Convert.ToBoolean accepts only "True" or "False" in any case; other text
@@ -446,7 +444,7 @@ namespace ProtocolViewModel
                     int seconds = ts.Seconds;
                     step.Duration = String.Format("{0:D2}:{1:D2}:{2:D2}:{3:D2}", days, hours, minutes, seconds);
                 }
-                if (step.TypeOfStep == StepType.GasFlowStep)
+                if (step.TypeOfStep == StepType.TGasFlowSetStep)
                 {
                     var gasFlowConfig = stepNode.SelectSingleNode("on:GasFlowConfig", manager);
                     var onorOff = gasFlowConfig.SelectSingleNode("on:OffOrOn", manager);
@@ -458,7 +456,7 @@ namespace ProtocolViewModel
                     onorOff = gasFlowConfig.SelectSingleNode("on:SlowOrFast", manager);
                     step.GasFlow = string.Equals(onorOff.InnerText, "Fast", StringComparison.CurrentCultureIgnoreCase) ? "Fast" : "Slow";
                 }
-                if (step.TypeOfStep == StepType.PressureStep || step.TypeOfStep == StepType.LoadCell)
+                if (step.TypeOfStep == StepType.TPerfusionStep || step.TypeOfStep == StepType.TLoadCellsStep)
                 {
                     var pressureConfig = stepNode.SelectSingleNode("on:PressureConfig", manager);
                     XmlNode pressure;
@@ -565,8 +563,8 @@ namespace ProtocolViewModel
                         listProtocol.Remove(item);
                     }
 
-                    if (item.TypeOfStep == StepType.LoadCell ||
-                        item.TypeOfStep == StepType.PressureStep)
+                    if (item.TypeOfStep == StepType.TLoadCellsStep ||
+                        item.TypeOfStep == StepType.TPerfusionStep)
                     {
                         var plateUnitListItem = m_plateUnitViewModelList.FirstOrDefault(c => c.StepKey == item.StepKey);
                         if (plateUnitListItem != null)
@@ -752,7 +750,7 @@ namespace ProtocolViewModel
                 }
                 else
                 {
-                    CommonUIControl.ValvatroMessageBox.Show("Insert atleast one step", "VALVATRO2", Buttons.Ok, Icons.Warning);
+                    CommonUIControl.ValvatroMessageBox.Show("Insert atleast one step", "VALVATRO2", Buttons.OK, Icons.Warning);
                 }
             }
             catch (Exception ex)

@@ -355,7 +355,7 @@ namespace ProtocolViewModel
             {
                 // Only a single selected Pause step gets the longer label, because for a pause a
                 // duration of 0 means wait for the user to resume by hand.
-                if (m_selectedItems != null && m_selectedItems.Count() == 1 && m_selectedItems.First().TypeOfStep == StepType.Pause)
+                if (m_selectedItems != null && m_selectedItems.Count() == 1 && m_selectedItems.First().TypeOfStep == StepType.TPauseStep)
                 {
                     return "Duration (specify 0 to wait for user to manually resume)";
                 }

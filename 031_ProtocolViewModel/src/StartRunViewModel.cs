@@ -367,16 +367,16 @@ namespace ProtocolViewModel
                         m_PlateUnitVM.IsRefreshing = true;
                     }
                     IsExportEnabled = string.IsNullOrEmpty(Experiment.Instance().SelectedSaveExperimentFilePath) || Experiment.Instance().IsProcedureModeRunSequenseRunning ? false : true;
-                    short plateAllocation1 = m_deviceService.getHoldingRegister(HoldingRegisters.PLATE_ALLOCATION_1);
-                    short plateAllocation2 = m_deviceService.getHoldingRegister(HoldingRegisters.PLATE_ALLOCATION_2);
-                    short plateStatus = m_deviceService.getHoldingRegister(HoldingRegisters.PLATE_STATUS);
+                    short plateAllocation1 = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                    short plateAllocation2 = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_17_26);
+                    short plateStatus = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
                     // Bit 2 of PLATE_STATUS is the sealed flag. It is only read here, and it feeds
                     // the valve-enable rule in the connection handler.
                     m_isPlateSealed = DeviceDataUtil.GetBitValue(plateStatus, 2);
                     m_PlateUnitVM.UpdateValves(plateAllocation1, plateAllocation2);
-                    double pressureX_Control = m_deviceService.getHoldingRegister(HoldingRegisters.CAPACITANCE_MANO_X_PRESSURE) / 10.0;
+                    double pressureX_Control = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_CEPC_C_SETPRES) / 10.0;
                     PlateUnitVM.PressureXControlValue = pressureX_Control;
-                    double pressureY_Control = m_deviceService.getHoldingRegister(HoldingRegisters.CAPACITANCE_MANO_Y_PRESSURE) / 10.0;
+                    double pressureY_Control = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_CEPC_D_SETPRES) / 10.0;
                     PlateUnitVM.PressureYControlValue = pressureY_Control;
 
                 }
@@ -859,8 +859,8 @@ namespace ProtocolViewModel
                 // flags touched.
                 Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
                 {
-                    DynamicTimelineViewModel.RunState = RunState.PAUSED;
-                    DynamicTimelineViewModel.UpdateRundataSequence(DynamicTimelineViewModel.XYProgressValue + (DynamicTimelineViewModel.ManualPauseDuration == 0 ? 0 : DynamicTimelineViewModel.ManualPauseDuration) + (DynamicTimelineViewModel.PauseDuration == 0 ? 0 : DynamicTimelineViewModel.PauseDuration), DynamicTimelineViewModel.XYProgressValue + (DynamicTimelineViewModel.PauseDuration == 0 ? 0 : DynamicTimelineViewModel.PauseDuration), RunState.RUNNING, false);
+                    DynamicTimelineViewModel.RunState = RunState.Paused;
+                    DynamicTimelineViewModel.UpdateRundataSequence(DynamicTimelineViewModel.XYProgressValue + (DynamicTimelineViewModel.ManualPauseDuration == 0 ? 0 : DynamicTimelineViewModel.ManualPauseDuration) + (DynamicTimelineViewModel.PauseDuration == 0 ? 0 : DynamicTimelineViewModel.PauseDuration), DynamicTimelineViewModel.XYProgressValue + (DynamicTimelineViewModel.PauseDuration == 0 ? 0 : DynamicTimelineViewModel.PauseDuration), RunState.Running, false);
                 }));
                 DynamicTimelineViewModel.PauseSamplingCount = 0;
                 DynamicTimelineViewModel.ObjTimer.Stop();
@@ -1060,8 +1060,8 @@ namespace ProtocolViewModel
             {
                 // When the plate is not sealed, the valve display is reloaded from the two
                 // allocation registers and the next-step text reads "Paused".
-                short plateAllocation1 = m_deviceService.getHoldingRegister(HoldingRegisters.PLATE_ALLOCATION_1);
-                short plateAllocation2 = m_deviceService.getHoldingRegister(HoldingRegisters.PLATE_ALLOCATION_2);
+                short plateAllocation1 = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                short plateAllocation2 = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_17_26);
                 m_PlateUnitVM.UpdateValves(plateAllocation1, plateAllocation2);
                 DynamicTimelineViewModel.NextStepTime = "Paused";
             }
@@ -1073,7 +1073,7 @@ namespace ProtocolViewModel
         {
             // A completed log event during a procedure-mode run restarts the table. Start becomes
             // now, and finish becomes now plus all step and automatic pause durations.
-            if (eventtype == EventType.COMPLETED && DynamicTimelineViewModel != null && Experiment.Instance().IsProcedureModeRunSequenseRunning)
+            if (eventtype == EventType.PROTOCOL_STARTED && DynamicTimelineViewModel != null && Experiment.Instance().IsProcedureModeRunSequenseRunning)
             {
 
 
@@ -1087,7 +1087,7 @@ namespace ProtocolViewModel
             }
             // Tick marks are rebuilt after each completed recipe phase, and only while a
             // procedure-mode run is going.
-            if (eventtype == EventType.RECIPE_PHASE_COMPLETE && DynamicTimelineViewModel != null && Experiment.Instance().IsProcedureModeRunSequenseRunning)
+            if (eventtype == EventType.PROTOCOL_RESUMED && DynamicTimelineViewModel != null && Experiment.Instance().IsProcedureModeRunSequenseRunning)
             {
                 DynamicTimelineViewModel.UpdateTimeTickMarks();
             }
@@ -1238,7 +1238,7 @@ namespace ProtocolViewModel
             Int16 roundedValue = (Int16)(value * 10);
             List<Int16> InvokeCommands = new List<Int16>();
             // The code is 10 for manifold X and 11 for any other pressure.
-            Int16 capacitance = (Int16)((pressure == Pressure.MANIFOLD_X) ? 10 : 11);
+            Int16 capacitance = (Int16)((pressure == Pressure.X) ? 10 : 11);
             InvokeCommands.Add(capacitance);
             InvokeCommands.Add(roundedValue);
             m_deviceService.WriteHoldingRegisters(0, InvokeCommands, 2);

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using VALVATRO.CommonLibrary;
-using VALVATRO.DeviceManagerLibrary;
+using DeviceManagerInterface;
 namespace VALVATRO.SimulatorLibrary
 {
     /// <summary>

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Xml;
 using System.IO.Ports;
 using VALVATRO.CommonLibrary;
+using CommonLibrary;
 using System.Runtime.CompilerServices;
 
 namespace VALVATRO.SimulatorUIControls

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using VALVATRO.CommonLibrary;
+using CommonLibrary;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.IO;

@@ -8,8 +8,8 @@ namespace VALVATRO.Simulator.SimulatorViewModel
 {
     using Helper = VALVATRO.CommonLibrary.Helper;
     using Simulator = VALVATRO.SimulatorLibrary.Simulator;
-    using InputRegisters = VALVATRO.SimulatorLibrary.InputRegisters;
-    using HoldingRegisters = VALVATRO.SimulatorLibrary.HoldingRegisters;
+    using InputRegisters = global::DeviceManagerInterface.InputRegisters;
+    using HoldingRegisters = global::DeviceManagerInterface.HoldingRegisters;
 
     /// <summary>
     /// Each property reads or writes the shared Simulator register bank on every access. The m_
@@ -51,7 +51,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
                 // "FFFF"; any other pattern reads as off. When off, this getter also clears ready
                 // and sealed, so reading the property writes SystemStatus and raises
                 // notifications.
-                bool res = (Simulator.Instance()[HoldingRegisters.ModuleEnable] == Helper.GetShortValue("FFFF"));
+                bool res = (Simulator.Instance()[HoldingRegisters.MBR_MB_ON_OFF] == Helper.GetShortValue("FFFF"));
                 if (!res)
                 {
                     this.IsSimulatorReady = false;
@@ -63,7 +63,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
             {
                 // The register is written before the cascade, so the cleared ready and sealed bits
                 // land on the new power state.
-                Simulator.Instance()[HoldingRegisters.ModuleEnable] = value ? Helper.GetShortValue("FFFF") : Helper.GetShortValue("0000");
+                Simulator.Instance()[HoldingRegisters.MBR_MB_ON_OFF] = value ? Helper.GetShortValue("FFFF") : Helper.GetShortValue("0000");
 
                 if (!value)
                 {
@@ -84,7 +84,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.SystemStatus];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags0];
                 var result = Helper.GetBinaryValue(value, 0);
 
                 this.m_isSimulatorReady = (result == '1');
@@ -102,8 +102,8 @@ namespace VALVATRO.Simulator.SimulatorViewModel
             {
                 // Read-modify-write keeps the other SystemStatus bits unchanged. The setters below
                 // follow the same pattern for their registers.
-                var val = Simulator.Instance()[HoldingRegisters.SystemStatus];
-                Simulator.Instance()[HoldingRegisters.SystemStatus] = Helper.SetBinaryBit(val, 0, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags0];
+                Simulator.Instance()[HoldingRegisters.MBR_flags0] = Helper.SetBinaryBit(val, 0, value);
 
                 // Dropping ready also drops the seal, so the ready-before-sealed rule holds on
                 // writes too.
@@ -120,7 +120,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.SystemStatus];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags0];
                 var result = Helper.GetBinaryValue(value, 2);
 
                 m_isSimulatorSealed = (result == '1');
@@ -137,8 +137,8 @@ namespace VALVATRO.Simulator.SimulatorViewModel
                 // therefore writes registers.
                 if (!m_isSimulatorSealed)
                 {
-                    Simulator.Instance()[HoldingRegisters.Statistics_A] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.Statistics_A);
-                    Simulator.Instance()[HoldingRegisters.Statistics_B] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.Statistics_B);
+                    Simulator.Instance()[HoldingRegisters.MBR_FM_1_16] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                    Simulator.Instance()[HoldingRegisters.MBR_FM_17_26] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.MBR_FM_17_26);
                    
                   GetGroupWellStatus();
                 }
@@ -149,8 +149,8 @@ namespace VALVATRO.Simulator.SimulatorViewModel
             set
             {
                 // This setter does not check ready; the rule is applied only from the ready side.
-                var val = Simulator.Instance()[HoldingRegisters.SystemStatus];
-                Simulator.Instance()[HoldingRegisters.SystemStatus] = Helper.SetBinaryBit(val, 2, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags0];
+                Simulator.Instance()[HoldingRegisters.MBR_flags0] = Helper.SetBinaryBit(val, 2, value);
                 this.m_isSimulatorSealed = value;
                 Notify("IsSimulatorSealed");
             }
@@ -160,7 +160,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.GasConnStatus];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags1];
                 var result = Helper.GetBinaryValue(value, 0);
 
                 // A disconnected supply always reports status "0", the "Full" key in
@@ -175,8 +175,8 @@ namespace VALVATRO.Simulator.SimulatorViewModel
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.GasConnStatus];
-                Simulator.Instance()[HoldingRegisters.GasConnStatus] = Helper.SetBinaryBit(val, 0, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags1];
+                Simulator.Instance()[HoldingRegisters.MBR_flags1] = Helper.SetBinaryBit(val, 0, value);
 
                 // Disconnecting also clears the status bit so that a supply cannot be low while
                 // disconnected.
@@ -194,7 +194,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.GasConnStatus];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags1];
                 var result = Helper.GetBinaryValue(value, 1);
 
                 if (result != '1')
@@ -206,8 +206,8 @@ namespace VALVATRO.Simulator.SimulatorViewModel
             }
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.GasConnStatus];
-                Simulator.Instance()[HoldingRegisters.GasConnStatus] = Helper.SetBinaryBit(val, 1, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags1];
+                Simulator.Instance()[HoldingRegisters.MBR_flags1] = Helper.SetBinaryBit(val, 1, value);
 
                 if (!value)
                 {
@@ -247,16 +247,16 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.GasConnStatus];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags1];
                 // This returns "0" or "1", which are the keys of GasStatusValues.
                 return Helper.GetBinaryValue(value, 2).ToString();
             }
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.GasConnStatus];
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags1];
                 // Any string other than "1", including null, clears the bit.
-                Simulator.Instance()[HoldingRegisters.GasConnStatus] = Helper.SetBinaryBit(val, 2, value == "1");
+                Simulator.Instance()[HoldingRegisters.MBR_flags1] = Helper.SetBinaryBit(val, 2, value == "1");
                 Notify("GasAStatus");
             }
         }
@@ -265,14 +265,14 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.GasConnStatus];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags1];
                 return Helper.GetBinaryValue(value, 3).ToString();
             }
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.GasConnStatus];
-                Simulator.Instance()[HoldingRegisters.GasConnStatus] = Helper.SetBinaryBit(val, 3, value == "1");
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags1];
+                Simulator.Instance()[HoldingRegisters.MBR_flags1] = Helper.SetBinaryBit(val, 3, value == "1");
                 Notify("GasBStatus");
             }
         }
@@ -281,15 +281,15 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.SystemStatus];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags0];
                 var result = Helper.GetBinaryValue(value, 1);
                 return (result == '1');
             }
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.SystemStatus];
-                Simulator.Instance()[HoldingRegisters.SystemStatus] = Helper.SetBinaryBit(val, 1, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags0];
+                Simulator.Instance()[HoldingRegisters.MBR_flags0] = Helper.SetBinaryBit(val, 1, value);
 
                 if (!value)
                 {
@@ -324,7 +324,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[InputRegisters.Asic_Type_Software_BOM];
+                var value = Simulator.Instance()[InputRegisters.MBI_MM_SOFT_PN];
                 // The result is "0x" plus four upper-case hex digits, e.g. 513 gives "0x0201".
                 // This matches the list entries, so the selection can find its item.
                 var result = String.Format("0x{0}", value.ToString("X4"));
@@ -339,7 +339,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
                     // If parsing fails, the register keeps its old value and the user gets a
                     // message box. No change notification is raised on either path.
                     val = Helper.GetShortValue(value);
-                    Simulator.Instance()[InputRegisters.Asic_Type_Software_BOM] = val;
+                    Simulator.Instance()[InputRegisters.MBI_MM_SOFT_PN] = val;
                 }
                 catch (Exception)
                 {
@@ -365,7 +365,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[InputRegisters.HW_Type];
+                var value = Simulator.Instance()[InputRegisters.MBI_MM_ADDRESS];
                 var result = String.Format("0x{0}", value.ToString("X4"));
                 return result;
             }
@@ -376,7 +376,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
                 try
                 {
                     val = Helper.GetShortValue(value);
-                    Simulator.Instance()[InputRegisters.HW_Type] = val;
+                    Simulator.Instance()[InputRegisters.MBI_MM_ADDRESS] = val;
                 }
                 catch (Exception)
                 {
@@ -389,15 +389,15 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.Error_Status];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags2];
                 var result = Helper.GetBinaryValue(value, 10);
                 return result == '1';
             }
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.Error_Status];
-                Simulator.Instance()[HoldingRegisters.Error_Status] = Helper.SetBinaryBit(val, 10, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags2];
+                Simulator.Instance()[HoldingRegisters.MBR_flags2] = Helper.SetBinaryBit(val, 10, value);
                 Notify("GasflowTimeout");
             }
         }
@@ -406,15 +406,15 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.Error_Status];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags2];
                 var result = Helper.GetBinaryValue(value, 11);
                 return result == '1';
             }
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.Error_Status];
-                Simulator.Instance()[HoldingRegisters.Error_Status] = Helper.SetBinaryBit(val, 11, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags2];
+                Simulator.Instance()[HoldingRegisters.MBR_flags2] = Helper.SetBinaryBit(val, 11, value);
                 Notify("TemperatureTimeout");
             }
         }
@@ -423,25 +423,25 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.SystemStatus];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags0];
                 var result = Helper.GetBinaryValue(value, 15);
                 return result == '1';
             }
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.SystemStatus];
-                Simulator.Instance()[HoldingRegisters.SystemStatus] = Helper.SetBinaryBit(val, 15, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags0];
+                Simulator.Instance()[HoldingRegisters.MBR_flags0] = Helper.SetBinaryBit(val, 15, value);
 
                 // Raising the pump timeout resets statistics, zeroes both pressures and drops
                 // ready, which also drops sealed. It then refreshes the well groups. Clearing the
                 // flag touches only bit 15.
                 if (value)
                 {
-                    Simulator.Instance()[HoldingRegisters.Statistics_A] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.Statistics_A);
-                    Simulator.Instance()[HoldingRegisters.Statistics_B] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.Statistics_B);
-                    Simulator.Instance()[InputRegisters.Pressure_X] = Helper.GetShortValue("0000");
-                    Simulator.Instance()[InputRegisters.Pressure_Y] = Helper.GetShortValue("0000");
+                    Simulator.Instance()[HoldingRegisters.MBR_FM_1_16] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                    Simulator.Instance()[HoldingRegisters.MBR_FM_17_26] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.MBR_FM_17_26);
+                    Simulator.Instance()[InputRegisters.MBI_FM_L_P_S_C] = Helper.GetShortValue("0000");
+                    Simulator.Instance()[InputRegisters.MBI_FM_L_P_S_D] = Helper.GetShortValue("0000");
                     this.IsSimulatorReady = false;
                     this.IsSimulatorSealed = false;
                     this.GetGroupWellStatus();
@@ -455,24 +455,24 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.GasConnStatus];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags1];
                 var result = Helper.GetBinaryValue(value, 11);
                 return result == '1';
             }
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.GasConnStatus];
-                Simulator.Instance()[HoldingRegisters.GasConnStatus] = Helper.SetBinaryBit(val, 11, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags1];
+                Simulator.Instance()[HoldingRegisters.MBR_flags1] = Helper.SetBinaryBit(val, 11, value);
 
                 // A leak resets statistics and pressures like the pump timeout but leaves ready
                 // and sealed as they are. Clearing the flag touches only bit 11.
                 if (value)
                 {
-                    Simulator.Instance()[HoldingRegisters.Statistics_A] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.Statistics_A);
-                    Simulator.Instance()[HoldingRegisters.Statistics_B] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.Statistics_B);
-                    Simulator.Instance()[InputRegisters.Pressure_X] = Helper.GetShortValue("0000");
-                    Simulator.Instance()[InputRegisters.Pressure_Y] = Helper.GetShortValue("0000");
+                    Simulator.Instance()[HoldingRegisters.MBR_FM_1_16] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                    Simulator.Instance()[HoldingRegisters.MBR_FM_17_26] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.MBR_FM_17_26);
+                    Simulator.Instance()[InputRegisters.MBI_FM_L_P_S_C] = Helper.GetShortValue("0000");
+                    Simulator.Instance()[InputRegisters.MBI_FM_L_P_S_D] = Helper.GetShortValue("0000");
                     this.GetGroupWellStatus();
                 }
 
@@ -485,22 +485,22 @@ namespace VALVATRO.Simulator.SimulatorViewModel
 
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.GasConnStatus];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags1];
                 var result = Helper.GetBinaryValue(value, 15);
                 return result == '1';
             }
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.GasConnStatus];
-                Simulator.Instance()[HoldingRegisters.GasConnStatus] = Helper.SetBinaryBit(val, 15, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags1];
+                Simulator.Instance()[HoldingRegisters.MBR_flags1] = Helper.SetBinaryBit(val, 15, value);
 
                 if (value)
                 {
-                    Simulator.Instance()[HoldingRegisters.Statistics_A] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.Statistics_A);
-                    Simulator.Instance()[HoldingRegisters.Statistics_B] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.Statistics_B);
-                    Simulator.Instance()[InputRegisters.Pressure_X] = Helper.GetShortValue("0000");
-                    Simulator.Instance()[InputRegisters.Pressure_Y] = Helper.GetShortValue("0000");
+                    Simulator.Instance()[HoldingRegisters.MBR_FM_1_16] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                    Simulator.Instance()[HoldingRegisters.MBR_FM_17_26] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.MBR_FM_17_26);
+                    Simulator.Instance()[InputRegisters.MBI_FM_L_P_S_C] = Helper.GetShortValue("0000");
+                    Simulator.Instance()[InputRegisters.MBI_FM_L_P_S_D] = Helper.GetShortValue("0000");
                     this.GetGroupWellStatus();
                 }
 
@@ -512,15 +512,15 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.Error_Status];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags2];
                 var result = Helper.GetBinaryValue(value, 1);
                 return result == '1';
             }
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.Error_Status];
-                Simulator.Instance()[HoldingRegisters.Error_Status] = Helper.SetBinaryBit(val, 1, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags2];
+                Simulator.Instance()[HoldingRegisters.MBR_flags2] = Helper.SetBinaryBit(val, 1, value);
                 Notify("HeaterOverTemp");
             }
         }
@@ -529,15 +529,15 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.Error_Status];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags2];
                 var result = Helper.GetBinaryValue(value, 4);
                 return result == '1';
             }
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.Error_Status];
-                Simulator.Instance()[HoldingRegisters.Error_Status] = Helper.SetBinaryBit(val, 4, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags2];
+                Simulator.Instance()[HoldingRegisters.MBR_flags2] = Helper.SetBinaryBit(val, 4, value);
                 Notify("BlowerBottomTimeout");
             }
         }
@@ -546,15 +546,15 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.Error_Status];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags2];
                 var result = Helper.GetBinaryValue(value, 5);
                 return result == '1';
             }
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.Error_Status];
-                Simulator.Instance()[HoldingRegisters.Error_Status] = Helper.SetBinaryBit(val, 5, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags2];
+                Simulator.Instance()[HoldingRegisters.MBR_flags2] = Helper.SetBinaryBit(val, 5, value);
                 Notify("BlowerTopTimeout");
             }
         }
@@ -562,22 +562,22 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.Error_Status];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags2];
                 var result = Helper.GetBinaryValue(value, 13);
                 return result == '1';
             }
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.Error_Status];
-                Simulator.Instance()[HoldingRegisters.Error_Status] = Helper.SetBinaryBit(val, 13, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags2];
+                Simulator.Instance()[HoldingRegisters.MBR_flags2] = Helper.SetBinaryBit(val, 13, value);
 
                 if (value)
                 {
-                    Simulator.Instance()[HoldingRegisters.Statistics_A] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.Statistics_A);
-                    Simulator.Instance()[HoldingRegisters.Statistics_B] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.Statistics_B);
-                    Simulator.Instance()[InputRegisters.Pressure_X] = Helper.GetShortValue("0000");
-                    Simulator.Instance()[InputRegisters.Pressure_Y] = Helper.GetShortValue("0000");
+                    Simulator.Instance()[HoldingRegisters.MBR_FM_1_16] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                    Simulator.Instance()[HoldingRegisters.MBR_FM_17_26] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.MBR_FM_17_26);
+                    Simulator.Instance()[InputRegisters.MBI_FM_L_P_S_C] = Helper.GetShortValue("0000");
+                    Simulator.Instance()[InputRegisters.MBI_FM_L_P_S_D] = Helper.GetShortValue("0000");
                     this.GetGroupWellStatus();
                 }
 
@@ -589,7 +589,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.GasConnStatus];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags1];
                 var result = Helper.GetBinaryValue(value, 4);
 
                 m_sealLost = (result == '1');
@@ -606,15 +606,15 @@ namespace VALVATRO.Simulator.SimulatorViewModel
 
             set
             {
-                var val = Simulator.Instance()[HoldingRegisters.GasConnStatus];
-                Simulator.Instance()[HoldingRegisters.GasConnStatus] = Helper.SetBinaryBit(val, 4, value);
+                var val = Simulator.Instance()[HoldingRegisters.MBR_flags1];
+                Simulator.Instance()[HoldingRegisters.MBR_flags1] = Helper.SetBinaryBit(val, 4, value);
 
                 if (value)
                 {
-                    Simulator.Instance()[HoldingRegisters.Statistics_A] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.Statistics_A);
-                    Simulator.Instance()[HoldingRegisters.Statistics_B] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.Statistics_B);
-                    Simulator.Instance()[InputRegisters.Pressure_X] = Helper.GetShortValue("0000");
-                    Simulator.Instance()[InputRegisters.Pressure_Y] = Helper.GetShortValue("0000");
+                    Simulator.Instance()[HoldingRegisters.MBR_FM_1_16] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                    Simulator.Instance()[HoldingRegisters.MBR_FM_17_26] = Simulator.Instance().GetDefaultHoldingRegister(HoldingRegisters.MBR_FM_17_26);
+                    Simulator.Instance()[InputRegisters.MBI_FM_L_P_S_C] = Helper.GetShortValue("0000");
+                    Simulator.Instance()[InputRegisters.MBI_FM_L_P_S_D] = Helper.GetShortValue("0000");
                     this.GetGroupWellStatus();
                 }
 
@@ -628,7 +628,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
             {
                 // The register holds tenths, and the result follows the current culture's decimal
                 // separator. Examples: 253 gives "25.3", 7 gives "00.7" and 1234 gives "123.4".
-                return (Simulator.Instance()[InputRegisters.Pressure_X] / 10.0).ToString("00.0");
+                return (Simulator.Instance()[InputRegisters.MBI_FM_L_P_S_C] / 10.0).ToString("00.0");
             }
         }
 
@@ -636,7 +636,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                return (Simulator.Instance()[InputRegisters.Pressure_Y] / 10.0).ToString("00.0");
+                return (Simulator.Instance()[InputRegisters.MBI_FM_L_P_S_D] / 10.0).ToString("00.0");
             }
         }
 
@@ -770,7 +770,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
             get
             {
                 // Bit 8 is returned as "0" or "1", the keys of GasOutValues.
-                var value = Simulator.Instance()[HoldingRegisters.Error_Status];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags2];
                 return Helper.GetBinaryValue(value, 8).ToString();
             }
         }
@@ -792,7 +792,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
         {
             get
             {
-                var value = Simulator.Instance()[HoldingRegisters.Error_Status];
+                var value = Simulator.Instance()[HoldingRegisters.MBR_flags2];
                 var res = Helper.GetBinaryValue(value, 6);
                 // Bit 6 gates the rate. If bit 6 is clear, the result is "0" whatever bit 7 holds.
                 // With bit 6 set, bit 7 clear gives "1" and bit 7 set gives "2". These match the
@@ -822,7 +822,7 @@ namespace VALVATRO.Simulator.SimulatorViewModel
             {
                 // With no manifold connected the value is 0, shown as "00.0". Otherwise the
                 // register is read in tenths as for the pressures.
-                return ((this.ManifoldConnected) ? Simulator.Instance()[InputRegisters.Manifold_Temperature] / (double)10 : 0).ToString("00.0");
+                return ((this.ManifoldConnected) ? Simulator.Instance()[InputRegisters.MBI_MM_THERM_A] / (double)10 : 0).ToString("00.0");
             }
         }
 
@@ -872,8 +872,8 @@ namespace VALVATRO.Simulator.SimulatorViewModel
             // choice comes from Statistics_A bits 11–15 (WG2–WG6) or Statistics_B bits 0–2
             // (WG7–WG9). The selector bit is ignored while the group is off. Example: A bit 3 set
             // with bit 13 clear gives WG4 = ON_X.
-            var value = Simulator.Instance()[HoldingRegisters.Statistics_A];
-            var value2 = Simulator.Instance()[HoldingRegisters.Statistics_B];
+            var value = Simulator.Instance()[HoldingRegisters.MBR_FM_1_16];
+            var value2 = Simulator.Instance()[HoldingRegisters.MBR_FM_17_26];
 
             //Group Well A
             var result = Helper.GetBinaryValue(value, 1);

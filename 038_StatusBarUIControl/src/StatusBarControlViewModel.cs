@@ -235,43 +235,43 @@ namespace StatusBarUIControl
             // connected pass.
             Valve1.IsValveOpen = false;
             Valve1.Valve = "1";
-            Valve1.WellGroupEnum = WellGroup.G1;
+            Valve1.WellGroupEnum = WellGroup.WG1;
             OutputStatus.Add(Valve1);
 
             OutputValve Valve2 = new OutputValve();
             Valve2.IsValveOpen = true;
             Valve2.Valve = "2";
-            Valve2.WellGroupEnum = WellGroup.G2;
+            Valve2.WellGroupEnum = WellGroup.WG2;
             OutputStatus.Add(Valve2);
 
             OutputValve Valve3 = new OutputValve();
             Valve3.IsValveOpen = false;
             Valve3.Valve = "3";
-            Valve3.WellGroupEnum = WellGroup.G3;
+            Valve3.WellGroupEnum = WellGroup.WG3;
             OutputStatus.Add(Valve3);
 
             OutputValve Valve4 = new OutputValve();
             Valve4.IsValveOpen = true;
             Valve4.Valve = "4";
-            Valve4.WellGroupEnum = WellGroup.G4;
+            Valve4.WellGroupEnum = WellGroup.WG4;
             OutputStatus.Add(Valve4);
 
             OutputValve Valve5 = new OutputValve();
             Valve5.IsValveOpen = false;
             Valve5.Valve = "5";
-            Valve5.WellGroupEnum = WellGroup.G5;
+            Valve5.WellGroupEnum = WellGroup.WG5;
             OutputStatus.Add(Valve5);
 
             OutputValve Valve6 = new OutputValve();
             Valve6.IsValveOpen = false;
             Valve6.Valve = "6";
-            Valve6.WellGroupEnum = WellGroup.G6;
+            Valve6.WellGroupEnum = WellGroup.WG6;
             OutputStatus.Add(Valve6);
 
             OutputValve Valve7 = new OutputValve();
             Valve7.IsValveOpen = true;
             Valve7.Valve = "7";
-            Valve7.WellGroupEnum = WellGroup.G7;
+            Valve7.WellGroupEnum = WellGroup.WG7;
             OutputStatus.Add(Valve7);
 
             OutputValve Valve8 = new OutputValve();
@@ -279,7 +279,7 @@ namespace StatusBarUIControl
             Valve8.Valve = "8";
             // This is the only entry given a starting color; the rest start black.
             Valve8.ValveColor = Brushes.Green;
-            Valve8.WellGroupEnum = WellGroup.G8;
+            Valve8.WellGroupEnum = WellGroup.WG8;
             OutputStatus.Add(Valve8);
         }
 
@@ -337,9 +337,9 @@ namespace StatusBarUIControl
                     #endregion
                     // These three registers are read once, so every bit test in this pass uses the
                     // same snapshot.
-                    short holdingReg_Pump = m_deviceService.getHoldingRegister(HoldingRegisters.PumpCommands);
-                    short holdingReg_Manifold = m_deviceService.getHoldingRegister(HoldingRegisters.ManifoldCommands);
-                    short holdingReg_Pressure = m_deviceService.getHoldingRegister(HoldingRegisters.PressureCommands);
+                    short holdingReg_Pump = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
+                    short holdingReg_Manifold = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_flags2);
+                    short holdingReg_Pressure = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_flags1);
 
                     // The tooltip is rebuilt from empty on each connected pass.
                     ErrorToolTip = string.Empty;
@@ -357,17 +357,17 @@ namespace StatusBarUIControl
                     {
                         // The register holds tenths of a degree. For example, 253 gives 25.3 and
                         // "Temp: 25.3C". N1 uses the current culture's decimal separator.
-                        double _deviceTemp = ((double)m_deviceService.getInputRegister(InputRegisters.DeviceTemp) / 10d);
+                        double _deviceTemp = ((double)m_deviceService.getInputRegister(InputRegisters.MBI_MM_THERM_A) / 10d);
                         TemperatureText = String.Format("Temp: {0:N1}C", (_deviceTemp));
                     }
                     else { TemperatureText = String.Format("Temp: --"); }
 
                     // Same tenths scaling: 1015 gives "X: 101.5 kPa". Both pressures are shown
                     // even when gas flow is off.
-                    double _flowX_output = ((double)m_deviceService.getInputRegister(InputRegisters.FlowX) / 10d);
+                    double _flowX_output = ((double)m_deviceService.getInputRegister(InputRegisters.MBI_FM_L_P_S_C) / 10d);
                     FlowXText = String.Format("X: {0:N1} kPa", (_flowX_output));
 
-                    double _flowY_output = ((double)m_deviceService.getInputRegister(InputRegisters.FlowY) / 10d);
+                    double _flowY_output = ((double)m_deviceService.getInputRegister(InputRegisters.MBI_FM_L_P_S_D) / 10d);
                     FlowYText = String.Format("Y: {0:N1} kPa", (_flowY_output));
 
                     // Bit 6 turns gas flow on, bit 7 picks Fast over Slow, and bit 8 picks gas B
@@ -404,8 +404,8 @@ namespace StatusBarUIControl
                     #region Update Valve Status
                     // The first register decides whether a group is open. The second is only
                     // consulted, together with the first, to pick the Y color over the X color.
-                    short lowerValve = m_deviceService.getHoldingRegister(HoldingRegisters.PressureWriteOutValves);
-                    short upperValve = m_deviceService.getHoldingRegister(HoldingRegisters.PressureWriteOutValvesB);
+                    short lowerValve = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_1_16);
+                    short upperValve = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_17_26);
                     Brush lColor = Experiment.Instance().PlateConfiguration.PressureXcolor;
                     Brush uColor = Experiment.Instance().PlateConfiguration.PressureYcolor;
                     // The color is only reassigned while a valve is open. An entry whose group has
@@ -415,13 +415,13 @@ namespace StatusBarUIControl
                         switch (value.WellGroupEnum)
                         {
                             // All eight cases differ only in the group passed to WellGroupUtil.
-                            case WellGroup.G1:
+                            case WellGroup.WG1:
                                 #region Valve 1 Status
-                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.G1);
+                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.WG1);
                                 value.IsValveOpen = isFlagSet;
                                 if (isFlagSet)
                                 {
-                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.G1);
+                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.WG1);
 
                                     if (isFlagSet)
                                         value.ValveColor = uColor;
@@ -430,13 +430,13 @@ namespace StatusBarUIControl
                                 }
                                 #endregion
                                 break;
-                            case WellGroup.G2:
+                            case WellGroup.WG2:
                                 #region Valve 2 Status
-                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.G2);
+                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.WG2);
                                 value.IsValveOpen = isFlagSet;
                                 if (isFlagSet)
                                 {
-                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.G2);
+                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.WG2);
 
                                     if (isFlagSet)
                                         value.ValveColor = uColor;
@@ -445,13 +445,13 @@ namespace StatusBarUIControl
                                 }
                                 #endregion
                                 break;
-                            case WellGroup.G3:
+                            case WellGroup.WG3:
                                 #region Valve 3 Status
-                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.G3);
+                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.WG3);
                                 value.IsValveOpen = isFlagSet;
                                 if (isFlagSet)
                                 {
-                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.G3);
+                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.WG3);
 
                                     if (isFlagSet)
                                         value.ValveColor = uColor;
@@ -460,13 +460,13 @@ namespace StatusBarUIControl
                                 }
                                 #endregion
                                 break;
-                            case WellGroup.G4:
+                            case WellGroup.WG4:
                                 #region Valve 4 Status
-                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.G4);
+                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.WG4);
                                 value.IsValveOpen = isFlagSet;
                                 if (isFlagSet)
                                 {
-                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.G4);
+                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.WG4);
 
                                     if (isFlagSet)
                                         value.ValveColor = uColor;
@@ -475,13 +475,13 @@ namespace StatusBarUIControl
                                 }
                                 #endregion
                                 break;
-                            case WellGroup.G5:
+                            case WellGroup.WG5:
                                 #region Valve 5 Status
-                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.G5);
+                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.WG5);
                                 value.IsValveOpen = isFlagSet;
                                 if (isFlagSet)
                                 {
-                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.G5);
+                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.WG5);
 
                                     if (isFlagSet)
                                         value.ValveColor = uColor;
@@ -490,13 +490,13 @@ namespace StatusBarUIControl
                                 }
                                 #endregion
                                 break;
-                            case WellGroup.G6:
+                            case WellGroup.WG6:
                                 #region Valve 6 Status
-                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.G6);
+                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.WG6);
                                 value.IsValveOpen = isFlagSet;
                                 if (isFlagSet)
                                 {
-                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.G6);
+                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.WG6);
 
                                     if (isFlagSet)
                                         value.ValveColor = uColor;
@@ -505,13 +505,13 @@ namespace StatusBarUIControl
                                 }
                                 #endregion
                                 break;
-                            case WellGroup.G7:
+                            case WellGroup.WG7:
                                 #region Valve 7 Status
-                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.G7);
+                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.WG7);
                                 value.IsValveOpen = isFlagSet;
                                 if (isFlagSet)
                                 {
-                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.G7);
+                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.WG7);
 
                                     if (isFlagSet)
                                         value.ValveColor = uColor;
@@ -520,13 +520,13 @@ namespace StatusBarUIControl
                                 }
                                 #endregion
                                 break;
-                            case WellGroup.G8:
+                            case WellGroup.WG8:
                                 #region Valve 8 Status
-                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.G8);
+                                isFlagSet = WellGroupUtil.IsWellGroupOpen(lowerValve, WellGroup.WG8);
                                 value.IsValveOpen = isFlagSet;
                                 if (isFlagSet)
                                 {
-                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.G8);
+                                    isFlagSet = WellGroupUtil.IsWellGroupY(lowerValve, upperValve, WellGroup.WG8);
 
                                     if (isFlagSet)
                                         value.ValveColor = uColor;
@@ -540,7 +540,7 @@ namespace StatusBarUIControl
                     #endregion
                     // Read fresh rather than from the snapshot. It gates only the manifold
                     // warnings further down.
-                    bool isManifoldConnected = m_deviceService.getHoldingRegister(HoldingRegisters.Version) == DeviceDataUtil.GetShortValue("FFFF", 16);
+                    bool isManifoldConnected = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_MB_ON_OFF) == DeviceDataUtil.GetShortValue("FFFF", 16);
                     #region Check failure condition
                     // Any of the five checks in this block sets isCriticalError, which outranks
                     // every warning when the status is chosen below.
@@ -695,7 +695,7 @@ namespace StatusBarUIControl
                     }
 
                     #endregion //Check device status each variable ends here
-                    m_deviceService.getHoldingRegister(HoldingRegisters.InputRegisterStatus);
+                    m_deviceService.getInputRegister(InputRegisters.MBI_status);
 
                     // Check device is ready for communication
                     bool isBitSet = DeviceDataUtil.GetBitValue(holdingReg_Pump, 0);

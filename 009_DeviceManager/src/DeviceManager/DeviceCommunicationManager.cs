@@ -121,7 +121,7 @@ namespace DeviceManager
             INIFile iniFile = new INIFile(ConfigTool.GetUserINIPath());
             try
             {
-                m_ShowOrdinaryComPorts = Convert.ToBoolean(iniFile.IniReadValue("ShowOrdinaryComPorts", "false"));
+                m_ShowOrdinaryComPorts = Convert.ToBoolean(iniFile.IniReadValue("ComPortSelection", "ShowOrdinaryComPorts", "false"));
             }
             catch (FormatException)
             {
@@ -296,7 +296,7 @@ namespace DeviceManager
                     if (m_isDeviceConnected != isOpen)
                     {
                         resetRegisters();
-                        LogDeviceMessage(EventType.INFORMATION, string.Format("Communication lost (Port: {0})", m_portName), string.Empty);
+                        LogDeviceMessage(EventType.COMMUNICATION_LOST, string.Format("Communication lost (Port: {0})", m_portName), string.Empty);
                     }
                 }
                 m_isDeviceConnected = isOpen;
@@ -320,13 +320,13 @@ namespace DeviceManager
                 // here.
                 if (!m_isStopFetchingCycle && m_DeviceCommunication.IsOpen())
                 {
-                    RemoveLogMessage(EventType.INFORMATION);
+                    RemoveLogMessage(EventType.COMMUNICATION_LOST);
                     UpdateInputRegisters();
                     UpdateHoldingRegisters();
                 }
                 else
                 {
-                    mHoldingRegisters[(int)HoldingRegisters.SYS_FLAGS_0] = 0;
+                    mHoldingRegisters[(int)HoldingRegisters.MBR_flags0] = 0;
                 }
 
 
@@ -371,20 +371,20 @@ namespace DeviceManager
             {
                 m_ErrorCount = 0;
 
-                short flag0 = getHoldingRegister(HoldingRegisters.SYS_FLAGS_0);
-                short flag2 = getHoldingRegister(HoldingRegisters.SYS_FLAGS_2);
-                short flag1 = getHoldingRegister(HoldingRegisters.SYS_FLAGS_1);
-                EventType eventType = EventType.C_PUMP_LEAK;
+                short flag0 = getHoldingRegister(HoldingRegisters.MBR_flags0);
+                short flag2 = getHoldingRegister(HoldingRegisters.MBR_flags2);
+                short flag1 = getHoldingRegister(HoldingRegisters.MBR_flags1);
+                EventType eventType = EventType.FLG_FM_CEPC_C_LEAK;
                 string message = string.Empty;
-                eventType = EventType.MANIFOLD_NOT_CONNECTED;
+                eventType = EventType.FLG_SYS_MANIFOLD_CONNECTED;
 
                 var outpuStatus = GetOutputStatus();
                 var pressureSelectStatus = GetPressureSelectStatus();
-                var pressureX = getInputRegister(InputRegisters.SYS_PX_MEAS) / 10.0;
-                var pressureY = getInputRegister(InputRegisters.SYS_PY_MEAS) / 10.0;
-                bool isPumpOn = DeviceDataUtil.GetBitValue(flag2, (int)GasFlow.PWR);
-                bool isGasAOn = DeviceDataUtil.GetBitValue(flag2, (int)GasFlow.A1_B0);
-                bool isFastOrSlow = DeviceDataUtil.GetBitValue(flag2, (int)GasFlow.SPD);
+                var pressureX = getInputRegister(InputRegisters.MBI_FM_L_P_S_C) / 10.0;
+                var pressureY = getInputRegister(InputRegisters.MBI_FM_L_P_S_D) / 10.0;
+                bool isPumpOn = DeviceDataUtil.GetBitValue(flag2, (int)MBR_flags2.FLG_FM_GASFLOW_ON);
+                bool isGasAOn = DeviceDataUtil.GetBitValue(flag2, (int)MBR_flags2.FLG_FM_GASFLOW_B);
+                bool isFastOrSlow = DeviceDataUtil.GetBitValue(flag2, (int)MBR_flags2.FLG_FM_GASFLOW_FAST);
                 string gasFlowStatus = string.Empty;
                 if (isPumpOn)
                 {
@@ -396,8 +396,8 @@ namespace DeviceManager
                 {
                     gasFlowStatus = "Off";
                 }
-                var gasFlowTimeOut = getHoldingRegister(HoldingRegisters.GF_SYS_TIMEOUT) == DeviceDataUtil.GetShortValue("FFFF", 16);
-                var temperatureTop = getInputRegister(InputRegisters.MM_TEMP_CHIP_FAN) / 10.0;
+                var gasFlowTimeOut = getHoldingRegister(HoldingRegisters.MBR_FM_GASFLOW_CNTRL) == DeviceDataUtil.GetShortValue("FFFF", 16);
+                var temperatureTop = getInputRegister(InputRegisters.MBI_MM_THERM_A) / 10.0;
                 string statusMessage =
                     string.Format("Status (OutputState: {0}  PressureSelect: {1}  PressureX: {2}  PressureY: {3}  Gas: {4} Temp: {5} Flags0: {6} Flags1: {7}  Flags2:  {8})",
                         outpuStatus,
@@ -411,8 +411,8 @@ namespace DeviceManager
                         Convert.ToString(flag2, 2).PadLeft(16, '0'));
 
                 bool newValue = false;
-                eventType = EventType.SEAL_LOST;
-                newValue = DeviceDataUtil.GetBitValue(flag1, (int)Sys.SEAL_LOST);
+                eventType = EventType.FLG_SYS_SEAL_LOST;
+                newValue = DeviceDataUtil.GetBitValue(flag1, (int)MBR_flags1.FLG_SYS_SEAL_LOST);
 
                 if (newValue)
                 {
@@ -428,8 +428,8 @@ namespace DeviceManager
                     m_ErrorCount++;
                 }
 
-                eventType = EventType.C_PUMP_LEAK;
-                newValue = DeviceDataUtil.GetBitValue(flag1, (int)Sys.FM_CEPC_C_LEAK);
+                eventType = EventType.FLG_FM_CEPC_C_LEAK;
+                newValue = DeviceDataUtil.GetBitValue(flag1, (int)MBR_flags1.FLG_FM_CEPC_C_LEAK);
 
                 if (newValue)
                 {
@@ -446,8 +446,8 @@ namespace DeviceManager
                     m_ErrorCount++;
                 }
 
-                eventType = EventType.D_PUMP_LEAK;
-                newValue = DeviceDataUtil.GetBitValue(flag1, (int)Sys.FM_CEPC_D_LEAK);
+                eventType = EventType.FLG_FM_CEPC_D_LEAK;
+                newValue = DeviceDataUtil.GetBitValue(flag1, (int)MBR_flags1.FLG_FM_CEPC_D_LEAK);
 
                 if (newValue)
                 {
@@ -464,8 +464,8 @@ namespace DeviceManager
                     m_ErrorCount++;
                 }
 
-                eventType = EventType.PUMP_TIMEOUT;
-                newValue = DeviceDataUtil.GetBitValue(flag0, (int)Sys.PUMP_TIMEOUT);
+                eventType = EventType.FLG_PM_PUMP_TIMEOUT;
+                newValue = DeviceDataUtil.GetBitValue(flag0, (int)MBR_flags0.FLG_PM_PUMP_TIMEOUT);
 
                 if (newValue)
                 {
@@ -482,8 +482,8 @@ namespace DeviceManager
                     m_ErrorCount++;
                 }
 
-                eventType = EventType.SYSTEM_INCOMPATIBLE;
-                newValue = DeviceDataUtil.GetBitValue(flag2, (int)Sys.INCOMP);
+                eventType = EventType.FLG_SYS_MANIFOLD_INCOMP;
+                newValue = DeviceDataUtil.GetBitValue(flag2, (int)MBR_flags2.FLG_SYS_MANIFOLD_INCOMP);
 
                 if (newValue)
                 {
@@ -500,8 +500,8 @@ namespace DeviceManager
                     m_ErrorCount++;
                 }
 
-                eventType = EventType.GAS_A_LOW;
-                newValue = DeviceDataUtil.GetBitValue(flag1, (int)Sys.FM_GAS_A_LOW);
+                eventType = EventType.FLG_FM_GAS_A_LOW;
+                newValue = DeviceDataUtil.GetBitValue(flag1, (int)MBR_flags1.FLG_FM_GAS_A_LOW);
 
                 if (isPumpOn == true && isFastOrSlow == false && newValue == true)
                 {
@@ -513,8 +513,8 @@ namespace DeviceManager
                     RemoveLogMessage(eventType);
                 }
 
-                eventType = EventType.GAS_B_LOW;
-                newValue = DeviceDataUtil.GetBitValue(flag1, (int)Sys.FM_GAS_B_LOW);
+                eventType = EventType.FLG_FM_GAS_B_LOW;
+                newValue = DeviceDataUtil.GetBitValue(flag1, (int)MBR_flags1.FLG_FM_GAS_B_LOW);
 
                 if (isPumpOn != false && isFastOrSlow != false && newValue != false)
                 {
@@ -526,8 +526,8 @@ namespace DeviceManager
                     RemoveLogMessage(eventType);
                 }
 
-                eventType = EventType.GAS_A_NOT_PRESENT;
-                newValue = DeviceDataUtil.GetBitValue(flag1, (int)Sys.FM_GAS_A_PRESENT);
+                eventType = EventType.FLG_FM_GAS_A_PRESENT;
+                newValue = DeviceDataUtil.GetBitValue(flag1, (int)MBR_flags1.FLG_FM_GAS_A_PRESENT);
 
                 if (isPumpOn == true && isFastOrSlow == false && newValue == false)
                 {
@@ -539,8 +539,8 @@ namespace DeviceManager
                     RemoveLogMessage(eventType);
                 }
 
-                eventType = EventType.GAS_B_NOT_PRESENT;
-                newValue = DeviceDataUtil.GetBitValue(flag1, (int)Sys.FM_GAS_B_PRESENT);
+                eventType = EventType.FLG_FM_GAS_B_PRESENT;
+                newValue = DeviceDataUtil.GetBitValue(flag1, (int)MBR_flags1.FLG_FM_GAS_B_PRESENT);
 
                 if (isPumpOn != false && isFastOrSlow != false && newValue == false)
                 {
@@ -552,8 +552,8 @@ namespace DeviceManager
                     RemoveLogMessage(eventType);
                 }
 
-                eventType = EventType.GAS_FLOW_TIMEOUT;
-                newValue = DeviceDataUtil.GetBitValue(flag2, (int)Sys.FM_GASFLOW_TIMEOUT);
+                eventType = EventType.FLG_FM_GASFLOW_TIMEOUT;
+                newValue = DeviceDataUtil.GetBitValue(flag2, (int)MBR_flags2.FLG_FM_GASFLOW_TIMEOUT);
                 if (isPumpOn != false && newValue != false)
                 {
                     message = "FLG_FM_GASFLOW_TIMEOUT became true";
@@ -564,8 +564,8 @@ namespace DeviceManager
                     RemoveLogMessage(eventType);
                 }
 
-                eventType = EventType.MANIFOLD_NOT_CONNECTED;
-                newValue = DeviceDataUtil.GetBitValue(flag0, (int)Sys.CONNECTED);
+                eventType = EventType.FLG_SYS_MANIFOLD_CONNECTED;
+                newValue = DeviceDataUtil.GetBitValue(flag0, (int)MBR_flags0.FLG_SYS_MANIFOLD_CONNECTED);
 
                 if (gasFlowTimeOut)
                 {
@@ -595,8 +595,8 @@ namespace DeviceManager
                 }
 
 
-                eventType = EventType.MANIFOLD_TEMP_TIMEOUT;
-                newValue = DeviceDataUtil.GetBitValue(flag2, (int)Sys.MM_TEMP_TIMEOUT);
+                eventType = EventType.FLG_MM_H_TEMP_TIMEOUT;
+                newValue = DeviceDataUtil.GetBitValue(flag2, (int)MBR_flags2.FLG_MM_H_TEMP_TIMEOUT);
 
                 if (gasFlowTimeOut && newValue != false)
                 {
@@ -609,8 +609,8 @@ namespace DeviceManager
                     RemoveLogMessage(eventType);
                 }
 
-                eventType = EventType.OVERTEMP;
-                newValue = DeviceDataUtil.GetBitValue(flag2, (int)Sys.MM_OVERTEMP);
+                eventType = EventType.FLG_MM_H_OVERTEMP;
+                newValue = DeviceDataUtil.GetBitValue(flag2, (int)MBR_flags2.FLG_MM_H_OVERTEMP);
 
                 if (gasFlowTimeOut && newValue != false)
                 {
@@ -622,8 +622,8 @@ namespace DeviceManager
                     RemoveLogMessage(eventType);
                 }
 
-                eventType = EventType.BLOWER_B_FAULT;
-                newValue = DeviceDataUtil.GetBitValue(flag2, (int)Sys.MM_BLOWER_B_FAULT);
+                eventType = EventType.FLG_MM_H_BLOWER_B_TIMEOUT;
+                newValue = DeviceDataUtil.GetBitValue(flag2, (int)MBR_flags2.FLG_MM_H_BLOWER_B_TIMEOUT);
 
                 if (gasFlowTimeOut && newValue != false)
                 {
@@ -635,8 +635,8 @@ namespace DeviceManager
                     RemoveLogMessage(eventType);
                 }
 
-                eventType = EventType.BLOWER_T_FAULT;
-                newValue = DeviceDataUtil.GetBitValue(flag2, (int)Sys.MM_BLOWER_T_FAULT);
+                eventType = EventType.FLG_MM_H_BLOWER_T_TIMEOUT;
+                newValue = DeviceDataUtil.GetBitValue(flag2, (int)MBR_flags2.FLG_MM_H_BLOWER_T_TIMEOUT);
 
                 if (gasFlowTimeOut && newValue != false)
                 {
@@ -648,8 +648,8 @@ namespace DeviceManager
                     RemoveLogMessage(eventType);
                 }
 
-                eventType = EventType.UNSEALED;
-                newValue = DeviceDataUtil.GetBitValue(flag0, (int)Sys.SEALED);
+                eventType = EventType.FLG_SYS_SEALED;
+                newValue = DeviceDataUtil.GetBitValue(flag0, (int)MBR_flags0.FLG_SYS_SEALED);
 
                 // mErrorStatus holds the last "unsealed" state, so both messages fire only when
                 // the seal state changes.
@@ -666,17 +666,17 @@ namespace DeviceManager
 
                 mErrorStatus[eventType] = !newValue;
 
-                eventType = EventType.READY;
-                newValue = DeviceDataUtil.GetBitValue(flag0, (int)Sys.READY);
+                eventType = EventType.FLG_SYS_READY;
+                newValue = DeviceDataUtil.GetBitValue(flag0, (int)MBR_flags0.FLG_SYS_READY);
 
                 // Logged only on the false-to-true change of the READY flag.
-                if (newValue && mErrorStatus[EventType.READY] != newValue)
+                if (newValue && mErrorStatus[EventType.FLG_SYS_READY] != newValue)
                 {
                     message = "FLG_SYS_READY flag became true";
                     LogDeviceMessage(eventType, message, string.Empty);
                 }
 
-                mErrorStatus[EventType.READY] = newValue;
+                mErrorStatus[EventType.FLG_SYS_READY] = newValue;
             }
             catch (Exception exception2) // ignore exception
             {
@@ -690,8 +690,8 @@ namespace DeviceManager
         /// </summary>
         private string GetPressureSelectStatus()
         {
-            short pressSelect_1 = mHoldingRegisters[(int)AnalogMultiplexer.P1_A0];
-            short pressSelect_2 = mHoldingRegisters[(int)AnalogMultiplexer.P1_A1];
+            short pressSelect_1 = mHoldingRegisters[(int)HoldingRegisters.MBR_FM_1_16];
+            short pressSelect_2 = mHoldingRegisters[(int)HoldingRegisters.MBR_FM_17_26];
             short isWellGroupOpen = 0;
             foreach (WellGroup wellGroup in Enum.GetValues(typeof(WellGroup)))
             {
@@ -708,7 +708,7 @@ namespace DeviceManager
         /// </summary>
         private string GetOutputStatus()
         {
-            short outputClass1 = mHoldingRegisters[(int)Output.O1_A0];
+            short outputClass1 = mHoldingRegisters[(int)HoldingRegisters.MBR_FM_1_16];
 
             short outputState = 0;
             foreach (WellGroup wellGroup in Enum.GetValues(typeof(WellGroup)))
@@ -924,7 +924,7 @@ namespace DeviceManager
                 if (isStarted)
                 {
                     short[] version = new short[2];
-                    if (m_DeviceCommunication.ReadInputRegisters((int)InputRegisters.SYS_FW_REV, version, 1) == 0)
+                    if (m_DeviceCommunication.ReadInputRegisters((int)InputRegisters.MBI_SOFT_REV, version, 1) == 0)
                     {
                         // format firmware version display
                         int vMajor = ((int)version[0] & (int)63488) >> 11; //dec 63488 = hex F800
@@ -949,27 +949,27 @@ namespace DeviceManager
                         // assume the serial number in ini is correct
                         // write the serial number in ini to instrument
                         short[] command = new short[] { 6, 3333 };
-                        m_DeviceCommunication.WriteHoldingRegisters((int)HoldingRegisters.SYS_CMD, command, 2);
+                        m_DeviceCommunication.WriteHoldingRegisters((int)HoldingRegisters.MBR_Command_Code, command, 2);
 
                         System.Threading.Thread.Sleep(200);
 
                         command = new short[] { 23, m_instrumentSerialNumber };
-                        m_DeviceCommunication.WriteHoldingRegisters((int)HoldingRegisters.SYS_CMD, command, 2);
+                        m_DeviceCommunication.WriteHoldingRegisters((int)HoldingRegisters.MBR_Command_Code, command, 2);
 
                         System.Threading.Thread.Sleep(500);
 
                         command = new short[] { 6, 0 };
-                        m_DeviceCommunication.WriteHoldingRegisters((int)HoldingRegisters.SYS_CMD, command, 2);
+                        m_DeviceCommunication.WriteHoldingRegisters((int)HoldingRegisters.MBR_Command_Code, command, 2);
 
                         System.Threading.Thread.Sleep(500);
 
                         command = new short[] { 0, 0 };
-                        m_DeviceCommunication.WriteHoldingRegisters((int)HoldingRegisters.PWR, command, 1);
+                        m_DeviceCommunication.WriteHoldingRegisters((int)HoldingRegisters.MBR_MB_ON_OFF, command, 1);
 
                         System.Threading.Thread.Sleep(200);
 
                         command = new short[] { -1, 0 };
-                        m_DeviceCommunication.WriteHoldingRegisters((int)HoldingRegisters.PWR, command, 1);
+                        m_DeviceCommunication.WriteHoldingRegisters((int)HoldingRegisters.MBR_MB_ON_OFF, command, 1);
 
                         System.Threading.Thread.Sleep(400);
 
@@ -983,7 +983,7 @@ namespace DeviceManager
             {
                 if (foundVersion == RequiredFirmwareVersion())
                 {
-                    LogDeviceMessage(EventType.POWER_IS_ON, string.Format("Communication opened (Port: {0},  Firmware version: {1})", m_portName, foundVersion), string.Empty);
+                    LogDeviceMessage(EventType.COMMUNICATION_OPENED, string.Format("Communication opened (Port: {0},  Firmware version: {1})", m_portName, foundVersion), string.Empty);
 
                     ReInitializeDevice();
                     ResetDeviceToDefault();
@@ -995,7 +995,7 @@ namespace DeviceManager
                                             RequiredFirmwareVersion());
 
                     m_DeviceCommunication.StopServer();
-                    LogDeviceMessage(EventType.POWER_IS_OFF, string.Format("Found FW version {0} on instrument S/N {1}. This version of software requires FW {2}",
+                    LogDeviceMessage(EventType.COMMUNICATION_OPEN_ATTEMPT_FAILS, string.Format("Found FW version {0} on instrument S/N {1}. This version of software requires FW {2}",
                                                                  foundVersion,
                                                                  m_instrumentSerialNumber,
                                                                  RequiredFirmwareVersion()), string.Empty);
@@ -1004,7 +1004,7 @@ namespace DeviceManager
             }
             else //server cannot be started
             {
-                LogDeviceMessage(EventType.POWER_IS_OFF, string.Format("Failed to detect instrument (Port: {0})", m_portName), string.Empty);
+                LogDeviceMessage(EventType.COMMUNICATION_OPEN_ATTEMPT_FAILS, string.Format("Failed to detect instrument (Port: {0})", m_portName), string.Empty);
             }
 
             return isStarted;
@@ -1345,7 +1345,7 @@ namespace DeviceManager
             {
                 List<short> serialNumberBuffer = new List<short>();
 
-                int res = ReadInputRegistersNow((int)InputRegisters.SYS_SN, serialNumberBuffer, 1);
+                int res = ReadInputRegistersNow((int)InputRegisters.MBI_HW_PN, serialNumberBuffer, 1);
 
                 if (res != 0)
                 {
@@ -1367,7 +1367,7 @@ namespace DeviceManager
         {
             List<short> buffer = new List<short>();
             buffer.Add((short)(onOff ? 0xFFFF : 0x0000));
-            WriteHoldingRegisters((int)HoldingRegisters.PWR, buffer, 1);
+            WriteHoldingRegisters((int)HoldingRegisters.MBR_MB_ON_OFF, buffer, 1);
         }
 
         public void ReInitializeDevice()
@@ -1376,7 +1376,7 @@ namespace DeviceManager
             // Command 6 on SYS_CMD is the initialize command the instrument expects after the port
             // opens.
             buffer.Add((short)6);  //INITIALIZE
-            WriteHoldingRegisters((int)HoldingRegisters.SYS_CMD, buffer, 1);
+            WriteHoldingRegisters((int)HoldingRegisters.MBR_Command_Code, buffer, 1);
         }
 
         /// <summary>
@@ -1400,20 +1400,20 @@ namespace DeviceManager
                 List<short> buffer = new List<short>();
                 short start = -1;
                 buffer.Clear();
-                start = (short)HoldingRegisters.O1_A0; // Use short value, https://stackoverflow.com/a/12283500/3477766
+                start = (short)Commands.CMD_OUTPUT_STATE; // Use short value, https://stackoverflow.com/a/12283500/3477766
                 buffer.Add(start);
                 buffer.Add(0xFF);
                 WriteHoldingRegisters(0, buffer, 2);
 
                 buffer.Clear();
-                start = (short)HoldingRegisters.P1_A0;
+                start = (short)Commands.CMD_OUTPUT_PRESSURESELECT;
                 buffer.Add(start);
                 buffer.Add(0xFF);
                 WriteHoldingRegisters(0, buffer, 2);
 
                 //write temperature set point value 0 to reset it to default value.
                 buffer.Clear();
-                start = (short)HoldingRegisters.SYS_SPT_1;
+                start = (short)Commands.CMD_SETTEMP;
                 short value = 0x0;
                 buffer.Add(start);
                 buffer.Add(value);
@@ -1425,21 +1425,21 @@ namespace DeviceManager
                         "0", //VALVE AUTO MODE
                         "0"); //0 is A; 1 is B
                 buffer.Clear();
-                start = (short)HoldingRegisters.GAS_FLOW;
+                start = (short)Commands.CMD_GAS_FLOW_STATE;
                 buffer.Add(start);
                 buffer.Add(DeviceDataUtil.GetShortValue(bitValues, 2));
                 WriteHoldingRegisters(0, buffer, 2);
 
                 buffer.Clear();
                 value = 0x0;
-                start = (short)HoldingRegisters.P1_DC_P0;
+                start = (short)Commands.CMD_SET_PRESSURE_X;
                 buffer.Add(start);
                 buffer.Add(value);
                 WriteHoldingRegisters(0, buffer, 2);
 
                 buffer.Clear();
                 value = 0x0;
-                start = (short)HoldingRegisters.P1_DC_P1;
+                start = (short)Commands.CMD_SET_PRESSURE_Y;
                 buffer.Add(start);
                 buffer.Add(value);
                 WriteHoldingRegisters(0, buffer, 2);
@@ -1486,7 +1486,7 @@ namespace DeviceManager
                 {
                     // write valve states
                     var buffer = new List<short>();
-                    short start = (short)HoldingRegisters.O1_A0;
+                    short start = (short)Commands.CMD_OUTPUT_STATE;
                     buffer.Add(start);
                     buffer.Add(DeviceDataUtil.GetShortValue(m_valvesState, 2));
                     WriteHoldingRegisters(0, buffer, 2);
@@ -1494,7 +1494,7 @@ namespace DeviceManager
 
                     // write valve xy states
                     buffer.Clear();
-                    start = (short)HoldingRegisters.P1_A0;
+                    start = (short)Commands.CMD_OUTPUT_PRESSURESELECT;
                     buffer.Add(start);
                     buffer.Add(DeviceDataUtil.GetShortValue(m_valvesXYState, 2));
                     WriteHoldingRegisters(0, buffer, 2);
@@ -1533,7 +1533,7 @@ namespace DeviceManager
             {
                 // write valve states
                 var buffer = new List<short>();
-                short start = (short)HoldingRegisters.O1_A0;
+                short start = (short)Commands.CMD_OUTPUT_STATE;
                 buffer.Add(start);
                 buffer.Add((short)0xFF);
                 WriteHoldingRegisters(0, buffer, 2);
@@ -1597,7 +1597,7 @@ namespace DeviceManager
                     // Broken protocol if still not found.
                     if (nodeType == string.Empty) return 0;
                 }
-                StepType stepType = StepType.TPAUSE;
+                StepType stepType = StepType.TPauseStep;
                 // Broken protocol if unrecognised node type found.
                 if (!Enum.TryParse<StepType>(nodeType, true, out stepType)) return 0;
 
@@ -1608,13 +1608,13 @@ namespace DeviceManager
 
                 switch (stepType)
                 {
-                    case StepType.T_TPAUSE:
-                    case StepType.TPAUSE:
-                    case StepType.T_PRESSURE_SET:
-                    case StepType.T_PRESSURE_SET2:
+                    case StepType.TWaitStep:
+                    case StepType.TPauseStep:
+                    case StepType.TLoadCellsStep:
+                    case StepType.TPerfusionStep:
                         runTime += duration;
                         break;
-                    case StepType.REPEATEDSTEPS:
+                    case StepType.TStepGroup:
                         XmlNode repeatCountNode = stepNode.SelectSingleNode("on:RepeatCount", manager);
                         string repeatCountVal = repeatCountNode != null ? repeatCountNode.InnerText : "1";
                         int repeatCount = 0;
@@ -1744,7 +1744,7 @@ namespace DeviceManager
                         // Broken protocol if still not found.
                         if (nodeType == string.Empty) return false;
                     }
-                    StepType stepType = StepType.TPAUSE;
+                    StepType stepType = StepType.TPauseStep;
                     // Broken protocol if unrecognised node type found.
                     if (!Enum.TryParse<StepType>(nodeType, true, out stepType)) return false;
 
@@ -1765,34 +1765,34 @@ namespace DeviceManager
                     switch (stepType)
                     {
                         // Pause
-                        case StepType.TPAUSE:
+                        case StepType.TPauseStep:
                             PerformTPauseStep(duration, stepNode, manager, false);
                             break;
                         // Set Regulators Stage
-                        case StepType.T_PRESSURE_SET:
+                        case StepType.TLoadCellsStep:
                             PerformTLoadCellsStep(duration, stepNode, manager);
                             break;
                         // Timed Flow
-                        case StepType.T_PRESSURE_SET2:
+                        case StepType.TPerfusionStep:
                             PerformTLoadCellsStep(duration, stepNode, manager);
                             OnAdjustDynamicTimeLineSliderPosition?.Invoke(duration);
                             break;
                         // Timed Temp
-                        case StepType.T_TEMP_SET:
+                        case StepType.TTemperatureSetStep:
                             PerformTTemperatureSetStep(stepNode, manager);
                             break;
                         // A/B Flow
-                        case StepType.T_GASFLOW_SET:
+                        case StepType.TGasFlowSetStep:
                             PerformTGasFlowSetStep(stepNode, manager);
                             break;
                         // Stage+Temp+Gas
-                        case StepType.T_TEMP_SETPOINT:
+                        case StepType.TUniversalStep:
                             PerformTLoadCellsStep(duration, stepNode, manager);
                             PerformTTemperatureSetStep(stepNode, manager);
                             PerformTGasFlowSetStep(stepNode, manager);
                             break;
                         // Repeat Steps
-                        case StepType.REPEATEDSTEPS:
+                        case StepType.TStepGroup:
                             XmlNode repeatCountNode = stepNode.SelectSingleNode("on:RepeatCount", manager);
                             string repeatCountVal = repeatCountNode != null ? repeatCountNode.InnerText : "1";
                             int repeatCount = 0;
@@ -1883,7 +1883,7 @@ namespace DeviceManager
                     {
                         // write valve states
                         buffer.Clear();
-                        start = (short)HoldingRegisters.O1_A0;
+                        start = (short)Commands.CMD_OUTPUT_STATE;
                         buffer.Add(start);
                         // 0xFF on O1_A0 is the same pattern PauseRun and ResetDeviceToDefault
                         // write when closing outputs.
@@ -1892,7 +1892,7 @@ namespace DeviceManager
 
                         // write valve xy states
                         buffer.Clear();
-                        start = (short)HoldingRegisters.P1_A0;
+                        start = (short)Commands.CMD_OUTPUT_PRESSURESELECT;
                         buffer.Add(start);
                         buffer.Add((short)0xFF);
                         WriteHoldingRegisters(0, buffer, 2);
@@ -1909,7 +1909,7 @@ namespace DeviceManager
                         {
                             // write valve states
                             buffer.Clear();
-                            start = (short)HoldingRegisters.O1_A0;
+                            start = (short)Commands.CMD_OUTPUT_STATE;
                             buffer.Add(start);
                             buffer.Add(DeviceDataUtil.GetShortValue(m_valvesState, 2));
                             WriteHoldingRegisters(0, buffer, 2);
@@ -1917,7 +1917,7 @@ namespace DeviceManager
 
                             // write valve xy states
                             buffer.Clear();
-                            start = (short)HoldingRegisters.P1_A0;
+                            start = (short)Commands.CMD_OUTPUT_PRESSURESELECT;
                             buffer.Add(start);
                             buffer.Add(DeviceDataUtil.GetShortValue(m_valvesXYState, 2));
                             WriteHoldingRegisters(0, buffer, 2);
@@ -1965,13 +1965,13 @@ namespace DeviceManager
                 double pressY = 10 * NumberUtil.stringToDouble(pressYString, out success);
 
                 buffer.Clear();
-                start = (short)HoldingRegisters.P1_DC_P0;
+                start = (short)Commands.CMD_SET_PRESSURE_X;
                 buffer.Add(start);
                 buffer.Add((short)pressX);
                 WriteHoldingRegisters(0, buffer, 2);
 
                 buffer.Clear();
-                start = (short)HoldingRegisters.P1_DC_P1;
+                start = (short)Commands.CMD_SET_PRESSURE_Y;
                 buffer.Add(start);
                 buffer.Add((short)pressY);
                 WriteHoldingRegisters(0, buffer, 2);
@@ -2005,7 +2005,7 @@ namespace DeviceManager
                 valveState += "11111111";
                 valveXYState += "11111111";
                 buffer.Clear();
-                start = (short)HoldingRegisters.O1_A0;
+                start = (short)Commands.CMD_OUTPUT_STATE;
                 buffer.Add(start);
                 buffer.Add(DeviceDataUtil.GetShortValue(valveState, 2));
                 WriteHoldingRegisters(0, buffer, 2);
@@ -2015,7 +2015,7 @@ namespace DeviceManager
                 m_valvesXYState = valveXYState;
 
                 buffer.Clear();
-                start = (short)HoldingRegisters.P1_A0;
+                start = (short)Commands.CMD_OUTPUT_PRESSURESELECT;
                 buffer.Add(start);
                 buffer.Add(DeviceDataUtil.GetShortValue(valveXYState, 2));
                 WriteHoldingRegisters(0, buffer, 2);
@@ -2060,7 +2060,7 @@ namespace DeviceManager
                     temp = 10 * NumberUtil.stringToDouble(tempString, out success);
                 }
                 buffer.Clear();
-                start = (short)HoldingRegisters.SYS_SPT_1;
+                start = (short)Commands.CMD_SETTEMP;
                 buffer.Add(start);
                 buffer.Add((short)temp);
                 WriteHoldingRegisters(0, buffer, 2);
@@ -2097,7 +2097,7 @@ namespace DeviceManager
                     gfSpeed.ToUpper() == "FAST" ? "1" : "0",//SPEED
                     gasType.ToUpper() == "B" ? "1" : "0");   //A1_B0
 
-                start = (short)HoldingRegisters.GAS_FLOW;
+                start = (short)Commands.CMD_GAS_FLOW_STATE;
                 buffer.Clear();
                 buffer.Add(start);
                 buffer.Add(DeviceDataUtil.GetShortValue(gfBitWRite, 2));

@@ -427,7 +427,7 @@ namespace InstrumentConfigurationViewModel
             if(String.IsNullOrEmpty(msgString)||m_ScriptInterfaceHandler_OnShowMessageBoxDelegate(msgString))
             {
                 // Log message
-                InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.SelfCheck, logMsg);
+                InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.SELF_CHECK_EXECUTED, logMsg);
                 // Scripts reach the instrument through the global name "Valvatro", so it must be set
                 // before Run.
                 m_jsContext.SetParameter("Valvatro", m_ScriptInterfaceHandler);
@@ -466,7 +466,7 @@ namespace InstrumentConfigurationViewModel
             catch (Exception e)
             {
                 // Log message
-                InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.SelfCheck, String.Format("Error while running script : {0}", e.Message!=null? e.Message : String.Empty));
+                InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.SELF_CHECK_EXECUTED, String.Format("Error while running script : {0}", e.Message!=null? e.Message : String.Empty));
                 // Nulling the context here means the finally block does not dispose it.
                 m_jsContext = null;
             }

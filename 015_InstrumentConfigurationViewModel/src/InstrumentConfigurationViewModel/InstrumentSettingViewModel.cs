@@ -740,7 +740,7 @@ namespace InstrumentConfigurationViewModel
                             ValvatroDialogResult result = CommonUIControl.ValvatroMessageBox.Show(string.Format("You are attempting to use port {0} for the first time. " + Environment.NewLine +
                                     "The port needs to be registered with the system, and this operation requires administrator credentials. " + Environment.NewLine + Environment.NewLine +
                                     "Do you want to proceed with the registration?", m_WebServicePort), "VALVATRO2", Buttons.YesNo, Icons.Information);
-                            openServer = result == ValvatroDialogResult.YES;
+                            openServer = result == ValvatroDialogResult.Yes;
                         }
                         //Open server
                         if (openServer)
@@ -1026,7 +1026,7 @@ namespace InstrumentConfigurationViewModel
                     {
                         ValvatroDialogResult result = CommonUIControl.ValvatroMessageBox.Show(string.Format("The instrument is currently running firmware version {0} but this application requires {1}. Do you want to install version {1}?", firmwareVersion, requiredFirmwareVersion),
                             "VALVATRO2", Buttons.YesNo, Icons.Question);
-                        if (result == ValvatroDialogResult.YES)
+                        if (result == ValvatroDialogResult.Yes)
                         {
                             Uri resourceLocater = new System.Uri("pack://application:,,,/Resources/ValvatroGen2-MAIN.hex", System.UriKind.Absolute);
                             byte[] arFirmwareData = CommonLibrary.ResourceHelper.ReadStreamFromResource(resourceLocater);
@@ -1049,7 +1049,7 @@ namespace InstrumentConfigurationViewModel
             {
                 //Resetting the device temperatures to default 
                 ClientApplication.ClientApplication.Instance().ResetDeviceToDefault();
-                InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.ERROR_EVENT, "Communication lost");
+                InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.COMMUNICATION_LOST, "Communication lost");
                 deviceService.StopServer();
                 IsConnected = deviceService.IsOpen();
             }

@@ -236,7 +236,7 @@ namespace InstrumentConfigurationViewModel
                   "Script execution is not yet finished. Please wait till execution completed.",
                   WindowTitle,
                   Buttons.OK,
-                  Icons.Info);
+                  Icons.Information);
                     return;
                 }
                 // InvokeScript reads this flag on the worker to pick the cleaning or drying
@@ -263,7 +263,7 @@ namespace InstrumentConfigurationViewModel
                   "Script execution is not yet finished. Please wait till execution completed.",
                   WindowTitle,
                   Buttons.OK,
-                  Icons.Info);
+                  Icons.Information);
                     return;
                 }
                 m_isCleaningSequence = false;

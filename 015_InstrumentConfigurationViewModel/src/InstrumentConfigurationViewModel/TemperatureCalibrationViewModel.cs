@@ -93,8 +93,8 @@ namespace InstrumentConfigurationViewModel
                 int originalTimeout = deviceService.GetTimeout();
                 deviceService.SetTimeout(3000);
                 List<short> writeValues = new List<short>();
-                writeValues.Add((short)(DeviceManagerInterface.ErrorCodes.PersistCalibrationOffset));
-                deviceService.WriteHoldingRegisters(0, writeValues);
+                writeValues.Add((short)(DeviceManagerInterface.Commands.CMD_SAVE_CALIBRATION_OFFSET));
+                deviceService.WriteHoldingRegisters(0, writeValues, 1);
                 deviceService.SetTimeout(originalTimeout);
                 m_instrumentMonitorTimer.Start();
             }
@@ -149,7 +149,7 @@ namespace InstrumentConfigurationViewModel
             {
                 List<short> values = new List<short>();
                 // The register holds tenths of a degree: 372 reads as 37.2.
-                ClientApplication.ClientApplication.Instance().GetDeviceService().ReadHoldingRegisters((int)DeviceManagerInterface.HoldingRegisters.CalibrationTargetTemperature, values, 1);
+                ClientApplication.ClientApplication.Instance().GetDeviceService().ReadHoldingRegisters((int)DeviceManagerInterface.HoldingRegisters.MBR_MM_H_SETTEMP, values, 1);
                 if (values.Count > 0)
                 {
                     double temp = values.FirstOrDefault() / 10.0;
@@ -169,7 +169,7 @@ namespace InstrumentConfigurationViewModel
                     // The value is scaled to tenths and truncated by the cast: 37.25 is written as
                     // 372. Once scaled it must fit in a short.
                     writeValues.Add((short)(value * 10));
-                    deviceService.WriteHoldingRegisters((int)DeviceManagerInterface.HoldingRegisters.CalibrationTargetTemperature, writeValues, 1);
+                    deviceService.WriteHoldingRegisters((int)DeviceManagerInterface.HoldingRegisters.MBR_MM_H_SETTEMP, writeValues, 1);
                     Notify("TargetTemperature");
                 }
             }
@@ -180,7 +180,7 @@ namespace InstrumentConfigurationViewModel
             get
             {
                 List<short> isHeatingOn = new List<short>();
-                ClientApplication.ClientApplication.Instance().GetDeviceService().ReadHoldingRegisters((int)DeviceManagerInterface.HoldingRegisters.CalibrationOnOff, isHeatingOn, 1);
+                ClientApplication.ClientApplication.Instance().GetDeviceService().ReadHoldingRegisters((int)DeviceManagerInterface.HoldingRegisters.MBR_MM_H_CNTRL, isHeatingOn, 1);
                 // This reports off whenever the heater is unavailable, even if the register is
                 // nonzero.
                 return isHeatingOn.Count > 0 && IsHeaterAvailable && isHeatingOn.FirstOrDefault() != 0;
@@ -194,7 +194,7 @@ namespace InstrumentConfigurationViewModel
                     // On is written as the FFFF pattern and off as 0. The getter treats any
                     // nonzero value as on.
                     writeValues.Add(value ? (short)DeviceDataUtil.GetShortValue("FFFF", 16) : (short)0);
-                    deviceService.WriteHoldingRegisters((int)DeviceManagerInterface.HoldingRegisters.CalibrationOnOff, writeValues);
+                    deviceService.WriteHoldingRegisters((int)DeviceManagerInterface.HoldingRegisters.MBR_MM_H_CNTRL, writeValues, 1);
                 }
             }
         }
@@ -210,7 +210,7 @@ namespace InstrumentConfigurationViewModel
                     List<short> values = new List<short>();
                     // A return of 0 is taken as a successful read. The heater is available only
                     // when the first status value is nonzero.
-                    if (deviceService.ReadInputRegisters((int)DeviceManagerInterface.InputRegisters.OpticsSystemStatus, values) == 0)
+                    if (deviceService.ReadInputRegisters((int)DeviceManagerInterface.InputRegisters.MBI_MM_ADDRESS, values, 1) == 0)
                     {
                         bool value = values.ElementAt(0) != 0;
                         return value;
@@ -332,7 +332,7 @@ namespace InstrumentConfigurationViewModel
                     MarkerStroke = OxyColors.Orange,
                     MarkerType = MarkerType.Circle,
                     CanTrackerInterpolatePoints = false,
-                    Smooth = true,
+                    InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline,
                 };
 
                 plotModel.Series.Add(lineSeries);
@@ -365,7 +365,7 @@ namespace InstrumentConfigurationViewModel
         private Double readCalibrationOffset()
         {
             List<short> values = new List<short>();
-            ClientApplication.ClientApplication.Instance().GetDeviceService().ReadHoldingRegisters((int)DeviceManagerInterface.HoldingRegisters.CalibrationOffset, values, 1);
+            ClientApplication.ClientApplication.Instance().GetDeviceService().ReadHoldingRegisters((int)DeviceManagerInterface.HoldingRegisters.MBR_MM_H_OFFSET, values, 1);
             if (values.Count > 0)
             {
                 double temp = values.FirstOrDefault() / 10.0;
@@ -381,7 +381,7 @@ namespace InstrumentConfigurationViewModel
                 IDeviceService deviceService = ClientApplication.ClientApplication.Instance().GetDeviceService();
                 List<short> writeValues = new List<short>();
                 writeValues.Add((short)(value * 10));
-                deviceService.WriteHoldingRegisters((int)DeviceManagerInterface.HoldingRegisters.CalibrationOffset, writeValues, 1);
+                deviceService.WriteHoldingRegisters((int)DeviceManagerInterface.HoldingRegisters.MBR_MM_H_OFFSET, writeValues, 1);
 
                 Notify("CalibrationOffset");
             }
@@ -393,8 +393,8 @@ namespace InstrumentConfigurationViewModel
         /// </summary>
         private void instrumentMonitorHandler(object sender, EventArgs e)
         {
-            short errorCode = ClientApplication.ClientApplication.Instance().GetDeviceService().getHoldingRegister(HoldingRegisters.ErrorCode);
-            m_isPlateSealed = DeviceDataUtil.GetBitValue(errorCode, (int)DeviceManagerInterface.ErrorCodes.IsTemperaturePlateSealed);
+            short errorCode = ClientApplication.ClientApplication.Instance().GetDeviceService().getHoldingRegister(HoldingRegisters.MBR_flags0);
+            m_isPlateSealed = DeviceDataUtil.GetBitValue(errorCode, (int)DeviceManagerInterface.MBR_flags0.FLG_SYS_SEALED);
 
             Notify("TargetTemperature");
             Notify("IsHeaterAvailable");
@@ -465,7 +465,7 @@ namespace InstrumentConfigurationViewModel
                     lineSeries.Points.RemoveAll(t => objtime - DateTimeAxis.ToDateTime(t.X) > cTimeWindow);
 
                     count = lineSeries.Points.Count;
-                    lineSeries.Points.Add(new DataPoint { X = xaxis, Y = temperature });
+                    lineSeries.Points.Add(new DataPoint(xaxis, temperature));
 
                     DateTime min = DateTimeAxis.ToDateTime(lineSeries.Points.Select(p => p.X).Min());
                     DateTime max = DateTimeAxis.ToDateTime(lineSeries.Points.Select(p => p.X).Max());

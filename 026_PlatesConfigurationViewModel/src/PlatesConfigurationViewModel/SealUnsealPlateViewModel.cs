@@ -129,9 +129,9 @@ namespace PlatesConfigurationViewModel
                 return;
             }
             List<short> data = new List<short>();
-            short value = IsPlateSealed ? (short)CommandRegisterValue.UnSealReset : (short)CommandRegisterValue.SealReset;
+            short value = IsPlateSealed ? (short)Commands.CMD_EJECT : (short)Commands.CMD_SEAL;
             data.Add(value);
-            m_deviceService.WriteHoldingRegisters((ushort)CommandRegisters.CommandRegister, (List<short>)data, (ushort)1);
+            m_deviceService.WriteHoldingRegisters((ushort)HoldingRegisters.MBR_Command_Code, (List<short>)data, (ushort)1);
         }
 
         public bool CanExecuteYesCommand(object sender)
