@@ -8,13 +8,13 @@ using System.Windows.Media.Imaging;
 namespace CommonUIControl
 {
     /// <summary>
-    /// Modal message box of the application, owned by the main window; returns the button pressed.
+    /// The window ValvatroMessageBox shows.
     /// </summary>
-    public partial class ValvatroMessageBox : Window
+    public partial class ValvatroMessageBoxWindow : Window
     {
-        private ValvatroDialogResult m_result;
+        internal ValvatroDialogResult m_result;
 
-        private ValvatroMessageBox(string message, string caption, Buttons buttons, Icons icon)
+        internal ValvatroMessageBoxWindow(string message, string caption, Buttons buttons, Icons icon)
         {
             InitializeComponent();
             Title = caption;
@@ -81,43 +81,6 @@ namespace CommonUIControl
                 }
             };
             ButtonPanel.Children.Add(button);
-        }
-
-        public static ValvatroDialogResult Show(string message)
-        {
-            return Show(message, string.Empty, Buttons.OK, Icons.None);
-        }
-
-        public static ValvatroDialogResult Show(string message, string caption, Icons icon)
-        {
-            return Show(message, caption, Buttons.OK, icon);
-        }
-
-        public static ValvatroDialogResult Show(string message, string caption, Buttons buttons)
-        {
-            return Show(message, caption, buttons, Icons.None);
-        }
-
-        public static ValvatroDialogResult Show(string message, string caption, Buttons buttons, Icons icon)
-        {
-            Window owner = ClientApplication.ClientApplication.Instance().MainWindowRef as Window;
-            // The box belongs to the main window's thread; a call from another thread waits there.
-            if (owner != null && !owner.Dispatcher.CheckAccess())
-            {
-                return (ValvatroDialogResult)owner.Dispatcher.Invoke(new Func<ValvatroDialogResult>(() => Show(message, caption, buttons, icon)));
-            }
-
-            ValvatroMessageBox box = new ValvatroMessageBox(message, caption, buttons, icon);
-            if (owner != null && owner.IsLoaded)
-            {
-                box.Owner = owner;
-            }
-            else
-            {
-                box.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            }
-            box.ShowDialog();
-            return box.m_result;
         }
     }
 }
