@@ -299,8 +299,12 @@ namespace ApplicationModel
                 if (source == null)
                 {
                     string plateFile = SelectedFilePath;
+                    // else the plate definition: the experiment's, or the plate type selected in
+                    // the settings, as the protocol view loads it
                     if (string.IsNullOrEmpty(plateFile) || !File.Exists(plateFile))
-                        plateFile = Path.Combine(ConfigTool.GetPlatesPath(), SelectedPlateDefinitionFileName + ".PlateDefinition");
+                        plateFile = Path.Combine(ConfigTool.GetPlatesPath(), string.IsNullOrEmpty(SelectedPlateDefinitionFileName) ?
+                            new INIFile(ConfigTool.GetUserINIPath()).IniReadValue("SelectedPlateType", "PlateFileName", string.Empty) :
+                            SelectedPlateDefinitionFileName + ".PlateDefinition");
                     if (File.Exists(plateFile))
                         source = new ZipHelper(plateFile);
                 }
