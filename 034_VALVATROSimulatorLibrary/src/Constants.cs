@@ -127,7 +127,8 @@ namespace VALVATRO.SimulatorLibrary
             {InputRegisters.MBI_HW_PN,0}, 
             {InputRegisters.MBI_HW_REV,0}, 
             {InputRegisters.MBI_SOFT_PN,0},
-            {InputRegisters.MBI_SOFT_REV,0},
+            // Firmware 1.1.10 (major << 11 | minor << 6 | build), the version the client requires.
+            {InputRegisters.MBI_SOFT_REV,2122},
             {InputRegisters.MBI_SOFT_DATE, 0 },
             {InputRegisters.MBI_SOFT_TIME,0},
             {InputRegisters.MBI_NBR_IR,0},

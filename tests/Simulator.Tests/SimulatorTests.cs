@@ -138,8 +138,6 @@ namespace Simulator.Tests
             SavePreferences(false, false);
             Sim.ConfigureSettings();
             Sim.LoadDefaultRegister();
-            // The client accepts only firmware 1.1.10 (major 5, minor 5, build 6 bits).
-            Sim[InputRegisters.MBI_SOFT_REV] = (short)((1 << 11) | (1 << 6) | 10);
             Assert.True(Sim.StartServer());
             try
             {
