@@ -1349,7 +1349,7 @@ namespace DataExport
                 // the right cell the plate picture.
                 table.ResetCells(1, 2, rf, 250);
                 WParagraph headerText = (table[0, 1].AddParagraph() as WParagraph);
-                headerText.AppendPicture(BitmapImage2Bitmap(Experiment.Instance().PlateBackgroundImg));
+                headerText.AppendPicture(ImageHandler.BitmapImage2Bitmap(Experiment.Instance().PlateBackgroundImg));
                 // From here on, table refers to the nested table inside the left cell.
                 table = table[0, 0].AddTable();
                 rf = new RowFormat();
@@ -1838,21 +1838,6 @@ namespace DataExport
             return returnVal;
         }
 
-        /// <summary>
-        /// Re-encodes the image as PNG in memory. A GDI+ Bitmap made from a stream needs that
-        /// stream for its whole lifetime, so a copy is returned and the stream can be disposed.
-        /// </summary>
-        private Bitmap BitmapImage2Bitmap(BitmapImage bitmapImage)
-        {
-            using (MemoryStream outStream = new MemoryStream())
-            {
-                BitmapEncoder enc = new PngBitmapEncoder();
-                enc.Frames.Add(BitmapFrame.Create(bitmapImage as BitmapSource));
-                enc.Save(outStream);
-                Bitmap retVal = new Bitmap(outStream);
-                return new Bitmap(retVal);
-            }
-        }
         /// <summary>
         /// The serial number is field 1 of the third run-text line. A missing line or a line
         /// without a tab throws.
