@@ -204,8 +204,7 @@ namespace ProtocolControlsViewModel
 
             ManualPauseTimeSet.Add(dtb);
 
-            // The view state becomes MANUAL_PAUSING, while the run data row is written as
-            // SYS_PAUSING.
+            // The view state and the run data row both become ManualPause.
             RunState = RunState.ManualPause;
 
             // The first value includes manual and programmed pauses, and the second only
@@ -515,9 +514,9 @@ namespace ProtocolControlsViewModel
         /// <returns></returns>
         private string GetPauseDetails()
         {
-            // Each pausing row records a start. Each later paused row emits one line measured from
-            // that start, so repeated paused rows all measure from the same start. WAIT_PAUSING
-            // sets a start but produces no line of its own.
+            // Each pause-start row (manual or programmatic) records a start. Each later resume row
+            // emits one line measured from that start: resumed by the user gives "Paused", resumed
+            // by the program gives "Programmed".
             string pauseDetails = string.Empty;
             int previousTimeStamp = 0;
 

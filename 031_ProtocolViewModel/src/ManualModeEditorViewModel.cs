@@ -1142,7 +1142,7 @@ namespace ProtocolViewModel
                     }
                     Int16 arg = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
 
-                    // Bit 2 of the motor sensor register is the plate-sealed state. It is read
+                    // Bit 2 of MBR_flags0 (FLG_SYS_SEALED) is the plate-sealed state. It is read
                     // first because the control state below depends on it.
                     IsPlateSealed = DeviceDataUtil.GetBitValue(arg, 2);
                     
@@ -1285,8 +1285,8 @@ namespace ProtocolViewModel
             {
                 return;
             }
-            // The value is sent in tenths, truncated toward zero, so 12.57 becomes 125. Pressure1
-            // goes to WPressureX and every other value goes to WPressureY.
+            // The value is sent in tenths, truncated toward zero, so 12.57 becomes 125. Pressure X
+            // goes to CMD_SET_PRESSURE_X and every other value goes to CMD_SET_PRESSURE_Y.
             Int16 writeArgument = (Int16)(value * 10);
             List<Int16> arg = new List<Int16>();
             Int16 regarg = pressure == DeviceManagerInterface.Pressure.X ? (Int16)DeviceManagerInterface.Commands.CMD_SET_PRESSURE_X : (Int16)DeviceManagerInterface.Commands.CMD_SET_PRESSURE_Y;

@@ -370,7 +370,7 @@ namespace ProtocolViewModel
                     short plateAllocation1 = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_1_16);
                     short plateAllocation2 = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_FM_17_26);
                     short plateStatus = m_deviceService.getHoldingRegister(HoldingRegisters.MBR_flags0);
-                    // Bit 2 of PLATE_STATUS is the sealed flag. It is only read here, and it feeds
+                    // Bit 2 of MBR_flags0 is the sealed flag. It is only read here, and it feeds
                     // the valve-enable rule in the connection handler.
                     m_isPlateSealed = DeviceDataUtil.GetBitValue(plateStatus, 2);
                     m_PlateUnitVM.UpdateValves(plateAllocation1, plateAllocation2);

@@ -153,8 +153,11 @@ namespace InstrumentConfig.Tests
                     }
                 });
                 worker.Start();
-                SpinWait.SpinUntil(() => { lock (log) return log.ToString().Contains("Cleaning cycle 1 of 3: push... "); }, 10000);
-                Assert.Equal(unchecked((short)0xFFFF), sim[HoldingRegisters.MBR_Command_Data]);
+                // the push opens every valve (0xFFFF); the log line and the write may come in either order
+                Assert.True(SpinWait.SpinUntil(() =>
+                {
+                    lock (log) return log.ToString().Contains("Cleaning cycle 1 of 3: push... ") && sim[HoldingRegisters.MBR_Command_Data] == unchecked((short)0xFFFF);
+                }, 10000));
 
                 vm.ExecuteAbortCommand(null);
 
