@@ -243,6 +243,8 @@ namespace ApplicationModel
             {
                 setValveColor(wg, GetColorFromIniFile("UserValveColors", String.Format("V{0}", (int)wg)));
             }
+            m_PressureXcolor = new SolidColorBrush(GetColorFromIniFile("UserPressureColors", "PressureX"));
+            m_PressureYcolor = new SolidColorBrush(GetColorFromIniFile("UserPressureColors", "PressureY"));
         }
         /// <summary>
         /// Rebuilds the valve, unit-view and both pressure animation images of one well group in
@@ -316,8 +318,8 @@ namespace ApplicationModel
         }
         /// <summary>
         /// Replaces every image container with a new instance. References taken before this call
-        /// keep pointing at the old containers. Both PressureXcolor and PressureYcolor must be set
-        /// first, since their .Color is read here. Unlike UpdateColorChanged, this does not check
+        /// keep pointing at the old containers. PressureXcolor and PressureYcolor come from the INI
+        /// file through SetDefaultColors, since their .Color is read here. Unlike UpdateColorChanged, this does not check
         /// m_isDefaultConfig.
         /// </summary>
         public void InitializeWellGroupImages()

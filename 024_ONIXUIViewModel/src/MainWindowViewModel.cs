@@ -613,7 +613,9 @@ namespace ONIXUIViewModel
         {
             var mainWindow = ClientApplication.ClientApplication.Instance().MainWindowRef as Window;
             if (mainWindow != null) mainWindow.Close();
-            Experiment.Instance().IsProcedureModeRunSequenseRunning = false;
+            // The main window refuses to close while a sequence runs, and then stays visible.
+            if (mainWindow == null || !mainWindow.IsVisible)
+                Experiment.Instance().IsProcedureModeRunSequenseRunning = false;
         }
         #endregion
 

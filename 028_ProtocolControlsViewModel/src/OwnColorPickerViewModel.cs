@@ -30,10 +30,14 @@ namespace ProtocolControlsViewModel
 
         public OwnColorPickerViewModel()
         {
-            // No initializer exists, so this is always null here and the list always starts empty.
+            // Offers every named WPF colour, in the order Colors declares them.
             if (ColorPickerList == null)
             {
                 ColorPickerList = new List<ColorPickerClass>();
+                foreach (var property in typeof(Colors).GetProperties())
+                {
+                    ColorPickerList.Add(new ColorPickerClass { ColorName = property.Name, Color = new SolidColorBrush((Color)property.GetValue(null)) });
+                }
             }
         }
 
@@ -52,5 +56,13 @@ namespace ProtocolControlsViewModel
         public string ColorName { set; get; }
 
         public ColorPickerClass() { }
+
+        /// <summary>
+        /// "Name #AARRGGBB", the form the picker's selection handler reads.
+        /// </summary>
+        public override string ToString()
+        {
+            return ColorName + " " + Color;
+        }
     }
 }

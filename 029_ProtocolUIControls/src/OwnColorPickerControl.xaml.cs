@@ -20,6 +20,7 @@ namespace ProtocolUIControls
         {
             InitializeComponent();
             m_ColorPickerModel = new OwnColorPickerViewModel();
+            colorList.ItemsSource = m_ColorPickerModel.ColorPickerList;
         }
         public event PropertyChangedEventHandler PropertyChanged;
 

@@ -16,8 +16,8 @@ namespace ProtocolView
         {
             InitializeComponent();
             m_viewModel = new ManualControlFloatingWindowViewModel();
-            DataContext = m_viewModel;
             m_viewModel.Initialize();
+            DataContext = m_viewModel;
             Closed += ManualControlFloatingWindowView_Closed;
         }
 

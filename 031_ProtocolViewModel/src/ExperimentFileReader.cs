@@ -82,6 +82,9 @@ namespace ProtocolViewModel
             bool.TryParse(Text(root, "DualPressureMode", "false"), out content.IsDualPressureMode);
             bool.TryParse(Text(root, "AllWellGroupAccessMode", "false"), out content.AllWellGroupAccessMode);
             bool.TryParse(Text(root, "RunComplete", "false"), out content.IsRunComplete);
+            // Experiment.xml is saved before the run; the timeline marks the run complete when it
+            // starts and from then on writes RunData.txt, so run data means the run was done.
+            content.IsRunComplete |= content.RunData.Length > 0;
             DateTime.TryParse(Text(root, "RunStartTime", string.Empty), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out content.RunStartTime);
             DateTime.TryParse(Text(root, "RunEndTime", string.Empty), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out content.RunEndTime);
             return content;

@@ -46,11 +46,12 @@ namespace Protocol.Tests
             string plateFile = PlateArchive(dir);
             DateTime start = new DateTime(2024, 3, 5, 14, 2, 9, DateTimeKind.Local);
 
-            // Experiment.xml as Experiment.SaveExperimentFile writes it beside the Wells.
+            // Experiment.xml as Experiment.SaveExperimentFile writes it beside the Wells, before
+            // the run; the run's data is written afterwards.
             Dictionary<string, XmlDocument> documents = new Dictionary<string, XmlDocument>();
             documents.Add(ExperimentArchive.ExperimentEntry, Xml("<Experiment xmlns=\"Valvatro\"><Wells /><PlateName>P96</PlateName><ManifoldName>Std</ManifoldName>" +
                 "<PlateDefinitionFileName>P96</PlateDefinitionFileName><PlateBarcode>SN-7</PlateBarcode><PlateDescription>d</PlateDescription>" +
-                "<DualPressureMode>True</DualPressureMode><AllWellGroupAccessMode>False</AllWellGroupAccessMode><RunComplete>True</RunComplete>" +
+                "<DualPressureMode>True</DualPressureMode><AllWellGroupAccessMode>False</AllWellGroupAccessMode><RunComplete>False</RunComplete>" +
                 "<RunStartTime>" + start.ToString("o") + "</RunStartTime><RunEndTime>" + start.AddMinutes(5).ToString("o") + "</RunEndTime></Experiment>"));
             documents.Add(ExperimentArchive.RunProtocolEntry, Xml("<Protocol xmlns=\"Valvatro\"><Step><Duration>30</Duration></Step><Step><Duration>5</Duration></Step></Protocol>"));
             documents.Add(ExperimentArchive.WashProtocolEntry, null);
