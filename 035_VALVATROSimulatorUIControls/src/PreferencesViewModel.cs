@@ -214,7 +214,9 @@ namespace VALVATRO.SimulatorUIControls
             // Runs after both lists are filled, because loading selects entries from them by name.
             LoadConfiguration();
 
-            SelectedComPort = new ComPort();
+            // Keeps the port the settings name; an empty one stands when none was loaded.
+            if (SelectedComPort == null)
+                SelectedComPort = new ComPort();
 
         }
         #region Read & Write Config

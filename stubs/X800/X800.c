@@ -34,7 +34,10 @@
  *               index 0 (BEGIN) size/load address/entry address as 4-byte big-endian words, or a
  *               data chunk, or nothing (END); reply = 2-byte big-endian index of the next packet.
  *               Only the bank of a port without a server answers it.
- *     int    X800ReadTemperatureFromCalibrationPlate(void)   tenths of a degree, or an error code (no plate here)
+ *     int    X800ReadTemperatureFromCalibrationPlate(void)   tenths of a degree, or an error code: the
+ *               plate sits in the instrument of the client opened last (its bank, or the server
+ *               it is linked to), which reads it as its manifold temperature, input register
+ *               MBI_MM_THERM_A; no plate without an open client or a reading above zero
  *     const uint16_t* X800HumanReadableError(int code)       text of a result code
  *   server side (012 SimulatorWrapperDll.Module1), one server per process:
  *     typedef int (*X800TableCallback)(int startRef, int16_t* regArr, int refCnt)   non-zero = success
@@ -64,6 +67,7 @@
 #define BANK_SIZE 256
 #define NAME_SIZE 256
 #define FW_FUNCTION 100
+#define MBI_MM_THERM_A 24
 
 #define X800_OK 0
 #define X800_ERR_NOT_OPEN (-1)
@@ -120,6 +124,8 @@ static struct {
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t changed = PTHREAD_COND_INITIALIZER;
 static Bank *banks = NULL;
+/* the client opened last: the instrument that holds the calibration plate */
+static void *lastOpened = NULL;
 
 /* ---- strings ---------------------------------------------------------------------------- */
 
@@ -243,13 +249,9 @@ static int serverRequest(Client *c, int kind, int start, int16_t *regs, int coun
 
 static Client *client(void *h) { return (Client *)h; }
 
-/* Common path of the three register calls. */
-static int registers(void *h, int kind, int start, int16_t *buf, int count) {
-    Client *c = client(h);
+/* Common path of the three register calls (call with the lock held). */
+static int registersLocked(Client *c, int kind, int start, int16_t *buf, int count) {
     int result = X800_OK;
-    if (!c) return X800_ERR_INVALID_HANDLE;
-    if (!buf || !inRange(start, count)) return X800_ERR_ILLEGAL_ADDRESS;
-    pthread_mutex_lock(&lock);
     if (!c->open) {
         result = X800_ERR_NOT_OPEN;
     } else if (serverOn(c->port)) {
@@ -263,6 +265,15 @@ static int registers(void *h, int kind, int start, int16_t *buf, int count) {
         else if (kind == REQ_READ_INPUT) memcpy(buf, b->input + start, sizeof(int16_t) * count);
         else memcpy(b->holding + start, buf, sizeof(int16_t) * count);
     }
+    return result;
+}
+
+static int registers(void *h, int kind, int start, int16_t *buf, int count) {
+    int result;
+    if (!h) return X800_ERR_INVALID_HANDLE;
+    if (!buf || !inRange(start, count)) return X800_ERR_ILLEGAL_ADDRESS;
+    pthread_mutex_lock(&lock);
+    result = registersLocked(client(h), kind, start, buf, count);
     pthread_mutex_unlock(&lock);
     return result;
 }
@@ -285,6 +296,7 @@ void X800Destroy(void *h) {
     if (!h) return;
     pthread_mutex_lock(&lock);
     client(h)->open = 0;
+    if (lastOpened == h) lastOpened = NULL;
     pthread_mutex_unlock(&lock);
     free(h);
 }
@@ -326,6 +338,7 @@ int X800Open(void *h, const uint16_t *port, int baud, int databits, int stopbits
     } else {
         strcpy(c->port, name);
         c->open = 1;
+        lastOpened = c;
     }
     pthread_mutex_unlock(&lock);
     return result;
@@ -344,6 +357,7 @@ int X800Close(void *h) {
     if (!h) return X800_ERR_INVALID_HANDLE;
     pthread_mutex_lock(&lock);
     client(h)->open = 0;
+    if (lastOpened == h) lastOpened = NULL;
     pthread_mutex_unlock(&lock);
     return X800_OK;
 }
@@ -412,7 +426,16 @@ int X800CustomFunction(void *h, int fc, const uint8_t *req, int reqSize, uint8_t
 }
 
 int X800ReadTemperatureFromCalibrationPlate(void) {
-    return X800_ERR_NO_CALIBRATION_PLATE;
+    int16_t value = 0;
+    int result = X800_ERR_NO_CALIBRATION_PLATE;
+    Client reader;
+    pthread_mutex_lock(&lock);
+    /* a copy, as the owner may destroy its client while a server request waits */
+    if (lastOpened) reader = *client(lastOpened);
+    if (lastOpened && registersLocked(&reader, REQ_READ_INPUT, MBI_MM_THERM_A, &value, 1) == X800_OK && value > 0)
+        result = value;
+    pthread_mutex_unlock(&lock);
+    return result;
 }
 
 /* ---- server side ------------------------------------------------------------------------- */

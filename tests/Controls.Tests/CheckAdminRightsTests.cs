@@ -15,7 +15,15 @@ namespace Controls.Tests
     {
         private static Process Run(params string[] prefix)
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CheckAdminRights.exe");
+            // The program runs from a copy in a folder every user can read: the build folder may
+            // lie inside a private one that "nobody" cannot enter.
+            string dir = Path.Combine(Path.GetTempPath(), "CheckAdminRights_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            foreach (string file in new[] { "CheckAdminRights.exe", "System.DirectoryServices.AccountManagement.dll" })
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(dir, file));
+            }
+            string exe = Path.Combine(dir, "CheckAdminRights.exe");
             ProcessStartInfo psi = prefix.Length == 0
                 ? new ProcessStartInfo("mono", "\"" + exe + "\"")
                 : new ProcessStartInfo(prefix[0], string.Join(" ", prefix, 1, prefix.Length - 1) + " mono \"" + exe + "\"");
@@ -26,6 +34,7 @@ namespace Controls.Tests
             psi.EnvironmentVariables["HOME"] = Path.GetTempPath();
             Process p = Process.Start(psi);
             p.WaitForExit(60000);
+            Directory.Delete(dir, true);
             return p;
         }
 

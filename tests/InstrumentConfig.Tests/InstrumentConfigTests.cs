@@ -203,8 +203,18 @@ namespace InstrumentConfig.Tests
         }
 
         [Fact]
-        public void CalibrationChartIsBuiltAndItsSpreadIsThePopulationDeviation()
+        public void CalibrationPlateReadsTheManifoldTemperatureAndTheChartShowsItsSpread()
         {
+            // the plate sits in the connected instrument: its manifold temperature in tenths of a
+            // degree; no reading above zero means no plate (an error code, which stops the chart)
+            WithInstrument((sim, device) =>
+            {
+                sim[InputRegisters.MBI_MM_THERM_A] = 372;
+                Assert.Equal(37.2f, device.GetCalibrationPlateTemperature());
+                sim[InputRegisters.MBI_MM_THERM_A] = 0;
+                Assert.True(device.GetCalibrationPlateTemperature() < 0);
+            });
+
             TemperatureCalibrationViewModel vm = new TemperatureCalibrationViewModel();
 
             LineSeries series = Assert.IsType<LineSeries>(vm.plotModel.Series.Single());

@@ -84,19 +84,21 @@ namespace Protocol.Tests
         [Fact]
         public void PlateDefinitionOpensAsNewExperimentNamedAfterThePlate()
         {
-            string dir = NewDir();
-            ZipHelper zip = new ZipHelper(PlateArchive(dir));
+            // a plate definition the client ships, packed beside it (and this test) by the build
+            ZipHelper zip = new ZipHelper(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plates", "M04S-XT.PlateDefinition"));
             ExperimentFileContent content = ExperimentFileReader.Read(zip);
             zip.Dispose();
 
-            Assert.Equal("P96", content.PlateName);
-            Assert.Equal("Std", content.ManifoldName);
+            Assert.Equal("M04S", content.PlateName);
+            Assert.Equal("XT", content.ManifoldName);
+            // the range remote and manual pressure settings are checked against
+            Assert.Equal(-5.0, content.PressureMin);
+            Assert.Equal(70.0, content.PressureMax);
             Assert.False(content.IsRunComplete);
             Assert.Equal(string.Empty, content.RunData);
             // The new experiment document is the root the plate layout adds its Wells to.
             Assert.Equal("Experiment", content.ExperimentFile.DocumentElement.LocalName);
             Assert.Equal("Valvatro", content.ExperimentFile.DocumentElement.NamespaceURI);
-            Directory.Delete(dir, true);
         }
 
         [Fact]

@@ -109,6 +109,20 @@ namespace Simulator.Tests
             ((ICallBackService)Sim).WriteHoldingRegistersTable(10, new short[] { 5 }, 1);
             Sim.OnLogServerData -= handler;
             Assert.Equal(new List<ServerLogMode> { ServerLogMode.Read }, logged);
+
+            // A saved serial port is selected again when the dialog reopens (COM7 stands for a
+            // port the system reports: it is listed before Initialize adds the real ones).
+            MethodInfo save = type.GetMethod("SaveConfig", BindingFlags.NonPublic | BindingFlags.Instance);
+            type.GetProperty("IsModbusConnectionSelected").SetValue(reread, true);
+            type.GetProperty("SelectedComPort").SetValue(reread, new ComPort { ComPortName = "COM7" });
+            save.Invoke(reread, null);
+            object withPort = Activator.CreateInstance(type, true);
+            ((ICollection<ComPort>)type.GetProperty("ComPortCollection").GetValue(withPort)).Add(new ComPort { ComPortName = "COM7" });
+            type.GetMethod("Initialize").Invoke(withPort, new object[] { null });
+            Assert.Equal("COM7", ((ComPort)type.GetProperty("SelectedComPort").GetValue(withPort)).ComPortName);
+            // back to the direct link the other tests use
+            type.GetProperty("IsModbusConnectionSelected").SetValue(withPort, false);
+            save.Invoke(withPort, null);
         }
 
         [Fact]

@@ -70,6 +70,7 @@ namespace InstrumentConfigurationViewModel
         private DelegateCommand m_addRecipientCommand;
         private DelegateCommand m_deleteRecipientCommand;
         private DelegateCommand m_testCommunicationsCommand;
+        private DelegateCommand m_updateFirmwareCommand;
         private DelegateCommand m_scanForInstrumentCommand;
         private DelegateCommand m_ManifoldCleaningDialogCommand;
         private DelegateCommand m_TemperatureCalibrationCommand;
@@ -614,6 +615,18 @@ namespace InstrumentConfigurationViewModel
             }
         }
 
+        public DelegateCommand UpdateFirmwareCommand
+        {
+            get
+            {
+                if (m_updateFirmwareCommand == null)
+                {
+                    m_updateFirmwareCommand = new DelegateCommand(ExecuteUpdateFirmwareCommand, CanExecuteUpdateFirmwareCommand);
+                }
+                return m_updateFirmwareCommand;
+            }
+        }
+
         public DelegateCommand ScanForInstrumentCommand
         {
             get
@@ -1028,15 +1041,7 @@ namespace InstrumentConfigurationViewModel
                             "VALVATRO2", Buttons.YesNo, Icons.Question);
                         if (result == ValvatroDialogResult.Yes)
                         {
-                            Uri resourceLocater = new System.Uri("pack://application:,,,/Resources/ValvatroGen2-MAIN.hex", System.UriKind.Absolute);
-                            byte[] arFirmwareData = CommonLibrary.ResourceHelper.ReadStreamFromResource(resourceLocater);
-
-                            FWProgressVisibility = Visibility.Visible;
-                            new Thread(() =>
-                                       {
-                                           Thread.CurrentThread.IsBackground = true;
-                                           deviceService.UploadFirmware(arFirmwareData, m_firmwareProgress);
-                                       }).Start();
+                            UploadFirmware(deviceService);
                         }
                     }
                     else
@@ -1054,6 +1059,36 @@ namespace InstrumentConfigurationViewModel
                 IsConnected = deviceService.IsOpen();
             }
             ClientApplication.ClientApplication.Instance().OnDeviceConnectionStatus(this.IsConnected);
+        }
+
+        /// <summary>
+        /// Uploads the firmware the application ships to the instrument, on a worker thread that
+        /// reports through m_firmwareProgress.
+        /// </summary>
+        private void UploadFirmware(IDeviceService deviceService)
+        {
+            Uri resourceLocater = new System.Uri("pack://application:,,,/Resources/ValvatroGen2-MAIN.hex", System.UriKind.Absolute);
+            byte[] arFirmwareData = CommonLibrary.ResourceHelper.ReadStreamFromResource(resourceLocater);
+
+            FWProgressVisibility = Visibility.Visible;
+            new Thread(() =>
+                       {
+                           Thread.CurrentThread.IsBackground = true;
+                           deviceService.UploadFirmware(arFirmwareData, m_firmwareProgress);
+                       }).Start();
+        }
+
+        public void ExecuteUpdateFirmwareCommand(object sender)
+        {
+            UploadFirmware(ClientApplication.ClientApplication.Instance().GetDeviceService());
+        }
+
+        /// <summary>
+        /// Enabled while an instrument is connected and no upload runs.
+        /// </summary>
+        public bool CanExecuteUpdateFirmwareCommand(object sender)
+        {
+            return IsConnected && FWProgressVisibility != Visibility.Visible;
         }
 
         /// <summary>

@@ -37,12 +37,14 @@ namespace InstrumentConfigurationViewModel
             {
                 return;
             }
-            box.PasswordChanged -= HandlePasswordChanged;
+            // A change typed into the box keeps this handler where it is, ahead of handlers added
+            // later that push the binding on PasswordChanged.
             if (!(bool)box.GetValue(UpdatingPassword))
             {
+                box.PasswordChanged -= HandlePasswordChanged;
                 box.Password = (string)e.NewValue ?? string.Empty;
+                box.PasswordChanged += HandlePasswordChanged;
             }
-            box.PasswordChanged += HandlePasswordChanged;
         }
 
         private static void HandlePasswordChanged(object sender, RoutedEventArgs e)
