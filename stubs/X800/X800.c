@@ -125,7 +125,7 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t changed = PTHREAD_COND_INITIALIZER;
 static Bank *banks = NULL;
 /* the client opened last: the instrument that holds the calibration plate */
-static void *lastOpened = NULL;
+static Client *lastOpened = NULL;
 
 /* ---- strings ---------------------------------------------------------------------------- */
 
@@ -430,10 +430,12 @@ int X800ReadTemperatureFromCalibrationPlate(void) {
     int result = X800_ERR_NO_CALIBRATION_PLATE;
     Client reader;
     pthread_mutex_lock(&lock);
-    /* a copy, as the owner may destroy its client while a server request waits */
-    if (lastOpened) reader = *client(lastOpened);
-    if (lastOpened && registersLocked(&reader, REQ_READ_INPUT, MBI_MM_THERM_A, &value, 1) == X800_OK && value > 0)
-        result = value;
+    if (lastOpened) {
+        /* a copy, as the owner may destroy its client while a server request waits */
+        reader = *lastOpened;
+        if (registersLocked(&reader, REQ_READ_INPUT, MBI_MM_THERM_A, &value, 1) == X800_OK && value > 0)
+            result = value;
+    }
     pthread_mutex_unlock(&lock);
     return result;
 }
