@@ -106,8 +106,11 @@ namespace InstrumentConfig.Tests
 
                 // RunScript: the //###! line is the question put to the user before the script runs
                 InstrumentSelfCheckViewModel vm = Make<InstrumentSelfCheckViewModel>();
-                string prompt = (string)typeof(InstrumentSelfCheckViewModel).GetMethod("GetMessageString", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(vm, new object[] { script });
+                MethodInfo getMessageString = typeof(InstrumentSelfCheckViewModel).GetMethod("GetMessageString", BindingFlags.NonPublic | BindingFlags.Instance);
+                string prompt = (string)getMessageString.Invoke(vm, new object[] { script });
                 Assert.Equal("The instrument self check will now run. Remove any plate from the instrument. Continue?", prompt);
+                // an external script saved with line-feed endings asks the same
+                Assert.Equal(prompt, getMessageString.Invoke(vm, new object[] { script.Replace("\r\n", "\n") }));
 
                 using (JavascriptContext context = new JavascriptContext())
                 {

@@ -575,11 +575,18 @@ namespace InstrumentConfigurationViewModel
                 IsScriptRunning = false;
                 if (m_jsContext != null)
                 {
-                    m_jsContext.TerminateExecution();
+                    try
+                    {
+                        m_jsContext.TerminateExecution();
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
-                if (m_WorkerThread.IsAlive)
+                Thread workerThread = m_WorkerThread;
+                if (workerThread != null && workerThread.IsAlive)
                 {
-                    m_WorkerThread.Abort();
+                    workerThread.Abort();
                 }
             }
             // These two writes run on every abort, whether or not a script was running, including
@@ -627,7 +634,7 @@ namespace InstrumentConfigurationViewModel
             StringBuilder resultText = new StringBuilder();
             try
             {
-                // Every line starting with "//###!" up to the next "\r" is joined, with no
+                // Every line starting with "//###!" up to the next "\r" or "\n" is joined, with no
                 // separator, into one prompt. Example: "//###!Open valve A?\r\n" gives "Open valve
                 // A?". All "//", "###" and "!" are removed, including any inside the message text.
                 if (script.Contains("###!"))
@@ -637,10 +644,10 @@ namespace InstrumentConfigurationViewModel
                     foreach (int matchIndex in matchIndexList)
                     {
                         String subString = script.Substring(matchIndex);
-                        // A marker line with no "\r" after it (LF-only endings or last line) makes
-                        // IndexOf return -1 and Substring throw. The catch keeps whatever was
-                        // joined before it.
-                        String messageString = subString.Substring(0, subString.IndexOf("\r"));
+                        // The message ends at the first "\r" or "\n", or at the end of the script
+                        // when the marker is on the last line.
+                        int lineEndIndex = subString.IndexOfAny(new char[] { '\r', '\n' });
+                        String messageString = subString.Substring(0, lineEndIndex < 0 ? subString.Length : lineEndIndex);
                         resultText.Append(messageString.Replace("//", "").Replace("###", "").Replace("!", ""));
                     }
                 }
