@@ -297,13 +297,20 @@ namespace InstrumentConfigurationViewModel
                 IsScriptRunning = false;
                 if (m_jsContext != null)
                 {
-                    m_jsContext.TerminateExecution();
+                    try
+                    {
+                        m_jsContext.TerminateExecution();
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
 
                 // This is the fallback when TerminateExecution threw.
-                if (m_WorkerThread.IsAlive)
+                Thread workerThread = m_WorkerThread;
+                if (workerThread != null && workerThread.IsAlive)
                 {
-                    m_WorkerThread.Abort();
+                    workerThread.Abort();
                 }
             }
 
@@ -473,10 +480,10 @@ namespace InstrumentConfigurationViewModel
             {
                 if (script.Contains("###!"))
                 {
-                    // Each "//###!" line adds its text up to the first "\r". Slashes, "###" and
+                    // Each "//###!" line adds its text up to the line end. Slashes, "###" and
                     // every "!" are removed, and notices are joined with no separator, so "//###!
-                    // Remove vial!\r\n" gives " Remove vial". If a marker has no "\r" after it,
-                    // Substring throws and the notices gathered so far are returned.
+                    // Remove vial!\r\n" gives " Remove vial". A marker on the last line takes the
+                    // rest of the script.
                     MatchCollection collection = Regex.Matches(script, "//###!");
                     List<int> indexList = (from Match match in collection
                                            select match.Index).ToList();
@@ -484,7 +491,8 @@ namespace InstrumentConfigurationViewModel
                     foreach (var index in indexList)
                     {
                         var subString = script.Substring(index);
-                        var first = subString.Substring(0, subString.IndexOf("\r"));
+                        var lineEnd = subString.IndexOfAny(new[] { '\r', '\n' });
+                        var first = lineEnd < 0 ? subString : subString.Substring(0, lineEnd);
                         messageString.Append(first.Replace("//", "").Replace("###", "").Replace("!", ""));
                     }
                 }
