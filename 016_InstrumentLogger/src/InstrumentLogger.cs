@@ -130,9 +130,9 @@ namespace InstrumentLogger
                     // The count is read from disk so the archive threshold still holds across
                     // restarts. Reading the whole file costs time on large logs.
                     m_lineCount = File.ReadAllLines(fileName ).Count();
+                    CheckFileToArchive();
                     using (StreamWriter writer = new StreamWriter(fileName,true))
                     {
-                        CheckFileToArchive();
 
                         string[] archivedLogFiles = Directory.GetFiles(m_instrumentLogFilePath ,"VALVATRO2EventLog.Archived-*.txt");
                         foreach(string logFile in archivedLogFiles)
@@ -196,7 +196,7 @@ namespace InstrumentLogger
         public void LogMessage(EventType eventType, string message)
         {
             // Messages are dropped without notice while the device is closed.
-            if (!m_deviceService.IsOpen())
+            if (m_deviceService == null || !m_deviceService.IsOpen())
             {
                 return;
             }
