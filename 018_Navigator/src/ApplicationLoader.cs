@@ -78,9 +78,8 @@ namespace Navigator
         /// <param name="param">Parameter for the window</param>
         public void Navigate(string screenKey, object[] param)
         {
-            // The key is checked in upper case here, but later lookups use the key as given, so
-            // callers must pass keys as they are stored (upper case) or the indexer below throws
-            // KeyNotFoundException.
+            // The key is checked in upper case here, and later lookups use the upper-case key too,
+            // so keys must be stored in upper case.
             if (!m_navigationModules.ContainsKey(screenKey.ToUpper()))
                 throw new Exception("Failed to load requested screen.");
             if(!string.IsNullOrEmpty(m_currentScreenKey))
@@ -105,12 +104,13 @@ namespace Navigator
             // Cleared so that a failed load below leaves no stale current screen; Refresh then
             // does nothing until a navigation succeeds.
             m_currentScreen = null;
+            m_currentScreenKey = string.Empty;
                     
                     
 
             // Get the module and instantiate it
-            string pageAssemblyName = m_navigationModules[screenKey].AssemblyName;
-            string pageType = m_navigationModules[screenKey].ScreenType;
+            string pageAssemblyName = m_navigationModules[screenKey.ToUpper()].AssemblyName;
+            string pageType = m_navigationModules[screenKey.ToUpper()].ScreenType;
 
             // A new instance is created on every switch to a different key; instances are not
             // cached.
