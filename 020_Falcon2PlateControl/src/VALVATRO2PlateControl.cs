@@ -427,6 +427,12 @@ namespace Falcon_2Plate_Control
 					return;
 				}
 
+				if (mCurrentPlateInfo == null ||
+						mCurrentPlateInfo.PlateBackgroundImg == null)
+				{
+					return;
+				}
+
 				Rectangle plateRect = calcPlateRect();
 
 				// click location in space of plateRect
@@ -522,6 +528,7 @@ namespace Falcon_2Plate_Control
 					return;
 				}
 
+				Bitmap oldPlateImage = mPlateImage;
 				mPlateImage = new Bitmap(Size.Width, Size.Height,
 																	PixelFormat.Format32bppArgb);
 				Graphics graph = Graphics.FromImage(mPlateImage);
@@ -532,8 +539,10 @@ namespace Falcon_2Plate_Control
 				graph.FillRectangle(backBrush, 0, 0, Size.Width, Size.Height);
 
 				Rectangle plateRect = calcPlateRect();
-				graph.DrawImage(ImageHandler.BitmapImage2Bitmap(
-					mCurrentPlateInfo.PlateBackgroundImg), plateRect);
+				Bitmap backgroundImg = ImageHandler.BitmapImage2Bitmap(
+					mCurrentPlateInfo.PlateBackgroundImg);
+				graph.DrawImage(backgroundImg, plateRect);
+				backgroundImg.Dispose();
 
 				for (int ii = 0; ii < VALVE_COUNT; ii++)
 				{
@@ -545,15 +554,23 @@ namespace Falcon_2Plate_Control
 							ImageHandler.ColorizeAlpha(curBmp, color, 0.3);
 
 					graph.DrawImage(coloredImg, plateRect);
+					coloredImg.Dispose();
 
 					if (mDualPressureMode)
 					{
 						BitmapImage pressureBmp = mCurrentPlateInfo.WellGroupPressureImgs[ii];
 						Bitmap pressureImg = ImageHandler.ColorizeAlpha(pressureBmp, getValveXYColor(ii));
 						graph.DrawImage(pressureImg, plateRect);
+						pressureImg.Dispose();
 					}
 				}
+				graph.Dispose();
+				backBrush.Dispose();
 				mMainPictureBox.Image = (Image)mPlateImage;
+				if (oldPlateImage != null)
+				{
+					oldPlateImage.Dispose();
+				}
 				Invalidate();
 			}
 			private Char getValveState(int v)
