@@ -565,6 +565,7 @@ public class VALVATRO2UnitView : UserControl, AxUnitView
     // The control is kept at the top-left of its host after every client-size change.
     Location = new Point(0, 0);
 
+    mDirty = true;
     drawUnitImage();
   }
 
@@ -652,6 +653,7 @@ public class VALVATRO2UnitView : UserControl, AxUnitView
     mDirty = false;
 
     // Starting point at 0,0 looks great on non-distorting UI
+    Bitmap lPreviousImage = mUnitImage;
     mUnitImage = new Bitmap(Size.Width, Size.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
     Graphics lGraphicsForBitmap = Graphics.FromImage(mUnitImage);
     lGraphicsForBitmap.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
@@ -665,7 +667,9 @@ public class VALVATRO2UnitView : UserControl, AxUnitView
     // Draw the background unit. Use image handler and method
     // BitmapImage2Bitmap to get the Bitmap type out of the Bitmap Image type
     // passed in by plate info.
-    lGraphicsForBitmap.DrawImage(ImageHandler.BitmapImage2Bitmap(mCurrentPlateInfo.UnitBackgroundImg), newUnitRect);
+    Bitmap lBackgroundImg = ImageHandler.BitmapImage2Bitmap(mCurrentPlateInfo.UnitBackgroundImg);
+    lGraphicsForBitmap.DrawImage(lBackgroundImg, newUnitRect);
+    lBackgroundImg.Dispose();
 
     // Draw the 8 valves with flow on, on top of the background image.
     for (int lValveIdx = 0; lValveIdx < VALVE_COUNT; lValveIdx++)
@@ -683,6 +687,7 @@ public class VALVATRO2UnitView : UserControl, AxUnitView
 
         // Draw the background valve highlight.
         lGraphicsForBitmap.DrawImage(lColorValveImg, newUnitRect);
+        lColorValveImg.Dispose();
 
         // Draw a frame of the animation sequence based on the flow direction.
         double lAnimationDirection = (mValveXYState[lValveIdx]) ? PressureY : PressureX;
@@ -710,6 +715,7 @@ public class VALVATRO2UnitView : UserControl, AxUnitView
           {
             Bitmap lColorFlowImg = ImageHandler.ColorizeAlpha(lFlowSetEntry, lColor);
             lGraphicsForBitmap.DrawImage(lColorFlowImg, newUnitRect);
+            lColorFlowImg.Dispose();
           }
         }
 
@@ -721,11 +727,19 @@ public class VALVATRO2UnitView : UserControl, AxUnitView
         // Draw each closed valve dimmed.
         Bitmap lDarkenedValveImg = ImageHandler.ColorizeAlpha(lValveImg, lColor, 0.3);
         lGraphicsForBitmap.DrawImage(lDarkenedValveImg, newUnitRect);
+        lDarkenedValveImg.Dispose();
       }
     }
 
+    lBackColorFillBrush.Dispose();
+    lGraphicsForBitmap.Dispose();
+
     // Update the user interface.
     mMainPictureBox.Image = mUnitImage;
+    if (lPreviousImage != null)
+    {
+      lPreviousImage.Dispose();
+    }
   }
   #endregion
 
@@ -795,6 +809,8 @@ public class VALVATRO2UnitView : UserControl, AxUnitView
   {
     if (disposing)
     {
+      mAnimationTimer.Stop();
+      mAnimationTimer.Tick -= animationTimer_Elapsed;
       if (components != null)
       {
         // Only designer components are released here.
