@@ -1692,7 +1692,11 @@ namespace ONIXUIViewModel
             {
                 if (save)
                 {
-                    Experiment.Instance().SaveExperimentFile();                
+                    if (!Experiment.Instance().SaveExperimentFile())
+                    {
+                        bSuccess = false;
+                        return;
+                    }
                 }
 
                 Experiment.Instance().CloseExperiment();
@@ -1749,10 +1753,13 @@ namespace ONIXUIViewModel
 
             m_currentDispatcher.Invoke(() =>
             {
-                Experiment.Instance().SaveExperimentFile();
+                bool saved = Experiment.Instance().SaveExperimentFile();
                 IsExportRunDataEnabled = string.IsNullOrEmpty(Experiment.Instance().SelectedSaveExperimentFilePath) ? false : true;
-                Experiment.Instance().IsExperimentFileChanged = false;
-                isSaved = true;
+                if (saved)
+                {
+                    Experiment.Instance().IsExperimentFileChanged = false;
+                }
+                isSaved = isSaved && saved;
             });
 
             return isSaved;
@@ -1779,7 +1786,7 @@ namespace ONIXUIViewModel
                     return false;  // Experiment not open
                 }
 
-                if (m_deviceService != null && m_deviceService.IsSequenceRunning && string.IsNullOrEmpty(fileName))
+                if (m_deviceService != null && m_deviceService.IsSequenceRunning)
                 {
                     return false;  // Sequence running, abort first
                 }
@@ -1856,7 +1863,7 @@ namespace ONIXUIViewModel
             m_currentDispatcher.Invoke(() =>
             {
                 OpenExperimentFile(filename);
-                isOpen = true;
+                isOpen = !string.IsNullOrEmpty(Experiment.Instance().SelectedFilePath);
             });
 
             return isOpen;
@@ -1935,7 +1942,7 @@ namespace ONIXUIViewModel
                     StartNewExperiment(templatename);
                     Experiment.Instance().SelectedFilePath = fileName;
                     InstrumentLogger.InstrumentLogger.Instance().LogMessage(EventType.EXPERIMENT_CREATED, string.Format("Experiment created ({0})", fileName));
-                    SaveExperiment(fileName);  // The template is only used to create a new experiment. Here we save under fileName.
+                    isCreated = SaveExperiment(fileName);  // The template is only used to create a new experiment. Here we save under fileName.
                 });
             }
             catch (Exception exc)
