@@ -322,16 +322,15 @@ namespace PlatesConfigurationView
                             string[] values = itemValue.Split('|');
                             foreach (string str in values)
                             {
-                                // Contains is a substring test against the whole "manifold|file"
-                                // entry, so a checked name also matches an entry whose other
-                                // manifold or file name contains it.
-                                if (PlatePath.Contains(str))
+                                // The checked name is compared with the trimmed manifold part of
+                                // the "manifold|file" entry.
+                                if (PlatePath.Split('|')[0].Trim() == str)
                                 {
                                     csvPlateFiles = string.IsNullOrEmpty(csvPlateFiles) ? row["PlateFullName"] + @"/" + str + @"/" + PlatePath.Split('|')[1] : csvPlateFiles + "," + row["PlateFullName"] + @"/" + str + @"/" + PlatePath.Split('|')[1];
                                 }
                             }
                         }
-                        else if (SingleValue && PlatePath.Contains(itemValue))
+                        else if (SingleValue && PlatePath.Split('|')[0].Trim() == itemValue)
                         {
                             csvPlateFiles = string.IsNullOrEmpty(csvPlateFiles) ? row["PlateFullName"] + @"/" + itemValue + @"/" + PlatePath.Split('|')[1] : csvPlateFiles + "," + row["PlateFullName"] + @"/" + itemValue + @"/" + PlatePath.Split('|')[1];
                         }
