@@ -88,21 +88,24 @@ namespace PlatesConfigurationViewModel
                 INIFile iNIFile = new INIFile(ConfigAccess.ConfigTool.GetUserINIPath());
                 var lstPlateNames = iNIFile.IniReadValue("AvailablePlateNames", "PlateNames", "").Split(',');
                 // Takes the file name of the first entry that starts with the part of PlateName
-                // before the first '-' and whose manifold field contains ManifoldName. For
+                // before the first '-' and whose manifold field names ManifoldName. For
                 // example, PlateName "P96 - Deep Well" gives the prefix "P96 " with its trailing
                 // space kept. With ManifoldName "Std" that prefix matches "P96 - Deep
                 // Well/Std/p96.PlateDefinition" and yields "p96.PlateDefinition". The manifold
-                // test is a substring test. No match gives null. An entry with fewer than two '/'
-                // throws and ends in the catch below.
-                var plateFilename = (from item in lstPlateNames where (item.StartsWith(PlateName.Split('-')[0]) && item.Split('/')[1].Contains(ManifoldName)) select item.Split('/')[2]).FirstOrDefault();
+                // must be one of the field's '|'-separated names. No match gives null. An entry
+                // with fewer than two '/' throws and ends in the catch below.
+                var plateFilename = (from item in lstPlateNames where (item.StartsWith(PlateName.Split('-')[0]) && item.Split('/')[1].Split('|').Contains(ManifoldName)) select item.Split('/')[2]).FirstOrDefault();
                 this.SaveDataToIniFile("SelectedPlateType", "PlateFileName", plateFilename);
                 var parameter = new object[] { "ManualMode" };
                 ClientApplication.ClientApplication.Instance().Navigate("PROTOCOL_VIEW_CONTROL", parameter);
-                progressManager.EndWaiting();
             }
             catch (Exception ex)
             {
                 CommonUIControl.ValvatroMessageBox.Show("The selected file does not exist.Please select another file", "VALVATRO2", CommonUIControl.Buttons.OK, CommonUIControl.Icons.Error);
+            }
+            finally
+            {
+                progressManager.EndWaiting();
             }
         }
 
@@ -232,7 +235,10 @@ namespace PlatesConfigurationViewModel
             {
                 AddPlateTypes();
                 PlateType = iNIFile.IniReadValue("AvailablePlateNames", "PlateNames", "");
-                SetDefaultPlateType();
+                if (!string.IsNullOrEmpty(PlateType))
+                {
+                    SetDefaultPlateType();
+                }
             }
         }
 
