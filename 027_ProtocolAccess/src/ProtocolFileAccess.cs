@@ -67,11 +67,9 @@ namespace ProtocolAccess
                 nsmgr.AddNamespace("xsi", "http://www.w3.org/2001/XMLSchema-instance");
                 nsmgr.AddNamespace("schemaLocation", "Valvatro file:X800Protocol.xsd");
 
-                // The path is evaluated twice: first from the document, then again relative to the
-                // node found. An absolute path returns the same node; if the first lookup finds
-                // nothing, the second call throws NullReferenceException.
-                XmlNode xmlNodeSource = GetSingleNode(XMLDoc, XElementPath, XMLDoc.NameTable);
-                readXMLNode = xmlNodeSource.SelectSingleNode(XElementPath, nsmgr);
+                // The path is evaluated once from the document; null is returned when nothing
+                // matches.
+                readXMLNode = GetSingleNode(XMLDoc, XElementPath, XMLDoc.NameTable);
             }
             return readXMLNode;
         }
