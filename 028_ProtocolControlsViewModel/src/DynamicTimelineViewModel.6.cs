@@ -302,8 +302,6 @@ namespace ProtocolControlsViewModel
             string lastSavedRunState = "1";
             if (m_runStatusList != null)
             {
-                short inputFlags2Register = DeviceService.getInputRegister(InputRegisters.MBI_status);
-                short inputFlags3Register = DeviceService.getInputRegister(InputRegisters.MBI_discr_inp);
                 StringBuilder newRunData = new StringBuilder();
                 foreach (RunStatus rs in m_runStatusList)
                 {
@@ -335,12 +333,11 @@ namespace ProtocolControlsViewModel
                         runStatus.Add(rs.Flags0);
                         runStatus.Add(rs.Flags1);
                         runStatus.Add(rs.Flags2);
-                        // The two live input registers are read once per save and go into every
-                        // row of the batch. So these two columns show the values at save time, not
-                        // the sampled Discrete_Input and StatusRegister values. The column order
+                        // These two columns show each sample's stored Discrete_Input and
+                        // StatusRegister values, written as decimal numbers. The column order
                         // here is discrete input first, then status register.
-                        runStatus.Add(inputFlags3Register.ToString());
-                        runStatus.Add(inputFlags2Register.ToString());
+                        runStatus.Add(Convert.ToInt16(rs.Discrete_Input, 2).ToString());
+                        runStatus.Add(Convert.ToInt16(rs.StatusRegister, 2).ToString());
                         runStatus.Add(rs.RunState);
 
                         newRunData.AppendLine(string.Join("\t", runStatus));
@@ -368,11 +365,11 @@ namespace ProtocolControlsViewModel
             if (Experiment.Instance().objValvatroZip != null)
             {
                 v.AddFile(Experiment.Instance().SelectedFilePath, "/RunData.txt", byteArray);
-            }
 
-            // This reads the file back from the archive, so the cached text matches what was
-            // stored. It needs objValvatroZip to be non-null even when the write above was skipped.
-            Experiment.Instance().RunDatatxtfileData = Experiment.Instance().objValvatroZip.GetTextFile("RunData.txt");
+                // This reads the file back from the archive, so the cached text matches what was
+                // stored.
+                Experiment.Instance().RunDatatxtfileData = Experiment.Instance().objValvatroZip.GetTextFile("RunData.txt");
+            }
         }
 
         /// <summary>
