@@ -591,7 +591,7 @@ namespace ProtocolControlsViewModel
 
             // A keep-flow pause inherits the previous item's valve colours, wells, drug labels and
             // pressures. The colour lists are shared by reference, not copied.
-            if (protocolStep.IsKeepFlowOn && ProcedureStepList.Count > 0)
+            if (protocolStep.IsKeepFlowOn && ProcedureStepList.Count > 0 && objtimelinebasedvalues.Count > 0)
             {
                 timelineitem.xAxisColorList = ProcedureStepList.Last().xAxisColorList;
                 timelineitem.yAxisColorList = ProcedureStepList.Last().yAxisColorList;
