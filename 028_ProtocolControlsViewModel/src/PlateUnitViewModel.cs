@@ -678,14 +678,17 @@ namespace ProtocolControlsViewModel
 
             PlateData p = ImagesCollection.ElementAt(valveIndex);
 
-            // Requires LoadValves to have been called with a node, because this dereferences the
-            // stored configuration node.
-            XmlNamespaceManager nm = GetDocumentManager(m_wellGroupConfigurationNode.OwnerDocument);
+            // The enabled state is only refreshed when LoadValves has been given a node, because
+            // this dereferences the stored configuration node.
+            if (m_wellGroupConfigurationNode != null)
+            {
+                XmlNamespaceManager nm = GetDocumentManager(m_wellGroupConfigurationNode.OwnerDocument);
 
-            // A valve counts as enabled when it is in a bonded group, or for every valve when
-            // plate valve control is switched off.
-            bool isEnable = IsValveBounded(wg, m_wellGroupConfigurationNode, nm) || (!IsPlateValveControlEnabled);
-            SetValveEnable(wg, isEnable);
+                // A valve counts as enabled when it is in a bonded group, or for every valve when
+                // plate valve control is switched off.
+                bool isEnable = IsValveBounded(wg, m_wellGroupConfigurationNode, nm) || (!IsPlateValveControlEnabled);
+                SetValveEnable(wg, isEnable);
+            }
 
 
             UpdateWellGroup(wg, isOpen, isYDirected);
@@ -923,7 +926,7 @@ namespace ProtocolControlsViewModel
                 if (Enum.TryParse<WellGroup>(n.InnerText, out wellGroupEnum))
                 {
                     plateEnable = ImagesCollection.FirstOrDefault(p => p.Well == wellGroupEnum && p.IsValveData);
-                    if (plateEnable.IsValveEnable == false)
+                    if (plateEnable != null && plateEnable.IsValveEnable == false)
                         SetValveEnable(wellGroupEnum, true);
                 }
             }
