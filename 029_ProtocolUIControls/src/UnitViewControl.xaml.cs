@@ -98,6 +98,7 @@ namespace ProtocolUIControls
                 m_unitViewCollection.Clear();
             }
             m_timer.Elapsed -= new ElapsedEventHandler(m_timer_Elapsed);
+            m_timer.Stop();
             this.Loaded -= new RoutedEventHandler(UnitViewControl_Loaded);
         }
 
