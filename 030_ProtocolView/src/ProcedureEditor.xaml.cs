@@ -420,7 +420,7 @@ namespace ProtocolView
 
                 if (e.LeftButton == MouseButtonState.Pressed)
                 {
-                    Point mousePosition = e.GetPosition(null);
+                    Point mousePosition = e.GetPosition(lvProcedureStepGrid);
 
                     // The drag starts once the pointer passes the system minimum drag distance on
                     // either axis.
@@ -640,7 +640,7 @@ namespace ProtocolView
                                 {
                                     newGroup = new List<ProcedureStep>();
                                     newGroup.Add(selectedItem);
-                                    m_procedureEditorViewModel.GroupList.Add(OldGroupName, newGroup);
+                                    m_procedureEditorViewModel.GroupList.Add(itemToBeDropped.GroupName, newGroup);
                                 }
                                 else
                                 {
