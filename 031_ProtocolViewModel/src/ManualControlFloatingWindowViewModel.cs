@@ -354,6 +354,7 @@ namespace ProtocolViewModel
 
 
             ApplicationModel.Experiment.Instance().OnAllWellGroupAccessModeChanged -= new ApplicationModel.AllWellGroupAccessModeChanged(ManualControlFloatingWindowViewModel_OnAllWellGroupAccessModeChanged);
+            ApplicationModel.Experiment.Instance().OnWellGroupColorChangedEvent -= new ApplicationModel.OnWellGroupColorChangedEvent(ManualControlFloatingWindowViewModel_OnWellGroupColorChangedEvent);
 
             if (m_deviceService != null)
             {
