@@ -43,6 +43,7 @@ namespace ProtocolViewModel
         private bool m_IsPlateUnitViewEnabled = false;
         private bool m_isRefreshing = false;
         private bool m_isCancelButtonEnabled = false;
+        private bool m_isPauseEnabled = false;
         private bool m_isRunSequenceSuspended = false;
         private Boolean m_isDeviceConnected;
         private DelegateCommand m_loadCellsCommand;
@@ -474,11 +475,11 @@ namespace ProtocolViewModel
         {
             get
             {
-                return m_isCancelButtonEnabled;
+                return m_isPauseEnabled;
             }
             set
             {
-                m_isCancelButtonEnabled = value;
+                m_isPauseEnabled = value;
                 Notify("IsPauseEnabled");
             }
         }
