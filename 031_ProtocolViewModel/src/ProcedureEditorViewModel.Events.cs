@@ -128,8 +128,7 @@ namespace ProtocolViewModel
                     }
                     break;
             }
-            // Runs even when m_procedureStep is null; syncModel then dereferences it inside the
-            // loop whenever m_PlateUnitVM is set.
+            // Runs even when m_procedureStep is null; syncModel then skips the update.
             syncModel(m_procedureStep);
             // Changes applied while a protocol is being loaded must not mark the experiment file
             // as modified.
@@ -144,7 +143,7 @@ namespace ProtocolViewModel
         /// <param name="ps">Procedure Step</param>
         void syncModel(ProcedureStep ps)
         {
-            if (m_PlateUnitVM != null)
+            if (m_PlateUnitVM != null && ps != null)
             {
                 // don't trust ViewModel to get the right values of Valve state or pressure direction
                 foreach (WellGroup w in Enum.GetValues(typeof(WellGroup)))
@@ -629,7 +628,7 @@ namespace ProtocolViewModel
                 openFileDialog.RestoreDirectory = true;
                 openFileDialog.Multiselect = false;
                 // Always-on-top windows are turned off so they cannot cover the modal file dialog.
-                // On an exception, the flag is not set back to true.
+                // The flag is set back to true on both the normal and the exception path.
                 ClientApplication.ClientApplication.Instance().AllowAlwaysOnTopWindows = false;
                 if (openFileDialog.ShowDialog(ClientApplication.ClientApplication.Instance().MainWindowRef as Window) == true)
                 {
@@ -648,6 +647,8 @@ namespace ProtocolViewModel
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                ClientApplication.ClientApplication.Instance().AllowAlwaysOnTopWindows = true;
+                CommonUIControl.ValvatroMessageBox.Show("Unable to import the protocol file", "VALVATRO2", Buttons.OK, Icons.Warning);
             }
         }
 
