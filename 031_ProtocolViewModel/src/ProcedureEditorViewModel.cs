@@ -434,7 +434,7 @@ namespace ProtocolViewModel
                         }
                         else if (strarr.Count() == 2)
                         {
-                            m_selectedItems.FirstOrDefault().Duration = strarr[0] + ":" + m_hoursNumericControlValue.ToString("00") + ":00";
+                            m_selectedItems.FirstOrDefault().Duration = strarr[0] + ":" + m_hoursNumericControlValue.ToString("00") + ":00:00";
                         }
                         else if (strarr.Count() == 3)
                         {
@@ -470,7 +470,7 @@ namespace ProtocolViewModel
                         string[] strarr = m_selectedItems.FirstOrDefault().Duration.Split(':');
                         if (strarr.Count() == 1)
                         {
-                            m_selectedItems.FirstOrDefault().Duration = strarr[0] + ":00:" + m_minutesNumericControlValue.ToString("00");
+                            m_selectedItems.FirstOrDefault().Duration = strarr[0] + ":00:" + m_minutesNumericControlValue.ToString("00") + ":00";
                         }
                         else if (strarr.Count() == 2)
                         {
@@ -478,10 +478,9 @@ namespace ProtocolViewModel
                         }
                         else if (strarr.Count() >= 3)
                         {
-                            // This branch reads strarr[3], so a three-field duration such as
-                            // "01:02:03" throws IndexOutOfRangeException when it reaches this
-                            // line.
-                            m_selectedItems.FirstOrDefault().Duration = strarr[0] + ":" + strarr[1] + ":" + m_minutesNumericControlValue.ToString("00") + ":" + strarr[3];
+                            // This branch keeps the fourth field when there is one, and pads a
+                            // three-field duration such as "01:02:03" with "00" seconds.
+                            m_selectedItems.FirstOrDefault().Duration = strarr[0] + ":" + strarr[1] + ":" + m_minutesNumericControlValue.ToString("00") + ":" + (strarr.Count() > 3 ? strarr[3] : "00");
                         }
                         SetTotalDurationToDurationControl();
                     }
@@ -513,9 +512,9 @@ namespace ProtocolViewModel
                         }
                         else if (strarr.Count() == 2)
                         {
-                            // This branch reads strarr[2] from a two-field array, so it throws
-                            // IndexOutOfRangeException instead of padding the duration.
-                            m_selectedItems.FirstOrDefault().Duration = strarr[0] + ":" + strarr[1] + ":" + strarr[2] + ":00";
+                            // This branch pads the missing minutes field with "00" and writes the
+                            // seconds into the fourth field.
+                            m_selectedItems.FirstOrDefault().Duration = strarr[0] + ":" + strarr[1] + ":00:" + m_secondsNumericControlValue.ToString("00");
                         }
                         else if (strarr.Count() >= 3)
                         {
