@@ -23,8 +23,10 @@ namespace CommonLibrary
                 BitmapEncoder enc = new PngBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bitmapImage as BitmapSource));
                 enc.Save(outStream);
-                System.Drawing.Bitmap retVal = new System.Drawing.Bitmap(outStream);
-                return new System.Drawing.Bitmap(retVal);
+                using (System.Drawing.Bitmap retVal = new System.Drawing.Bitmap(outStream))
+                {
+                    return new System.Drawing.Bitmap(retVal);
+                }
             }
         }
 
