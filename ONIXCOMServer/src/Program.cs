@@ -1,5 +1,5 @@
 // ONIXCOMServer.Program: the VALVATRO library COM (ActiveX automation) server that
-// ServiceManager.RemoteServiceManager (033) starts, stops and disposes. COM doesn't exist here
+// ServiceManager.RemoteServiceManager starts, stops and disposes. COM doesn't exist here
 // (Mono on Linux has no class registration), so this registers nothing and keeps only the
 // running state its callers read through IsServerRunning.
 using System;

@@ -1,5 +1,5 @@
 // Replaces System.DirectoryServices.AccountManagement (.NET Framework; not in Mono): PrincipalContext,
-// UserPrincipal.Current, GroupPrincipal.FindByIdentity and Principal.IsMemberOf, as 011 CheckAdminRights
+// UserPrincipal.Current, GroupPrincipal.FindByIdentity and Principal.IsMemberOf, as CheckAdminRights
 // calls them. The answers come from this machine's own accounts (/etc/passwd, /etc/group): the built-in
 // Administrators group (SID S-1-5-32-544) holds root and the members of the groups sudo, admin and wheel.
 using System;

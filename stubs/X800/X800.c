@@ -1,7 +1,7 @@
 /*
  * Stand-in for the native X800 instrument driver (X800.dll / libX800.so), the library behind the
- * X800* P/Invoke calls of DeviceManager.DeviceCommunicationWrapper (008, client side) and of
- * SimulatorWrapperDll.Module1 (012, server side of the device simulator). The real driver talks
+ * X800* P/Invoke calls of DeviceManager.DeviceCommunicationWrapper (client side) and of
+ * SimulatorWrapperDll.Module1 (server side of the device simulator). The real driver talks
  * to the instrument over USB serial or to a simulator over a named pipe; no device exists here,
  * so this library keeps the instrument's registers in memory:
  *   - every port name has its own bank of holding and input registers (BANK_SIZE each);
@@ -14,7 +14,7 @@
  * Strings of the client side are UTF-16 (C# char*), those of the server side ANSI (sbyte*).
  *
  * Exports (C calling convention; "h" is the handle returned by X800Create*):
- *   client side (008 DeviceCommunicationWrapper):
+ *   client side (DeviceCommunicationWrapper):
  *     void*  X800Create(void)                           serial/USB client instance
  *     void*  X800CreateNamedPipeVersion(void)           named-pipe (simulator) client instance
  *     void   X800Destroy(void* h)
@@ -39,7 +39,7 @@
  *               it is linked to), which reads it as its manifold temperature, input register
  *               MBI_MM_THERM_A; no plate without an open client or a reading above zero
  *     const uint16_t* X800HumanReadableError(int code)       text of a result code
- *   server side (012 SimulatorWrapperDll.Module1), one server per process:
+ *   server side (SimulatorWrapperDll.Module1), one server per process:
  *     typedef int (*X800TableCallback)(int startRef, int16_t* regArr, int refCnt)   non-zero = success
  *     int    X800StartupServer(const char* port, int useNamedPipe, X800TableCallback readHolding,
  *                              X800TableCallback writeHolding, X800TableCallback readInput,

@@ -6,7 +6,7 @@ using Microsoft.Win32;
 namespace CommonLibrary
 {
     /// <summary>
-    /// Helpers for WinForms UserControls exported as ActiveX controls (020 VALVATRO2PlateControl, 021
+    /// Helpers for WinForms UserControls exported as ActiveX controls (VALVATRO2PlateControl,
     /// VALVATRO2UnitView): the registry entries that mark a COM class as a control, and the VB6-style
     /// focus and validation handling.
     /// </summary>

@@ -7,7 +7,7 @@ using System.Windows.Media.Imaging;
 namespace CommonLibrary
 {
     /// <summary>
-    /// Image helpers shared by the client's plate views (001, 029) and the ActiveX controls (020, 021):
+    /// Image helpers shared by the client's plate views (ApplicationModel, ProtocolUIControls) and the ActiveX controls:
     /// WPF BitmapImage to GDI+ Bitmap, recolouring of a well-group mask, and the mask hit test.
     /// </summary>
     public static class ImageHandler
