@@ -591,8 +591,8 @@ namespace InstrumentConfigurationViewModel
             }
             // These two writes run on every abort, whether or not a script was running, including
             // aborts requested by a script through the handler.
-            m_ScriptInterfaceHandler.writeHoldingRegister(0, 4);
-            m_ScriptInterfaceHandler.writeHoldingRegister(0, 6);
+            m_ScriptInterfaceHandler.writeHoldingRegister((int)HoldingRegisters.MBR_Command_Code, (int)Commands.CMD_RESTORE_VIRGIN);
+            m_ScriptInterfaceHandler.writeHoldingRegister((int)HoldingRegisters.MBR_Command_Code, (int)Commands.CMD_SYS_INIT);
         }
         //****************************************************************************
         // Method: CanExecuteRunSelfCheckCommand

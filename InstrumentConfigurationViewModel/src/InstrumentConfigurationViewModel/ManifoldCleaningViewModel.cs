@@ -10,6 +10,7 @@ using System.ComponentModel;
 using CommonLibrary;
 using CommonUIControl;
 using InstrumentScriptHandler;
+using DeviceManagerInterface;
 
 using Noesis.Javascript;
 using InstrumentLogger;
@@ -316,9 +317,9 @@ namespace InstrumentConfigurationViewModel
 
             // These writes run on every abort, whether or not a script was running. They also run
             // when the script requests an abort through OnAbortScriptExecution.
-            m_ScriptInterfaceHandler.writeHoldingRegister(0, 4);
-            m_ScriptInterfaceHandler.writeHoldingRegister(0, 6);
-            m_ScriptInterfaceHandler.writeHoldingRegister(0, 13);
+            m_ScriptInterfaceHandler.writeHoldingRegister((int)HoldingRegisters.MBR_Command_Code, (int)Commands.CMD_RESTORE_VIRGIN);
+            m_ScriptInterfaceHandler.writeHoldingRegister((int)HoldingRegisters.MBR_Command_Code, (int)Commands.CMD_SYS_INIT);
+            m_ScriptInterfaceHandler.writeHoldingRegister((int)HoldingRegisters.MBR_Command_Code, (int)Commands.CMD_SEAL);
            
         }
 
