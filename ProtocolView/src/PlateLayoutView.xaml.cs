@@ -128,7 +128,7 @@ namespace ProtocolView
         {
             // The rectangle colour is expected to be a SolidColorBrush; any other brush type makes
             // this cast throw.
-            SolidColorBrush brush = (SolidColorBrush)(object)colorpick.GetRectangleColor();
+            SolidColorBrush brush = (SolidColorBrush)colorpick.GetRectangleColor();
             m_PLateLayoutModel.SetValveMaskImageColor(m_PLateLayoutModel.CurrentMaskIndex,brush.Color);
         }
 

@@ -566,7 +566,7 @@ namespace Falcon_2Plate_Control
 				}
 				graph.Dispose();
 				backBrush.Dispose();
-				mMainPictureBox.Image = (Image)mPlateImage;
+				mMainPictureBox.Image = mPlateImage;
 				if (oldPlateImage != null)
 				{
 					oldPlateImage.Dispose();
