@@ -210,6 +210,33 @@ namespace Device.Tests
             Assert.False(m_client.IsSequenceRunning);
         }
 
+        [Fact]
+        public void TimedWaitAndCombinedStepsCountInTheRunTimeAndTheWaitHoldsTheSequence()
+        {
+            string version;
+            Assert.True(Connect(out version));
+            XmlDocument protocol = new XmlDocument();
+            protocol.LoadXml(
+                "<Protocol xmlns='Valvatro' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'>" +
+                "<Step xsi:type='TWaitStep'><Duration>3</Duration></Step>" +
+                "<Step xsi:type='TUniversalStep'><Duration>5</Duration></Step>" +
+                "</Protocol>");
+            ManualResetEvent suspended = new ManualResetEvent(false);
+            ManualResetEvent ended = new ManualResetEvent(false);
+            m_client.OnSuspendSequence += userPause => suspended.Set();
+            m_client.OnRunSequenceProgressStatus += running => { if (!running) ended.Set(); };
+
+            m_client.RunProtocolSequence(protocol);
+            Assert.Equal(TimeSpan.FromSeconds(8), typeof(DeviceCommunicationManager)
+                .GetField("m_totalWaitDuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_client));
+            // The wait step holds the sequence. Mono has no dispatcher timer to end it, so it is
+            // cancelled, again until the worker has entered its wait.
+            Assert.True(suspended.WaitOne(5000));
+            int tries = 0;
+            do m_client.CancelRunSequence(); while (!ended.WaitOne(200) && ++tries < 50);
+            Assert.True(ended.WaitOne(0));
+        }
+
         private class Progress : IProgress
         {
             public int Max = -1;

@@ -1561,8 +1561,8 @@ namespace DeviceManager
 
         /// <summary>
         /// Sums planned seconds so the remaining-time countdown can be shown. Only pause,
-        /// pressure-set and repeated steps count. Temperature and gas-only steps add nothing. Any
-        /// step with a missing or unknown type makes the whole total 0.
+        /// pressure-set, combined and repeated steps count. Temperature and gas-only steps add
+        /// nothing. Any step with a missing or unknown type makes the whole total 0.
         /// </summary>
         private int CalculateTotalRunTime(XmlDocument protocolDocument)
         {
@@ -1612,6 +1612,7 @@ namespace DeviceManager
                     case StepType.TPauseStep:
                     case StepType.TLoadCellsStep:
                     case StepType.TPerfusionStep:
+                    case StepType.TUniversalStep:
                         runTime += duration;
                         break;
                     case StepType.TStepGroup:
@@ -1765,6 +1766,7 @@ namespace DeviceManager
                     switch (stepType)
                     {
                         // Pause
+                        case StepType.TWaitStep:
                         case StepType.TPauseStep:
                             PerformTPauseStep(duration, stepNode, manager, false);
                             break;
