@@ -903,7 +903,7 @@ namespace DataExport
                             if (MGRFLAG1_STATUS[i] == '0')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") || item.ErrorEventType == EventType.FLG_FM_GAS_A_PRESENT)
+                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && item.ErrorEventType == EventType.FLG_FM_GAS_A_PRESENT)
                                     .ToList().Count == 0)
                                 {
                                     // With CheckForGas set, the warning is added only when the
@@ -939,7 +939,7 @@ namespace DataExport
                             if (MGRFLAG1_STATUS[i] == '0')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") || item.ErrorEventType == EventType.FLG_FM_GAS_B_PRESENT)
+                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && item.ErrorEventType == EventType.FLG_FM_GAS_B_PRESENT)
                                     .ToList().Count == 0)
                                 {
                                     if (CheckForGas)
@@ -972,7 +972,7 @@ namespace DataExport
                             if (MGRFLAG1_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") || item.ErrorEventType == EventType.FLG_FM_GAS_A_LOW)
+                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && item.ErrorEventType == EventType.FLG_FM_GAS_A_LOW)
                                     .ToList().Count == 0)
                                 {
                                     if (CheckForGas)
@@ -1005,7 +1005,7 @@ namespace DataExport
                             if (MGRFLAG1_STATUS[i] == '1')
                             {
                                 if (Experiment.Instance().ErrorWarningsList.Where(
-                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") || item.ErrorEventType == EventType.FLG_FM_GAS_B_LOW)
+                                    item => item.ErrorDateTime.ToString("dd/MM/yyyy hh:mmtt") == timestamptime.ToString("dd/MM/yyyy hh:mmtt") && item.ErrorEventType == EventType.FLG_FM_GAS_B_LOW)
                                     .ToList().Count == 0)
                                 {
                                     if (CheckForGas)
