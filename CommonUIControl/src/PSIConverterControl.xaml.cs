@@ -135,20 +135,20 @@ namespace CommonUIControl
         {
             double dPSIValue = KPAtoPSI(this.Value);
 
-            // Rounding to two decimals means OK without editing may not restore the exact kPa: 100
-            // kPa opens as 14.50 psi and is stored as about 99.97 kPa.
-            PSINumericUpDownCtrl.Value = (decimal)Math.Round(dPSIValue, 2);
-            updateConvertedText();
-
             //Convert maximum range value.
             double dMaximumValue = KPAtoPSI(this.MaximumRange);
             // Limits are converted on each open because the property callbacks store the raw kPa
-            // numbers.
+            // numbers, and before the value is loaded so that it is clamped against psi limits.
             PSINumericUpDownCtrl.Maximum = (decimal)dMaximumValue;
             
             //Convert minimum range value.
             double dMinimumValue = KPAtoPSI(this.MinimumRange);
             PSINumericUpDownCtrl.Minimum = (decimal)dMinimumValue;
+
+            // Rounding to two decimals means OK without editing may not restore the exact kPa: 100
+            // kPa opens as 14.50 psi and is stored as about 99.97 kPa.
+            PSINumericUpDownCtrl.Value = (decimal)Math.Round(dPSIValue, 2);
+            updateConvertedText();
 
             // Focus moves into the editor so typing goes there at once; StaysOpen=False closes the
             // popup on any click outside it.
