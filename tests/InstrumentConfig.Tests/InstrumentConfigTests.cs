@@ -225,6 +225,15 @@ namespace InstrumentConfig.Tests
             Assert.Equal(2, vm.plotModel.Axes.Count);
             Assert.Equal(1.0, vm.CalculateStdDeviation(new double[] { 36, 38 }), 9);
             Assert.Equal(0.0, vm.CalculateStdDeviation(new double[] { 37 }));
+
+            // the plate's connection shows on screen as soon as readings start and stop
+            List<string> changed = new List<string>();
+            vm.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+            foreach (string step in new[] { "startPlotIfNeeded", "stopPlot" })
+            {
+                typeof(TemperatureCalibrationViewModel).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(vm, null);
+                Assert.Equal(step == "stopPlot" ? 2 : 1, changed.Count(name => name == "TemperaturePlateConnected"));
+            }
         }
     }
 }

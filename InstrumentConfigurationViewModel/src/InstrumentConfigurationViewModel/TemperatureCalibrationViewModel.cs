@@ -411,6 +411,7 @@ namespace InstrumentConfigurationViewModel
         private void stopPlot()
         {
             m_running = false;
+            Notify("TemperaturePlateConnected");
         }
 
         private void startPlotIfNeeded()
@@ -418,6 +419,7 @@ namespace InstrumentConfigurationViewModel
             if (!m_running)
             {
                 m_running = true;
+                Notify("TemperaturePlateConnected");
 
                 // The fields are reset without notification. The properties set later in the same
                 // update notify the new values.
@@ -466,6 +468,7 @@ namespace InstrumentConfigurationViewModel
 
                     count = lineSeries.Points.Count;
                     lineSeries.Points.Add(new DataPoint(xaxis, temperature));
+                    Notify("SampleCount");
 
                     DateTime min = DateTimeAxis.ToDateTime(lineSeries.Points.Select(p => p.X).Min());
                     DateTime max = DateTimeAxis.ToDateTime(lineSeries.Points.Select(p => p.X).Max());
