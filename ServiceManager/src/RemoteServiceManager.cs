@@ -181,6 +181,7 @@ namespace ServiceManager
                 {
                     // Subscribers receive the message followed by the stack trace on a new line.
                     errorMessage = ex.Message + "\n" + ex.StackTrace;
+                    m_IsOCXServerStarted = false;
                     
                     // With no subscribers the error is dropped without notice.
                     if (m_communicationError != null)
@@ -189,8 +190,8 @@ namespace ServiceManager
                     }
                 }
             }));
-            // Set as soon as the action is queued, so it is true even when the later start fails;
-            // only subscribers to OnCommunicationError learn of that failure.
+            // Set as soon as the action is queued, so callers can save the choice at once; a later
+            // failed start clears it and is reported to subscribers of OnCommunicationError.
             m_IsOCXServerStarted = true;
         }
 
